@@ -1,0 +1,5 @@
+using System.Buffers.Binary;
+using System.Text.Json;
+using IxvoTo.Core.Dsp.Tube;
+
+namespace IxvoTo.Core.Audio;

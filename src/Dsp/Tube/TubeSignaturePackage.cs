@@ -1,0 +1,88 @@
+namespace IxvoTo.Core.Dsp.Tube;
+
+/// <summary>
+/// Clinic UX: pick an exact amp / generation / topology and see one <see cref="TubeProcessor"/>.
+/// No Merlin-style neutral mixer — every id maps to a named amp or generation.
+/// </summary>
+public readonly struct TubeSignatureDefaults
+{
+    /// <summary>Exact catalog amp (back-compat alias of <see cref="TubeAmpId"/>).</summary>
+    public TubeModelId Id { get; init; }
+
+    /// <summary>Genre-independent. Hero CF 0.25–0.65 (never silent-off sweet spot).</summary>
+    public float Drive { get; init; }
+
+    /// <summary>
+    /// Together with Drive, this sets how hard the signature is pushed.
+    /// </summary>
+    public TubeStrength Strength { get; init; }
+
+    public TubeBiasMode Bias { get; init; }
+
+    public float NfbScale { get; init; }
+
+    public TubeUlMode UlMode { get; init; }
+
+    public TubeInterstageMode Interstage { get; init; }
+
+    public bool ValveOnly { get; init; }
+
+    /// <summary>Speaker-load knob 0..1 (0=off/line, 1=hard class).</summary>
+    public float SpeakerLoad { get; init; }
+
+    /// <summary>
+    /// When true, TubeSoundstageModel.For uses the line-stage table even for power amps.
+    /// </summary>
+    public bool ReferencePre { get; init; }
+
+    public bool HighFidelityOs { get; init; }
+
+    /// <summary>Gain stages (1 or 2).</summary>
+    public int StageStrength { get; init; }
+
+    // ---- Read-only teaching ----
+    public bool UlApplicable { get; init; }
+
+    public bool InterstageApplicable { get; init; }
+
+    /// <summary>
+    /// Teaching flag: when false, the SpeakerLoad value has no audible role for this id.
+    /// </summary>
+    public bool SpeakerLoadApplicable { get; init; }
+
+    public bool ReferencePreAvailable { get; init; }
+
+    public bool NfbMeaningful { get; init; }
+
+    public string ShortSummary { get; init; }
+
+    public string Note { get; init; }
+}
+
+/// <summary>
+/// These predicates classify tube ids so the defaults can set the Applicable flags.
+/// </summary>
+public static class TubeSignaturePackage
+{
+    /// <summary>Multi-grid power bottles (UL / UC 6L6+).</summary>
+    public static bool IsMultiGridPower(TubeModelId id) => id is
+        TubeModelId.El34 or TubeModelId.Kt88 or TubeModelId.El84 or
+        TubeModelId.Kt66 or TubeModelId.U6550 or TubeModelId.L6Gc or TubeModelId.U7591;
+
+    /// <summary>SE/PP two-stage driver + output (300B/2A3).</summary>
+    public static bool IsTwoStagePower(TubeModelId id) =>
+        KorenParams.IsPowerStage(id);
+
+    /// <summary>
+    /// Line or preamp small-signal tubes. This list does not overlap IsMultiGridPower.
+    /// </summary>
+    public static bool IsLinePre(TubeModelId id) =>
+        id is TubeModelId.Dj8 or TubeModelId.Au7 or TubeModelId.At7 or TubeModelId.Ax7
+            or TubeModelId.Sn7 or TubeModelId.Ef86 or TubeModelId.Sl7 or TubeModelId.E5687;
+
+    /// <summary>
+    /// Directly heated single-ended ids: 300B and both 845 variants.
+    /// </summary>
+    public static bool IsDhtSe(TubeModelId id) =>
+        id is TubeModelId.Tw300b or TubeModelId.Tw845 or TubeModelId.B845;
+}
