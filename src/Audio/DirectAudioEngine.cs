@@ -442,7 +442,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             _srcProgram = p;
             // HQ programs overwrite target, quality and phase together. A change in any of them
             // invalidates reuse.
-            if (p is Upsample.SrcProgram.HqBalanced or Upsample.SrcProgram.HqTransparent)
+            if (p is Upsample.SrcProgram.RefLin or Upsample.SrcProgram.AnalogueMin)
             {
                 Upsample.SrcProgramUtil.ApplyTo(p, out var t, out var q, out var ph);
                 if (_upsampleTarget != t || _upsampleQuality != q || _upsamplePhase != ph)
@@ -1024,7 +1024,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             if (HiResDirect && !IsDspActive && _volumeTarget >= 0.9995)
                 _volumeRamp.SetImmediate(1f);
             else
-                _volumeRamp.FadeTo((float)_volumeTarget, rampMs: 20.0);
+                _volumeRamp.FadeTo((float)_volumeTarget, milliseconds: 20.0);
             _volume = _volumeTarget;
             RefreshPathModeLabel();
         }
@@ -1129,7 +1129,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         var was = _dacCorrection.Enabled;
         _dacCorrection.Configure(_sampleRate > 0 ? _sampleRate : 48000,
             Math.Max(1, _channels));
-        _dacCorrection.TryAutoLoad(dacName, suggested);
+        _dacCorrection.TryAutoLoad(dacName, suggested, enableIfLoaded: was);
         _dacCorrection.Enabled = was;
         // When enabled, auto-load found nothing and the suggestion is the mild NOS profile, the
         // built-in curve is loaded instead.
@@ -1351,7 +1351,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         if (_proEngineMode)
             ProAudioPipeline.ApplyCleanPeakPad(outF, 0.70794576f);
         var packed = new byte[outF.Length * 3];
-        var dec = new TpdfDither(PcmFormat.BitsS24, channels, res.SampleRate, dc: false, noiseShape24: false, adaptive: true);
+        var dec = new TpdfDither(PcmFormat.BitsS24, channels, res.SampleRate, noiseShape16: false, noiseShape24: false, adaptive: true);
         dec.FloatToPcm(outF, packed, !_proEngineMode);
         pcm = packed;
         sampleRate = res.SampleRate;
@@ -2014,7 +2014,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                     && target >= 176_400 && sampleRate * 2 <= 96_000 && sampleRate * 2 > sampleRate)
                     target = sampleRate * 2;
                 var hqUser = _upsampleTarget == Upsample.UpsampleTarget.DeviceMax
-                             || _srcProgram is Upsample.SrcProgram.HqBalanced or Upsample.SrcProgram.HqTransparent;
+                             || _srcProgram is Upsample.SrcProgram.RefLin or Upsample.SrcProgram.AnalogueMin;
                 // A source already at 176.4 kHz or higher is never upsampled under HQ or
                 // DeviceMax; the target is pinned to the source rate.
                 if (!lossySauce && sampleRate >= 176_400 && hqUser)
@@ -2230,7 +2230,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             if (IsPureDirect || IsDsdStream)
                 _volumeRamp.SetImmediate(1f);
             else
-                _volumeRamp.FadeTo((float)_volumeTarget, rampMs: 8.0);
+                _volumeRamp.FadeTo((float)_volumeTarget, milliseconds: 8.0);
             RefreshPathModeLabel();
             try
             {
@@ -2310,7 +2310,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                     Exception? lastFb = null;
                     var fbOk = false;
                     // Large file: DAC-tolerant high rate, then compat 176.4 → 192 → 96k
-                    var dopPol = DsdPathHints.Get(_deviceId);
+                    var dopPol = DacPlaybackHints.Get(_deviceId);
                     var fbPrimary = dopPol?.PcmFallbackRateHz ?? 176_400;
                     // Fallback rates start with the device hint (or 176.4 kHz), then try the fixed
                     // list. Duplicates and non-positive rates are dropped, so each rate is tried
@@ -2346,7 +2346,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                             if (IsPureDirect)
                                 _volumeRamp.SetImmediate(1f);
                             else
-                                _volumeRamp.FadeTo((float)_volumeTarget, rampMs: 8.0);
+                                _volumeRamp.FadeTo((float)_volumeTarget, milliseconds: 8.0);
                             RefreshPathModeLabel();
                             var fmt2 = new DirectAudioFormat(
                                 _sampleRate, _channels, _bits, AudioStreamKind.Pcm, 0,
@@ -3467,7 +3467,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             {
                 _volumeRamp.Configure(colourRate);
                 var cap = ResolveBluetoothVolumeCap();
-                _volumeRamp.FadeTo(cap, rampMs: 8.0);
+                _volumeRamp.FadeTo(cap, milliseconds: 8.0);
                 _volumeRamp.Process(f);
             }
             _loudnessAb.ApplyMakeup(f);
@@ -3495,7 +3495,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             {
                 _volumeRamp.Configure(colourRate);
                 var cap = ResolveBluetoothVolumeCap();
-                _volumeRamp.FadeTo(cap, rampMs: 8.0);
+                _volumeRamp.FadeTo(cap, milliseconds: 8.0);
                 _volumeRamp.Process(f);
             }
             ApplyPostColourBus(f);
@@ -3570,7 +3570,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             {
                 _volumeRamp.Configure(colourRate);
                 var vcap = ResolveBluetoothVolumeCap();
-                _volumeRamp.FadeTo(vcap, rampMs: 8.0);
+                _volumeRamp.FadeTo(vcap, milliseconds: 8.0);
                 _volumeRamp.Process(f);
             }
             ApplyBluetoothToneIfNeeded(f, colourRate);
@@ -3687,7 +3687,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         {
             // D120 BT safety limit: never exceed the BT volume cap.
             var btCap = ResolveBluetoothVolumeCap(btValveWarm);
-            _volumeRamp.FadeTo(btCap, rampMs: 8.0);
+            _volumeRamp.FadeTo(btCap, milliseconds: 8.0);
         }
         _volumeRamp.Process(f);
 
@@ -3741,7 +3741,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             {
                 _volumeRamp.Configure(rate);
                 var cap = ResolveBluetoothVolumeCap();
-                _volumeRamp.FadeTo(cap, rampMs: 8.0);
+                _volumeRamp.FadeTo(cap, milliseconds: 8.0);
                 _volumeRamp.Process(f);
             }
             _lastHeadroomLin = 1f;
@@ -3814,7 +3814,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         {
             _volumeRamp.Configure(rate);
             if (BluetoothSafeMode)
-                _volumeRamp.FadeTo(ResolveBluetoothVolumeCap(), rampMs: 8.0);
+                _volumeRamp.FadeTo(ResolveBluetoothVolumeCap(), milliseconds: 8.0);
             _volumeRamp.Process(f);
         }
     }
@@ -3866,14 +3866,14 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             // WE 845 SE: 448 mVrms at 10 V.
             if (amp == Core.Dsp.Tube.TubeAmpId.We845Se) return BluetoothValvePreLinSe845;
             // Other 300B/45/2A3/845 SE power amps.
-            if (amp != Core.Dsp.Tube.TubeAmpId.Off && IsSePowerAmp(amp)) return BluetoothValvePreLinSe;
-            if (amp == Core.Dsp.Tube.TubeAmpId.Off)
+            if (amp != Core.Dsp.Tube.TubeAmpId.None && IsSePowerAmp(amp)) return BluetoothValvePreLinSe;
+            if (amp == Core.Dsp.Tube.TubeAmpId.None)
             {
                 if (Tube.Profile.IsDht) return BluetoothValvePreLinSe; // custom SE DHT
             }
-            if (amp != Core.Dsp.Tube.TubeAmpId.Off && Core.Dsp.Tube.TubeAmpCatalog.IsLineAmp(amp)) return BluetoothValvePreLinLine;
-            if (amp == Core.Dsp.Tube.TubeAmpId.Off && Tube.ReferencePre) return BluetoothValvePreLinLine;
-            if (amp == Core.Dsp.Tube.TubeAmpId.Off && IsLineBottle(Tube.Model)) return BluetoothValvePreLinLine;
+            if (amp != Core.Dsp.Tube.TubeAmpId.None && Core.Dsp.Tube.TubeAmpCatalog.IsLineAmp(amp)) return BluetoothValvePreLinLine;
+            if (amp == Core.Dsp.Tube.TubeAmpId.None && Tube.ReferencePre) return BluetoothValvePreLinLine;
+            if (amp == Core.Dsp.Tube.TubeAmpId.None && IsLineBottle(Tube.Model)) return BluetoothValvePreLinLine;
         }
         catch { }
         return BluetoothValvePreLin; // compat bottles + unknown
@@ -3898,7 +3898,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
     private static bool IsLikelyDisplayAudio(string? idOrName)
     {
         if (string.IsNullOrWhiteSpace(idOrName)) return false;
-        if (DsdPathHints.IsDisplayDevice(idOrName)) return true;
+        if (DacPlaybackHints.Get(idOrName)?.IsDisplayAudio == true) return true;
         // Name markers catch GPU and HDMI endpoints that the hint table does not list. Matching
         // ignores case.
         string[] markers = { "hdmi", "nvidia", "HDA ATI", "HDA AMD", "DisplayPort", "DP," };
@@ -3971,7 +3971,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         ApplyBluetoothToneIfNeeded(d, _sampleRate);
         _volumeRamp.Configure(_sampleRate);
         var cap = ResolveBluetoothVolumeCap();
-        _volumeRamp.FadeTo(cap, rampMs: 8.0);
+        _volumeRamp.FadeTo(cap, milliseconds: 8.0);
         _volumeRamp.Process(d);
         FloatToDevicePcm(d, dest, outBits, softLimit: BluetoothSafeMode);
     }
@@ -4002,7 +4002,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             if (BluetoothSafeMode)
             {
                 var cap = ResolveBluetoothVolumeCap();
-                _volumeRamp.FadeTo(cap, rampMs: 8.0);
+                _volumeRamp.FadeTo(cap, milliseconds: 8.0);
             }
             _volumeRamp.Process(d);
         }
@@ -4041,7 +4041,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         {
             _volumeRamp.Configure(_sampleRate);
             var cap = ResolveBluetoothVolumeCap();
-            _volumeRamp.FadeTo(cap, rampMs: 8.0);
+            _volumeRamp.FadeTo(cap, milliseconds: 8.0);
             _volumeRamp.Process(d);
         }
         ApplyPostColourBus(d, ampSurgical: true);
@@ -4342,7 +4342,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         if (_dspDither is null || _dspDither.BitsPerSample != bits
             || (bits == 24 && _dspDither.NoiseShape24 != ns24)
             || _dspDither.Adaptive != adaptive)
-            _dspDither = new TpdfDither(bits, _channels, _sampleRate, dc, noiseShape24: ns24, adaptive: adaptive, forceNsadColour16: btColour16);
+            _dspDither = new TpdfDither(bits, _channels, _sampleRate, dc, noiseShape24: ns24, adaptive: adaptive, bluetoothAth: btColour16);
         var bytesPerSample = bits == 32 ? 4 : bits == 24 ? 3 : 2;
         var need = n * bytesPerSample;
         // When the destination is shorter than the block, nothing is written for it.

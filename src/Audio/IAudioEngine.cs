@@ -347,3 +347,28 @@ public interface IAudioEngine : IDisposable
     /// <summary>Select output device by stable ID; empty/null for system default.</summary>
     void SetOutputDevice(string deviceId);
 }
+
+/// <summary>Snapshot of the signal path from file to device, built by BuildPathTrust.</summary>
+public sealed class PathTrustReport
+{
+    public bool IsPureDirect { get; init; }
+    public bool IsExclusiveHardware { get; init; }
+    public bool IsHiResDirect { get; init; }
+    public bool ReplayGainActive { get; init; }
+    public bool DspActive { get; init; }
+    public bool ValveInjectOnly { get; init; }
+    public float HeadroomDb { get; init; }
+    public int PurityScore { get; init; }
+    public string PathMode { get; init; } = "";
+    public string DeviceLabel { get; init; } = "";
+    public string VerifierLine { get; init; } = "";
+    public string PureDirectBadge { get; init; } = "";
+    public string FormatMatrix { get; init; } = "";
+    public string DitherSrcPolicy { get; init; } = "";
+    public string TrustSummary { get; init; } = "";
+    public string PurityStatusLine { get; init; } = "";
+    public string ValveOriginalityNote { get; init; } = "";
+    public string DacHelperLine { get; init; } = "";
+    public string DacCorrectionLine { get; init; } = "";
+    public string LiveLevelLine { get; init; } = "";
+}

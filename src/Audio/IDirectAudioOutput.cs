@@ -75,3 +75,24 @@ public interface IDirectAudioOutput : IDisposable
     /// open and warm when the next format is compatible (Pure Path continuity).</summary>
     void SoftResetForGapless();
 }
+
+/// <summary>One output device the backend can open: the id passed to Open and a display name.</summary>
+public sealed record DirectAudioDeviceInfo(string Id, string Name);
+
+/// <summary>What the engine asks the output to open; DSD kinds carry the DSD bit rate.</summary>
+public sealed record DirectAudioFormat(
+    int SampleRate,
+    int Channels,
+    int BitsPerSample,
+    AudioStreamKind Kind,
+    int DsdBitRate,
+    DirectBufferProfile BufferProfile,
+    bool PreferHiFiTransport = false);
+
+/// <summary>Integer PCM container widths the engine hands to the output.</summary>
+public static class PcmFormat
+{
+    public const int BitsS16 = 16;
+    public const int BitsS24 = 24;
+    public const int BitsS32 = 32;
+}

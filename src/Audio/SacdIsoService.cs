@@ -66,7 +66,7 @@ public static class SacdIsoService
         {
             try
             {
-                using var s = PathSecurity.OpenMediaReadStream(isoPath, allowDirectOnNetwork: true);
+                using var s = PathSecurity.OpenMediaReadStream(isoPath);
                 return true;
             }
             catch { return false; }
@@ -249,7 +249,7 @@ public static class SacdIsoService
             progress?.Report($"SACD fast extract · T{trackNumber}…");
             string? native = JalsafenSacdEngine.TryExtractTrackWav(
                 isoPath, trackNumber, wavCanon, out JalsafenSacdFailReason reason, out string? nativeDetail,
-                progress, outputSampleRateHz: 44_100);
+                progress, pcmRate: 44_100);
 
             if (native != null && IsGoodWav(native))
             {

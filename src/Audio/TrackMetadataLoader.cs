@@ -115,7 +115,7 @@ namespace IxvoTo.Core.Audio
             // folder art are still attempted afterwards.
             try
             {
-                var info = JalsafenTags.Read(path, readPicture: true);
+                var info = JalsafenTags.Read(path, includePicture: true);
                 tg = info.TrackGainDb;
                 ag = info.AlbumGainDb;
                 tp = info.TrackPeak;

@@ -81,7 +81,7 @@ namespace IxvoTo.Core.Audio
         {
             var peaks = new float[bucketCount];
 
-            path = PathSecurity.TryValidateMediaFile(path, allowNonRegularIfParentExists: true) ?? "";
+            path = PathSecurity.TryValidateMediaFile(path, true) ?? "";
             if (path.Length == 0)
                 return peaks;
 

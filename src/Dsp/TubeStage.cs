@@ -92,7 +92,7 @@ public sealed partial class TubeStage
         _nfbScale = Math.Clamp(sig.NfbScale, 0f, 1.25f);
         // Fields for controls the bottle does not use are forced to neutral values (interstage
         // Off, speaker load 0, UL tap 0) rather than kept from the previous bottle.
-        _interstageMode = sig.InterstageApplicable ? TubeInterstageModeUtil.Normalize(sig.Interstage) : TubeInterstageMode.Off;
+        _interstageMode = sig.InterstageApplicable ? TubeInterstageModeUtil.Normalize(sig.Interstage) : TubeInterstageMode.Rc;
         _valveOnly = sig.ValveOnly;
         _speakerLoad = sig.SpeakerLoadApplicable ? Math.Clamp(sig.SpeakerLoad, 0f, 1f) : 0f;
         _highFidelityOs = sig.HighFidelityOs;

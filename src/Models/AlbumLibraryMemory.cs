@@ -426,7 +426,7 @@ public static class AlbumLibraryMemory
     public static List<AlbumEntry> ScanRoot(string folder, CancellationToken ct = default, Action<ScanProgress> progress = null)
     {
         var result = new List<AlbumEntry>();
-        folder = PathSecurity.TryValidateDirectory(folder, throwOnInvalid: false) ?? "";
+        folder = PathSecurity.TryValidateDirectory(folder) ?? "";
         if (folder.Length == 0)
             return result;
         var netRoot = PathSecurity.IsRemoteSharePath(folder) || PathSecurity.LooksLikeNetworkOrFusePath(folder);
@@ -909,7 +909,7 @@ public static class AlbumLibraryMemory
         store.RootEntries ??= new List<RootEntry>();
         if (!string.IsNullOrWhiteSpace(root))
         {
-            var norm = PathSecurity.TryValidateDirectory(root, throwOnInvalid: false) ?? root.Trim();
+            var norm = PathSecurity.TryValidateDirectory(root) ?? root.Trim();
             var rootNorm = norm.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var isNet = rootIsNetwork ?? PathSecurity.IsRemoteSharePath(norm);
             var existing = store.RootEntries.FirstOrDefault(r =>

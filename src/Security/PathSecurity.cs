@@ -555,6 +555,21 @@ public static class PathSecurity
         return false;
     }
 
+    /// <summary>Tag or file-name text for display: control characters out, trimmed, cut to maxLength; never null.</summary>
+    public static string SanitizeUserString(string? value, int maxLength)
+    {
+        if (string.IsNullOrEmpty(value))
+            return "";
+        var sb = new System.Text.StringBuilder(value.Length);
+        foreach (var c in value)
+        {
+            if (!char.IsControl(c))
+                sb.Append(c);
+        }
+        var s = sb.ToString().Trim();
+        return s.Length > maxLength ? s[..Math.Max(0, maxLength)].TrimEnd() : s;
+    }
+
     /// <summary>True when the path is not an obvious FUSE/SMB/NFS mount.</summary>
     public static bool IsLocalLibraryPath(string? path)
     {

@@ -20,7 +20,7 @@ internal static class JalsafenDsdToPcm
     public static JalsafenDecodeResult? TryConvert(string path, int preferredRateHz, out string error)
     {
         error = "";
-        path = PathSecurity.TryValidateMediaFile(path, allowDsd: true) ?? "";
+        path = PathSecurity.TryValidateMediaFile(path, true) ?? "";
         if (path.Length == 0)
         {
             error = "DSD path rejected.";
@@ -382,7 +382,7 @@ internal static class JalsafenDsdToPcm
         durationSec = 0;
         error = "";
 
-        using var fs = PathSecurity.OpenMediaReadStream(path, null, requireResolvable: false);
+        using var fs = PathSecurity.OpenMediaReadStream(path, null);
         using var br = new BinaryReader(fs, System.Text.Encoding.ASCII, leaveOpen: true);
         if (ReadFourCC(br) != "DSD ")
             return Fail(out error, "Bad DSF header.");
@@ -514,7 +514,7 @@ internal static class JalsafenDsdToPcm
         durationSec = 0;
         error = "";
 
-        using var fs = PathSecurity.OpenMediaReadStream(path, null, requireResolvable: false);
+        using var fs = PathSecurity.OpenMediaReadStream(path, null);
         using var br = new BinaryReader(fs, System.Text.Encoding.ASCII, leaveOpen: true);
         if (ReadFourCC(br) != "FRM8")
             return Fail(out error, "Bad DFF.");

@@ -116,7 +116,7 @@ public static class JalsafenGloriousLossy
         if (img.Applied) notes.Add(img.Note);
 
         // 8) Anti-crunch + safety
-        float safetyGain = JalsafenLossyMaster.Apply(interleaved, channels).Gain;
+        float safetyGain = JalsafenLossyMaster.Apply(interleaved, channels).PadLin;
         float safetyDb = JalsafenLossyMaster.GainToDb(safetyGain);
         if (safetyGain < 0.9995f)
             notes.Add($"TP pad {safetyDb:0.0} dB");

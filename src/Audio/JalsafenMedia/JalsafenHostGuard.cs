@@ -103,7 +103,7 @@ public static class JalsafenHostGuard
                 // Network mount: Exists/Length can lie until the mount is ready.
                 try
                 {
-                    using var netFs = Security.PathSecurity.OpenMediaReadStream(path, network: true, isRetry: false);
+                    using var netFs = Security.PathSecurity.OpenMediaReadStream(path, networkHint: true);
                     // Some network streams throw on Length, which is treated as unknown (0).
                     try { length = netFs.Length; } catch { length = 0; }
                     if (length <= 0)

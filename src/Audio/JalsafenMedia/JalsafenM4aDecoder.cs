@@ -14,7 +14,7 @@ internal static class JalsafenM4aDecoder
     public static JalsafenDecodeResult? TryDecodeFloat(string path, out string error)
     {
         error = "";
-        path = IxvoTo.Core.Security.PathSecurity.TryValidateMediaFile(path, allowMedia: true) ?? "";
+        path = IxvoTo.Core.Security.PathSecurity.TryValidateMediaFile(path, true) ?? "";
         if (path.Length == 0) { error = "path rejected"; return null; }
         try
         {
@@ -234,7 +234,7 @@ internal static class JalsafenM4aDecoder
     public static bool TryProbe(string path, out int rate, out int channels, out int bits, out double dur, out string error)
     {
         rate = channels = bits = 0; dur = 0; error = "";
-        path = IxvoTo.Core.Security.PathSecurity.TryValidateMediaFile(path, allowMedia: true) ?? "";
+        path = IxvoTo.Core.Security.PathSecurity.TryValidateMediaFile(path, true) ?? "";
         if (path.Length == 0) return false;
         try
         {

@@ -8,7 +8,7 @@ internal static class JalsafenMp3Decoder
     public static JalsafenDecodeResult? TryDecodeFloat(string path, out string error)
     {
         error = "";
-        path = PathSecurity.TryValidateMediaFile(path, allowWhenPlaylistScoped: true) ?? "";
+        path = PathSecurity.TryValidateMediaFile(path, true) ?? "";
         if (path.Length == 0)
         {
             error = "path rejected";
@@ -118,7 +118,7 @@ internal static class JalsafenMp3Decoder
     public static bool TryProbe(string path, out int rate, out int channels, out int bits, out double dur, out string error)
     {
         rate = channels = bits = 0; dur = 0; error = "";
-        path = PathSecurity.TryValidateMediaFile(path, allowWhenPlaylistScoped: true) ?? "";
+        path = PathSecurity.TryValidateMediaFile(path, true) ?? "";
         if (path.Length == 0)
             return false;
         try

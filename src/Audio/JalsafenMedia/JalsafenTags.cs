@@ -25,7 +25,7 @@ public static class JalsafenTags
     {
         // A path that fails validation becomes "" and yields an empty Info before the recursion
         // counter is touched.
-        path = IxvoTo.Core.Security.PathSecurity.TryValidateMediaFile(path, allowSymlinkLike: true)
+        path = IxvoTo.Core.Security.PathSecurity.TryValidateMediaFile(path, true)
                ?? "";
         if (path.Length == 0) return new Info();
 

@@ -32,7 +32,7 @@ internal static class JalsafenVorbisDecoder
                 return null;
 
             using var ms = new MemoryStream(file, writable: false);
-            using var reader = new NVorbis.VorbisReader(ms, leaveOpen: true)
+            using var reader = new NVorbis.VorbisReader(ms, closeOnDispose: false)
             {
                 ClipSamples = false
             };

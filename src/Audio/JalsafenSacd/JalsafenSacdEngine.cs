@@ -32,7 +32,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
         {
             if (string.IsNullOrWhiteSpace(path)) return false;
             if (!path.EndsWith(".iso", StringComparison.OrdinalIgnoreCase)) return false;
-            var full = PathSecurity.TryValidateMediaFile(path, allowNonRegularIfParentExists: true);
+            var full = PathSecurity.TryValidateMediaFile(path, true);
             if (full == null) return false;
             return SacdIsoReader.LooksLikeSacd(full);
         }
@@ -46,7 +46,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
             {
                 // The validated full path replaces the argument, and that full path is also what
                 // goes into the virtual track paths.
-                isoPath = PathSecurity.TryValidateMediaFile(isoPath, allowNonRegularIfParentExists: true)
+                isoPath = PathSecurity.TryValidateMediaFile(isoPath, true)
                           ?? throw new FileNotFoundException("SACD ISO not found or path rejected", isoPath);
                 if (!SacdIsoReader.LooksLikeSacd(isoPath))
                 {
@@ -97,7 +97,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
             detail = null;
             try
             {
-                isoPath = PathSecurity.TryValidateMediaFile(isoPath, allowNonRegularIfParentExists: true)
+                isoPath = PathSecurity.TryValidateMediaFile(isoPath, true)
                           ?? throw new FileNotFoundException("SACD ISO not found or path rejected", isoPath);
                 // 255 is a cheap upper bound checked before the ISO is opened. The real count is
                 // checked after parsing.
@@ -295,7 +295,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
             detail = null;
             try
             {
-                isoPath = PathSecurity.TryValidateMediaFile(isoPath, allowNonRegularIfParentExists: true)
+                isoPath = PathSecurity.TryValidateMediaFile(isoPath, true)
                           ?? throw new FileNotFoundException("SACD ISO not found or path rejected", isoPath);
                 if (trackNumber < 1 || trackNumber > 255)
                 {

@@ -33,7 +33,7 @@ public sealed class SacdIsoReader : IDisposable
         _path = path;
         // Network / FUSE trees use buffered I/O.
         var fuseOverride = PathSecurity.LooksLikeNetworkOrFusePath(path);
-        _fs = PathSecurity.OpenMediaReadStream(path, forceFuse: fuseOverride, forSequentialScan: true);
+        _fs = PathSecurity.OpenMediaReadStream(path, fuseOverride, preferSequential: true);
         // Some streams cannot report Length; the code then falls back to seeking to the end, and a
         // length of 0 disables the end-of-file checks.
         try { _length = _fs.Length; }
@@ -138,7 +138,7 @@ public sealed class SacdIsoReader : IDisposable
         try
         {
             // Skip files too short to hold the master TOC.
-            using var fs = PathSecurity.OpenMediaReadStream(path, forceFuse: null, forSequentialScan: false);
+            using var fs = PathSecurity.OpenMediaReadStream(path, null, preferSequential: false);
             var fileLen = 0L;
             try { fileLen = fs.Length; } catch { }
             // 520 sectors covers the master TOC at 510 plus its 10 sectors. An unknown length (0)

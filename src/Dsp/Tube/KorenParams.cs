@@ -87,7 +87,7 @@ public readonly struct KorenParams
         {
             var fit = KorenCurveFit.FitExKg1(id);
             double seed = KorenCurveFit.SeedRelRmsError(id);
-            bool hasActive = KorenCurveFit.ActivePoints(id).usedActiveDump;
+            bool hasActive = KorenCurveFit.ActivePoints(id).FromMeasurement;
             // Only accept the fit when EX stays in a plausible range (1.18…1.58)
             // and the fit error improves on the published seed.
             float fitEx = fit.Ex;

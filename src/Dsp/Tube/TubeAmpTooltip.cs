@@ -96,7 +96,7 @@ public static class TubeAmpTooltip
                 ? p.UlMode == TubeUlMode.TriodeStrap ? "push-pull triode strap"
                     : p.UlMode == TubeUlMode.Pentode ? "push-pull pentode/beam"
                     : $"push-pull ultralinear (~{p.UlTapPercent:0.#}% tap)"
-                : p.UlMode == TubeUlMode.TriodeStrap || p.Bottle is TubeModelId.B300B or TubeModelId.B2A3
+                : p.UlMode == TubeUlMode.TriodeStrap || p.Bottle is TubeModelId.B300 or TubeModelId.A3
                     or TubeModelId.B845
                     ? "single-ended triode / DHT power"
                     : "single-ended power";

@@ -494,7 +494,7 @@ public sealed partial class TubeColorEngine
         }
 
         var preset = _speakerLoadPreset;
-        if (preset == TubeSpeakerLoadPreset.Off)
+        if (preset == TubeSpeakerLoadPreset.AmpDefault)
         {
             _speakerZoSwingScale = 1f;
             // Restore the chassis-authored speaker model when switching back to Off.
@@ -746,7 +746,7 @@ public sealed partial class TubeColorEngine
         _ampSpeaker = passive?.Speaker;
         if (_productSpeakerActive && _productSpeaker is not null)
             ApplyProductSpeakerUnlocked();
-        else if (_speakerLoadPreset != TubeSpeakerLoadPreset.Off)
+        else if (_speakerLoadPreset != TubeSpeakerLoadPreset.AmpDefault)
             ApplySpeakerLoadPresetUnlocked();
         if (passive is { } pkBeta)
         {

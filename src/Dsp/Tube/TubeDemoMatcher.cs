@@ -210,7 +210,7 @@ public static class TubeDemoMatcher
         }
         // These bottles are treated as H2-dominant: if H2 is under 1.5× H3, it is raised to at
         // least 2.2× H3, and H4 to at least a tenth of H2.
-        if (prof != null && (prof.Value.Bottle is TubeModelId.ThinoPentodeHybrid or TubeModelId.ThinoPentodeFet or TubeModelId.B845))
+        if (prof != null && (prof.Value.Bottle is TubeModelId.B845))
         {
             if (h2 < h3 * 1.5f)
                 h2 = Math.Max(h2, h3 * 2.2f);

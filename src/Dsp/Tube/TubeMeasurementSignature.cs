@@ -157,7 +157,7 @@ public static class TubeMeasurementSignature
             // family even harmonics rise in the bass and fall in the treble.
             lfH2 = 1.22f; hfH2 = 0.92f; lfH3 = 0.95f; hfH3 = 0.88f; lfH4 = 1.18f; hfH4 = 0.90f;
         }
-        else if (amp is TubeAmpId.We300bPp or TubeAmpId.A3Pp or TubeAmpId.ValveKingAi or TubeAmpId.Mont207Dual)
+        else if (amp is TubeAmpId.We300bPp or TubeAmpId.A3Pp or TubeAmpId.ValveKingAi)
         {
             lfH2 = 1.02f; hfH2 = 0.98f; lfH3 = 1.00f; hfH3 = 0.97f; lfH4 = 1.02f; hfH4 = 0.98f;
         }
@@ -226,4 +226,8 @@ public static class TubeMeasurementSignature
             FundRms = fund,
             Note = note
         };
+
+    // PLACEHOLDER (build only): written by the tube issue.
+    public static (float even, float odd) ThdVsPowerMul(TubeAmpId amp, float env01) => throw new NotImplementedException();
+    public static float ThdVsPowerH4Mul(TubeAmpId amp, float env01) => throw new NotImplementedException();
 }

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using IxvoTo.Core.Analysis;
 
 namespace IxvoTo.Core.Dsp.Tube;
 
@@ -338,7 +337,7 @@ public static class TubeSignatureCalibrator
             float floorH4;
             if (!pushPull
                 && (profile.IsDht
-                    || amp is TubeAmpId.Sn7Buffer or TubeAmpId.Ef86Preamp
+                    || amp is TubeAmpId.Sn7Line or TubeAmpId.Ef86Line
                     || amp is TubeAmpId.We300bSe or TubeAmpId.A3Se or TubeAmpId.We845Se))
             {
                 floorE = 0.28f;
@@ -348,7 +347,7 @@ public static class TubeSignatureCalibrator
             else if (pushPull)
             {
                 bool colouredPp = amp is TubeAmpId.El34UlPp or TubeAmpId.El84Leak
-                    or TubeAmpId.Kt88UlPp or TubeAmpId.Kt66UlPp;
+                    or TubeAmpId.Kt88UlPp or TubeAmpId.QuadII;
                 floorE = colouredPp ? 0.08f : 0.05f;
                 floorO = colouredPp ? 0.38f : 0.32f;
                 floorH4 = 0.06f;
@@ -448,7 +447,7 @@ public static class TubeSignatureCalibrator
                 avgE = MathF.Max(avgE, 0.04f);
             }
             else if (profile.IsDht
-                     || amp is TubeAmpId.Sn7Buffer or TubeAmpId.Ef86Preamp)
+                     || amp is TubeAmpId.Sn7Line or TubeAmpId.Ef86Line)
             {
                 avgE = MathF.Max(avgE, 0.25f);
                 avgH4 = MathF.Max(avgH4, 0.15f);

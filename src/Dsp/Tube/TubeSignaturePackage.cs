@@ -84,5 +84,8 @@ public static class TubeSignaturePackage
     /// Directly heated single-ended ids: 300B and both 845 variants.
     /// </summary>
     public static bool IsDhtSe(TubeModelId id) =>
-        id is TubeModelId.Tw300b or TubeModelId.Tw845 or TubeModelId.B845;
+        id is TubeModelId.B300 or TubeModelId.B845;
+
+    // PLACEHOLDER (build only): written by the tube issue.
+    public static TubeSignatureDefaults For(TubeModelId id) => throw new NotImplementedException();
 }

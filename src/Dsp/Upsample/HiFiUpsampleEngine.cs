@@ -21,7 +21,7 @@ public static class HiFiUpsampleEngine
         sourceRate = Math.Max(8000, sourceRate);
         // A zero or negative device maximum means unknown and is treated as 768000 Hz.
         deviceMaxHz = deviceMaxHz > 0 ? deviceMaxHz : 768000;
-        if (target == UpsampleTarget.BitPerfect) return sourceRate;
+        if (target == UpsampleTarget.Off) return sourceRate;
         // The effective device maximum takes precedence over the soft cap; either applies only at
         // helper level 2 or above.
         if (dacPolicy != null && dacPolicy.HelperLevel >= 2 && dacPolicy.EffectiveDeviceMaxHz > 0)

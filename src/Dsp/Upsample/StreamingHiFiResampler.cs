@@ -332,22 +332,6 @@ public sealed class StreamingHiFiResampler
     }
 }
 
-/// <summary>
-/// SRC program selection: the visible value is the program; filter properties
-/// live inside each program.
-/// </summary>
-public enum SrcProgram
-{
-    /// <summary>Native speed — no SRC (subject to DAC supported rates).</summary>
-    Off,
-    /// <summary>REF LIN — linear phase at up to the DAC maximum rate.</summary>
-    RefLin,
-    /// <summary>ANLG MIN — minimum phase at up to the DAC maximum rate.</summary>
-    AnalogueMin,
-    /// <summary>Custom — use the rate/quality/phase sub-controls below.</summary>
-    Custom
-}
-
 /// <summary>Maps SRC program to engine target + quality + phase.</summary>
 public static class SrcProgramUtil
 {

@@ -1,18 +1,5 @@
 namespace IxvoTo.Core.Dsp.Upsample;
 
-/// <summary>
-/// Target output rate for sample-rate conversion.
-/// </summary>
-public enum UpsampleTarget
-{
-    Off,
-    DeviceMax,
-    Rate96k,
-    Rate192k,
-    Rate384k,
-    Rate768k
-}
-
 public static class UpsampleTargetUtil
 {
     public static int? FixedRateHz(UpsampleTarget t) => t switch
