@@ -35,7 +35,7 @@ internal static class JalsafenDsdToPcm
         try
         {
             if (!TryLoadPlanar(path, out var planar, out int dsdRate, out int channels,
-                out double durationSec, out error))
+                out double durationSec, out bool lsbFirst, out error))
                 return null;
 
             // Long tracks, SACD cache paths, and files not cleared for a full load all take the
@@ -121,7 +121,7 @@ internal static class JalsafenDsdToPcm
                         ProcessSafetyGuard.CheckNow("dsd-pcm-ch");
                         if (JalsafenHostGuard.IsMemoryPressureHigh())
                             throw new InvalidOperationException(JalsafenHostGuard.LastRefuseReason);
-                        filtered[c] = StreamDecimate(planar[c], stages, outFrames);
+                        filtered[c] = StreamDecimate(planar[c], stages, outFrames, lsbFirst);
                         // The planar input is released channel by channel once filtered, so peak
                         // memory stays near one input channel plus the outputs.
                         planar[c] = Array.Empty<byte>();
@@ -262,7 +262,7 @@ internal static class JalsafenDsdToPcm
     }
 
     /// <summary>Per-bit stream through halfband cascade (no batch float[] per channel).</summary>
-    private static float[] StreamDecimate(byte[] dsdBytes, int stages, int expectedOut)
+    private static float[] StreamDecimate(byte[] dsdBytes, int stages, int expectedOut, bool lsbFirst)
     {
         var cascade = new HalfbandStage[stages];
         for (int s = 0; s < stages; s++)
@@ -276,9 +276,9 @@ internal static class JalsafenDsdToPcm
             byte v = dsdBytes[b];
             for (int bit = 0; bit < 8; bit++)
             {
-                // Bits are read least-significant first, with 1 mapped to +1 and 0 to -1. This
-                // matches DSF byte order.
-                float x = (((v >> bit) & 1) == 1) ? 1f : -1f;
+                // Bits are read in time order (least-significant first for DSF, most-significant
+                // first for DFF), with 1 mapped to +1 and 0 to -1.
+                float x = (((v >> (lsbFirst ? bit : 7 - bit)) & 1) == 1) ? 1f : -1f;
                 bool ready = true;
                 for (int s = 0; s < stages; s++)
                 {
@@ -349,9 +349,14 @@ internal static class JalsafenDsdToPcm
         return h;
     }
 
-    private static bool TryLoadPlanar(
+    /// <summary>
+    /// Reads a DSF or DFF file into one byte array per channel. lsbFirst tells the bit order of
+    /// each byte (DSF: least-significant bit first in time; DFF: most-significant first).
+    /// headerOnly reads the rate, channels and duration and leaves planar empty.
+    /// </summary>
+    internal static bool TryLoadPlanar(
         string path, out byte[][] planar, out int dsdRate, out int channels,
-        out double durationSec, out string error)
+        out double durationSec, out bool lsbFirst, out string error, bool headerOnly = false)
     {
         planar = Array.Empty<byte[]>();
         dsdRate = 0;
@@ -359,10 +364,11 @@ internal static class JalsafenDsdToPcm
         durationSec = 0;
         error = "";
         string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
+        lsbFirst = ext == ".dsf";
         return ext switch
         {
-            ".dsf" => LoadDsf(path, out planar, out dsdRate, out channels, out durationSec, out error),
-            ".dff" or ".dsd" => LoadDff(path, out planar, out dsdRate, out channels, out durationSec, out error),
+            ".dsf" => LoadDsf(path, out planar, out dsdRate, out channels, out durationSec, out error, headerOnly),
+            ".dff" or ".dsd" => LoadDff(path, out planar, out dsdRate, out channels, out durationSec, out error, headerOnly),
             _ => Fail(out error, "Not a DSD file.")
         };
     }
@@ -374,7 +380,7 @@ internal static class JalsafenDsdToPcm
     }
 
     private static bool LoadDsf(string path, out byte[][] planar, out int dsdRate, out int channels,
-        out double durationSec, out string error)
+        out double durationSec, out string error, bool headerOnly)
     {
         planar = Array.Empty<byte[]>();
         dsdRate = 0;
@@ -423,6 +429,11 @@ internal static class JalsafenDsdToPcm
 
         if (ReadFourCC(br) != "data")
             return Fail(out error, "DSF missing data.");
+        if (headerOnly)
+        {
+            durationSec = (double)sampleCount / dsdRate;
+            return true;
+        }
         ulong dataBytes = br.ReadUInt64();
         long dataBytesLong = (long)(dataBytes >= 12 ? dataBytes - 12 : dataBytes);
         // Unknown data size: fall back to the bytes remaining in the stream.
@@ -504,7 +515,7 @@ internal static class JalsafenDsdToPcm
     }
 
     private static bool LoadDff(string path, out byte[][] planar, out int dsdRate, out int channels,
-        out double durationSec, out string error)
+        out double durationSec, out string error, bool headerOnly)
     {
         planar = Array.Empty<byte[]>();
         // The DSF defaults of a 2822400 Hz rate and stereo apply when the PROP chunk omits FS or
@@ -561,6 +572,11 @@ internal static class JalsafenDsdToPcm
             }
             else if (id == "DSD ")
             {
+                if (headerOnly)
+                {
+                    durationSec = size / channels * 8.0 / dsdRate;
+                    return true;
+                }
                 if (size > 512L << 20)
                     return Fail(out error, "DFF DSD chunk too large.");
                 // Only the last DSD chunk is kept if several appear.
