@@ -121,11 +121,9 @@ public sealed partial class SpectralBalanceAnalyzer
         int frames2 = Math.Min(frames, interleaved.Length / ch);
         if (frames2 < 1) return;
 
-        // Decimate analysis for very large blocks (real-time safe)
-        int skip = frames2 > 1024 ? 2 : 1;
         double coef = _emaCoef;
 
-        for (int i = 0; i < frames2; i += skip)
+        for (int i = 0; i < frames2; i++)
         {
             int baseIx = i * ch;
             float mono = 0;
@@ -142,8 +140,6 @@ public sealed partial class SpectralBalanceAnalyzer
             }
         }
 
-        // Counts all frames even when every second one is skipped, so warm-up time is measured in
-        // real audio time.
         _samplesSeen += frames2;
         // For example, 44100 Hz needs 35280 frames before results are published.
         if (_samplesSeen < _rate * 4 / 5) // ~0.8 s warmup
