@@ -398,7 +398,7 @@ public static class TrialGuard
         // Atomic: write temp then rename, so an interrupted write can't leave a
         // truncated seal behind.
         var tmp = path + ".tmp";
-        File.WriteAllText(tmp, sealed_, Encoding.UTF8);
+        File.WriteAllText(tmp, sealed_);
         try
         {
             if (File.Exists(path))

@@ -1,0 +1,81 @@
+using System.Reflection;
+using System.Text;
+using IxvoTo.Core.Licensing;
+using Xunit;
+
+namespace IxvoTo.Core.Tests;
+
+/// <summary>
+/// The trial and licence stores sit under HOME, XDG_CONFIG_HOME, XDG_DATA_HOME, TMPDIR and the
+/// app folder. .NET reads those variables on every GetFolderPath/GetTempPath call (and returns ""
+/// for a folder that does not exist), so the tests point them at a fresh temp tree, and run alone
+/// because the variables are process-wide.
+/// </summary>
+[CollectionDefinition(nameof(LicenceStoreCollection), DisableParallelization = true)]
+public class LicenceStoreCollection;
+
+[Collection(nameof(LicenceStoreCollection))]
+public class LicenceTests : IDisposable
+{
+    private static readonly string[] Vars = { "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "TMPDIR" };
+    private readonly Dictionary<string, string?> _saved = new();
+    private readonly string _root = TestAudio.TempDir();
+
+    public LicenceTests()
+    {
+        foreach (var v in Vars)
+        {
+            _saved[v] = Environment.GetEnvironmentVariable(v);
+            var dir = Path.Combine(_root, v.ToLowerInvariant());
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable(v, dir);
+        }
+        // The app-folder mirror cannot be redirected; it is the test's bin folder.
+        File.Delete(Path.Combine(AppContext.BaseDirectory, ".trial-state"));
+    }
+
+    public void Dispose()
+    {
+        foreach (var (v, val) in _saved) Environment.SetEnvironmentVariable(v, val);
+        File.Delete(Path.Combine(AppContext.BaseDirectory, ".trial-state"));
+        Directory.Delete(_root, recursive: true);
+    }
+
+    /// <summary>TrialGuard loads once per process; clearing its flag stands for the next launch.</summary>
+    private static void NextLaunch() =>
+        typeof(TrialGuard).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+
+    [Fact]
+    public void TrialSealWrittenByOneLaunchVerifiesOnTheNext()
+    {
+        NextLaunch();
+        var first = TrialGuard.Touch();
+        Assert.True(File.Exists(Path.Combine(_root, "xdg_config_home", "IxvoTo.Linux", "license", "trial.v2.seal")));
+
+        Thread.Sleep(20);
+        NextLaunch();
+        var second = TrialGuard.Touch();
+
+        Assert.Equal(first.FirstUtc, second.FirstUtc); // the 14 days were not restarted
+        Assert.Equal(first.InstallId, second.InstallId);
+        Assert.True(second.LastSeenUtc > first.LastSeenUtc);
+        Assert.Equal("TRIAL · 14 days left · activate anytime", TrialGuard.StatusLine());
+        Assert.False(TrialGuard.RestrictToLossyPlaylist || TrialGuard.LockToneAndEngine || TrialGuard.LibraryDisabled);
+    }
+
+    [Fact]
+    public void MadeUpSerialIsRefused()
+    {
+        static string B64(byte[] b) => ProductLicense.Base64UrlEncode(b);
+        var payload = Encoding.UTF8.GetBytes("{\"v\":1,\"p\":\"RVK\",\"ed\":\"full\",\"e\":\"me@example.com\",\"t\":1767225600,\"m\":\"*\"}");
+        var serial = "VK1." + B64(payload) + "." + B64(new byte[256]);
+
+        var r = ProductLicense.TryActivate("me@example.com", serial);
+
+        Assert.False(r.Success);
+        Assert.Equal("Serial signature is invalid.", r.Message);
+        Assert.False(ProductLicense.IsLicensed);
+        Assert.False(TrialHardening.ConfirmActivatedLicense());
+        Assert.Equal("", ProductLicense.StatusLine());
+    }
+}
