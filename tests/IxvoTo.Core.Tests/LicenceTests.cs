@@ -6,15 +6,18 @@ using Xunit;
 namespace IxvoTo.Core.Tests;
 
 /// <summary>
-/// The trial and licence stores sit under HOME, XDG_CONFIG_HOME, XDG_DATA_HOME, TMPDIR and the
-/// app folder. .NET reads those variables on every GetFolderPath/GetTempPath call (and returns ""
-/// for a folder that does not exist), so the tests point them at a fresh temp tree, and run alone
-/// because the variables are process-wide.
+/// Tests that point HOME / XDG_* / TMPDIR at a temp tree. .NET reads those variables on every
+/// GetFolderPath/GetTempPath call (and returns "" for a folder that does not exist), but they are
+/// process-wide, so these tests run alone.
 /// </summary>
-[CollectionDefinition(nameof(LicenceStoreCollection), DisableParallelization = true)]
-public class LicenceStoreCollection;
+[CollectionDefinition(nameof(UserDirsCollection), DisableParallelization = true)]
+public class UserDirsCollection;
 
-[Collection(nameof(LicenceStoreCollection))]
+/// <summary>
+/// The trial and licence stores sit under XDG_CONFIG_HOME, XDG_DATA_HOME, HOME, TMPDIR and the
+/// app folder.
+/// </summary>
+[Collection(nameof(UserDirsCollection))]
 public class LicenceTests : IDisposable
 {
     private static readonly string[] Vars = { "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "TMPDIR" };

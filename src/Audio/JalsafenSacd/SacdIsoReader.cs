@@ -193,9 +193,9 @@ public sealed class SacdIsoReader : IDisposable
             {
                 const int t0 = SectorSize; // first text sector
                 albumTitle = ReadTextAt(mtoc, t0, ReadU16Be(mtoc, t0 + 16));
-                albumArtist = ReadTextAt(mtoc, t0, ReadU16Be(mtoc, t0 + 18));
+                albumArtist = ReadTextAt(mtoc, t0, ReadU16Be(mtoc, t0 + 20));
                 discTitle = ReadTextAt(mtoc, t0, ReadU16Be(mtoc, t0 + 32));
-                discArtist = ReadTextAt(mtoc, t0, ReadU16Be(mtoc, t0 + 34));
+                discArtist = ReadTextAt(mtoc, t0, ReadU16Be(mtoc, t0 + 36));
             }
         }
 
