@@ -290,7 +290,9 @@ public sealed unsafe class AlsaDirectOutput : IDirectAudioOutput
 
     /// <summary>
     /// Playback devices: ALSA's named PCMs (snd_device_name_hint) and every card's hw:card,device
-    /// named "card name: pcm name".
+    /// named "card name: pcm name". hw ids whose names mark display audio (HDMI/DisplayPort) get a
+    /// display Policy through <see cref="DacPlaybackHints.SetResolver" />, since the bare id does
+    /// not show it.
     /// </summary>
     public static IReadOnlyList<DirectAudioDeviceInfo> ListDevices()
     {
@@ -313,6 +315,7 @@ public sealed unsafe class AlsaDirectOutput : IDirectAudioOutput
             finally { snd_device_name_free_hint(hints); }
         }
 
+        var display = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var card = -1;
         while (snd_card_next(ref card) >= 0 && card >= 0)
         {
@@ -329,7 +332,10 @@ public sealed unsafe class AlsaDirectOutput : IDirectAudioOutput
                     snd_pcm_info_set_stream(info, StreamPlayback);
                     if (snd_ctl_pcm_info(ctl, info) < 0) continue;
                     var pcmName = Marshal.PtrToStringUTF8(snd_pcm_info_get_name(info));
-                    list.Add(new DirectAudioDeviceInfo($"hw:{card},{dev}", $"{cardName ?? $"card {card}"}: {pcmName}"));
+                    var id = $"hw:{card},{dev}";
+                    var name = $"{cardName ?? $"card {card}"}: {pcmName}";
+                    list.Add(new DirectAudioDeviceInfo(id, name));
+                    if (DirectAudioEngine.IsLikelyDisplayAudio(name)) display[id] = cardName ?? name;
                 }
             }
             finally
@@ -338,6 +344,9 @@ public sealed unsafe class AlsaDirectOutput : IDirectAudioOutput
                 snd_ctl_close(ctl);
             }
         }
+        DacPlaybackHints.SetResolver(id => display.TryGetValue(id, out var label)
+            ? new DacPlaybackHints.Policy { DacLabel = label, IsDisplayAudio = true }
+            : null);
         return list;
     }
 

@@ -3895,7 +3895,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
     }
 
     /// <summary>HDMI / DisplayPort / GPU audio endpoints (never exclusive DAC targets).</summary>
-    private static bool IsLikelyDisplayAudio(string? idOrName)
+    internal static bool IsLikelyDisplayAudio(string? idOrName)
     {
         if (string.IsNullOrWhiteSpace(idOrName)) return false;
         if (DacPlaybackHints.Get(idOrName)?.IsDisplayAudio == true) return true;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using IxvoTo.Core.Audio;
 using Xunit;
 using Xunit.Abstractions;
@@ -53,5 +54,30 @@ public class AlsaOutputTests
         Assert.True(off >= 0 && off % 2 == 0, $"offset {off}");
         Assert.True(got.Length - off >= expected.Length, $"captured {got.Length} samples, need {expected.Length} after {off}");
         Assert.Equal(expected, got.AsSpan(off, expected.Length).ToArray());
+    }
+
+    [Fact]
+    public void WritePacksOtherWidthsAndFloatIntoS24_3LE()
+    {
+        var raw = Path.Combine(TestAudio.TempDir(), "cap24.raw");
+        using (var o = new AlsaDirectOutput())
+        {
+            o.Open(new DirectAudioFormat(48_000, 2, 24, AudioStreamKind.Pcm, 0, DirectBufferProfile.Normal), CaptureDevice(raw), false);
+            Assert.Contains("S24_3LE · 48000 Hz", o.PathVerifier);
+            var s16 = new short[] { 0x1234, -2, short.MaxValue, short.MinValue };
+            var f32 = new[] { 0.5f, -0.5f, 1.5f, -1f };
+            var s32 = new[] { 0x12345678, -0x100 };
+            Assert.Equal(2, o.Write(MemoryMarshal.AsBytes(s16.AsSpan()), 2, 16));
+            Assert.Equal(2, o.Write(MemoryMarshal.AsBytes(f32.AsSpan()), 2, 32, sourceIsFloat: true));
+            Assert.Equal(1, o.Write(MemoryMarshal.AsBytes(s32.AsSpan()), 1, 32));
+        }
+
+        var expected = new byte[]
+        {
+            0x00, 0x34, 0x12, 0x00, 0xFE, 0xFF, 0x00, 0xFF, 0x7F, 0x00, 0x00, 0x80, // 16-bit << 8
+            0x00, 0x00, 0x40, 0x00, 0x00, 0xC0, 0xFF, 0xFF, 0x7F, 0x00, 0x00, 0x80, // float, clipped
+            0x56, 0x34, 0x12, 0xFF, 0xFF, 0xFF,                                     // 32-bit >> 8
+        };
+        Assert.Equal(expected, File.ReadAllBytes(raw));
     }
 }
