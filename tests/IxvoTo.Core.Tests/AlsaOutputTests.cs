@@ -1,0 +1,83 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using IxvoTo.Core.Audio;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace IxvoTo.Core.Tests;
+
+/// <summary>
+/// Plays through ALSA's file plugin (alsa.conf's pcm.file: type file over the null PCM), which
+/// writes every frame the output queues to a raw file.
+/// </summary>
+public class AlsaOutputTests
+{
+    private readonly ITestOutputHelper _log;
+
+    public AlsaOutputTests(ITestOutputHelper log) => _log = log;
+
+    private static string CaptureDevice(string rawPath) => $"file:FILE={rawPath},FORMAT=raw";
+
+    [Fact]
+    public void EnginePlaysWavThroughAlsaBitExact()
+    {
+        var dir = TestAudio.TempDir();
+        var src = TestAudio.Sine(44_100, 2, 1.0, 441);
+        var wav = TestAudio.WriteWav(Path.Combine(dir, "tone.wav"), src, 44_100, 2);
+        var raw = Path.Combine(dir, "cap.raw");
+
+        using var ended = new ManualResetEventSlim();
+        string? failed = null;
+        var engine = new DirectAudioEngine(() => new AlsaDirectOutput(), AlsaDirectOutput.ListDevices);
+        engine.MediaEnded += ended.Set;
+        engine.Failed += m => { failed = m; ended.Set(); };
+        engine.ProEngineMode = false; // raw container path: bit-exact
+        engine.SetOutputDevice(CaptureDevice(raw));
+        engine.Open(wav);
+        Assert.Null(failed);
+        Assert.True(engine.IsOpen);
+        var sw = Stopwatch.StartNew();
+        engine.Play();
+        Assert.True(ended.Wait(15_000));
+        _log.WriteLine($"played 1 s in {sw.ElapsedMilliseconds} ms · {engine.PathVerifier}");
+        engine.Dispose();
+        Assert.Null(failed);
+        Assert.Contains("S16_LE · 44100 Hz · 2ch", engine.PathVerifier);
+
+        var cap = File.ReadAllBytes(raw);
+        var expected = new short[src.Length];
+        for (int i = 0; i < src.Length; i++) expected[i] = (short)Math.Round(src[i] * 32767);
+        var got = new short[cap.Length / 2];
+        Buffer.BlockCopy(cap, 0, got, 0, got.Length * 2);
+        // Align on the first non-silent frame: leading silence is allowed, nothing else.
+        int off = Array.FindIndex(got, s => s != 0) - Array.FindIndex(expected, s => s != 0);
+        Assert.True(off >= 0 && off % 2 == 0, $"offset {off}");
+        Assert.True(got.Length - off >= expected.Length, $"captured {got.Length} samples, need {expected.Length} after {off}");
+        Assert.Equal(expected, got.AsSpan(off, expected.Length).ToArray());
+    }
+
+    [Fact]
+    public void WritePacksOtherWidthsAndFloatIntoS24_3LE()
+    {
+        var raw = Path.Combine(TestAudio.TempDir(), "cap24.raw");
+        using (var o = new AlsaDirectOutput())
+        {
+            o.Open(new DirectAudioFormat(48_000, 2, 24, AudioStreamKind.Pcm, 0, DirectBufferProfile.Normal), CaptureDevice(raw), false);
+            Assert.Contains("S24_3LE · 48000 Hz", o.PathVerifier);
+            var s16 = new short[] { 0x1234, -2, short.MaxValue, short.MinValue };
+            var f32 = new[] { 0.5f, -0.5f, 1.5f, -1f };
+            var s32 = new[] { 0x12345678, -0x100 };
+            Assert.Equal(2, o.Write(MemoryMarshal.AsBytes(s16.AsSpan()), 2, 16));
+            Assert.Equal(2, o.Write(MemoryMarshal.AsBytes(f32.AsSpan()), 2, 32, sourceIsFloat: true));
+            Assert.Equal(1, o.Write(MemoryMarshal.AsBytes(s32.AsSpan()), 1, 32));
+        }
+
+        var expected = new byte[]
+        {
+            0x00, 0x34, 0x12, 0x00, 0xFE, 0xFF, 0x00, 0xFF, 0x7F, 0x00, 0x00, 0x80, // 16-bit << 8
+            0x00, 0x00, 0x40, 0x00, 0x00, 0xC0, 0xFF, 0xFF, 0x7F, 0x00, 0x00, 0x80, // float, clipped
+            0x56, 0x34, 0x12, 0xFF, 0xFF, 0xFF,                                     // 32-bit >> 8
+        };
+        Assert.Equal(expected, File.ReadAllBytes(raw));
+    }
+}
