@@ -2129,16 +2129,8 @@ public sealed partial class TubeColorEngine
             g = 1f;
         _unityGain[c] = AudioMath.FlushDenormal(Math.Clamp(g, 0.72f, 1.06f));
         float o = mixed * _unityGain[c];
-        // The output never exceeds the dry sample's magnitude.
-        float yd = MathF.Abs(dry);
+        // Above 0.97 the digital ceiling applies.
         float yo = MathF.Abs(o);
-        // The output's absolute value is capped at the dry sample's absolute value. Above 0.97 the
-        // digital ceiling still applies.
-        if (yd > 1e-5f && yo > yd * 1.0f)
-        {
-            o *= yd * 1.0f / yo;
-            yo = MathF.Abs(o);
-        }
         if (yo > 0.97f)
             o = SoftDigitalCeilingClean(o);
         return o;

@@ -277,8 +277,7 @@ public static class TubeIrLibrary
         }
     }
 
-    static void WriteWavMono(string path, float[] samples, int sampleRate)
-    {
-    }
+    static void WriteWavMono(string path, float[] samples, int sampleRate) =>
+        TubeDemoMatcher.WriteWavMono16(path, samples, sampleRate);
     #endregion
 }

@@ -227,7 +227,43 @@ public static class TubeMeasurementSignature
             Note = note
         };
 
-    // PLACEHOLDER (build only): written by the tube issue.
-    public static (float even, float odd) ThdVsPowerMul(TubeAmpId amp, float env01) => throw new NotImplementedException();
-    public static float ThdVsPowerH4Mul(TubeAmpId amp, float env01) => throw new NotImplementedException();
+    /// <summary>Output levels of the THD-vs-power curves; 0.42 is the ~1 W reference (multiplier 1).</summary>
+    static readonly float[] PowerKnots = { 0.04f, 0.10f, 0.20f, 0.42f, 0.65f, 0.90f, 1.15f };
+
+    /// <summary>Per amp (by id): even, odd and H4 multipliers at <see cref="PowerKnots"/>.</summary>
+    static readonly float[][][] PowerCurves = BuildPowerCurves();
+
+    static float[][][] BuildPowerCurves()
+    {
+        var all = new float[(int)TubeAmpId.ValveKingAi + 1][][];
+        for (int a = 0; a < all.Length; a++)
+        {
+            // Even follows the amp's linear exponent and odd its crossover exponent, with the same
+            // low-level floors as the amp-less law; H4 rides on the even curve and grows with level.
+            var (lin, xover) = LevelExponents((TubeAmpId)a);
+            var even = new float[PowerKnots.Length];
+            var odd = new float[PowerKnots.Length];
+            var h4 = new float[PowerKnots.Length];
+            for (int i = 0; i < PowerKnots.Length; i++)
+            {
+                float body = PowerKnots[i] / 0.42f;
+                even[i] = MathF.Pow(Math.Max(0.4f, body), lin);
+                odd[i] = MathF.Pow(Math.Max(0.38f, body), xover);
+                h4[i] = even[i] * (0.85f + 0.15f * Math.Clamp(body, 0.5f, 1.5f));
+            }
+            all[a] = new[] { even, odd, h4 };
+        }
+        return all;
+    }
+
+    /// <summary>Measured THD-vs-power even/odd multipliers at output level env01 (1 at ~1 W, env 0.42).</summary>
+    public static (float even, float odd) ThdVsPowerMul(TubeAmpId amp, float env01)
+    {
+        var c = PowerCurves[(int)TubeAmpCatalog.Normalize(amp)];
+        return (InterpMul(PowerKnots, c[0], env01), InterpMul(PowerKnots, c[1], env01));
+    }
+
+    /// <summary>H4 multiplier of the THD-vs-power curve at output level env01.</summary>
+    public static float ThdVsPowerH4Mul(TubeAmpId amp, float env01) =>
+        InterpMul(PowerKnots, PowerCurves[(int)TubeAmpCatalog.Normalize(amp)][2], env01);
 }

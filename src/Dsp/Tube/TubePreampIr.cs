@@ -129,9 +129,28 @@ public sealed class TubePreampIr
         return null;
     }
 
-    private static float[]? LoadWavMono(string path, int targetRate)
+    /// <summary>
+    /// Reads a user IR WAV as mono, linearly resampled to <paramref name="targetRate"/> and cut to
+    /// <see cref="IrLength"/> taps (the history buffers' length).
+    /// </summary>
+    internal static float[]? LoadWavMono(string path, int targetRate)
     {
-        return null;
+        var (mono, rate) = TubeDemoMatcher.LoadWavMono(path);
+        if (rate > 0 && rate != targetRate && mono.Length > 1)
+        {
+            double step = (double)rate / targetRate;
+            var rs = new float[Math.Max(1, (int)((mono.Length - 1) / step) + 1)];
+            for (int i = 0; i < rs.Length; i++)
+            {
+                double pos = i * step;
+                int i0 = (int)pos;
+                int i1 = Math.Min(i0 + 1, mono.Length - 1);
+                // Scaled by the rate ratio so the IR keeps its gain at the new tap spacing.
+                rs[i] = (float)((mono[i0] + (mono[i1] - mono[i0]) * (pos - i0)) * step);
+            }
+            mono = rs;
+        }
+        return mono.Length > IrLength ? mono[..IrLength] : mono;
     }
 
     private static float[] DesignMinPhaseIr(TubeModelId id, int sampleRate, int stage)

@@ -86,6 +86,39 @@ public static class TubeSignaturePackage
     public static bool IsDhtSe(TubeModelId id) =>
         id is TubeModelId.B300 or TubeModelId.B845;
 
-    // PLACEHOLDER (build only): written by the tube issue.
-    public static TubeSignatureDefaults For(TubeModelId id) => throw new NotImplementedException();
+    /// <summary>
+    /// Stock settings for a bare bottle: bias, feedback, UL and interstage from the bottle
+    /// profile; strength, valve-only, speaker load and oversampling from the bottle's own amp
+    /// package; Reference Pre only where published reference data exists.
+    /// </summary>
+    public static TubeSignatureDefaults For(TubeModelId id)
+    {
+        id = TubeModelProfile.Normalize(id);
+        var p = TubeModelProfile.Get(id);
+        TubeAmpProfile? amp = TubeAmpCatalog.Get(TubeAmpCatalog.ForBottle(id));
+        bool refAvailable = TubePublishedData.ReferencePre(id).HasValue;
+        bool refPre = refAvailable && (amp?.UseReferencePre ?? IsLinePre(id));
+        return new TubeSignatureDefaults
+        {
+            Id = id,
+            Drive = refPre ? TubeModelProfile.IdealDriveReferencePre(id) : TubeModelProfile.IdealDrive(id),
+            Strength = amp?.Strength ?? TubeStrength.Medium,
+            Bias = p.DefaultBias,
+            NfbScale = p.DefaultNfbScale,
+            UlMode = p.DefaultUlMode,
+            Interstage = p.DefaultInterstage,
+            ValveOnly = amp?.ValveOnly ?? IsLinePre(id),
+            SpeakerLoad = amp?.SpeakerLoad ?? (IsLinePre(id) ? 0f : 0.85f),
+            ReferencePre = refPre,
+            HighFidelityOs = amp?.HighFidelityOs ?? true,
+            StageStrength = amp?.StageStrength ?? (IsTwoStagePower(id) ? 2 : 1),
+            UlApplicable = IsMultiGridPower(id),
+            InterstageApplicable = IsTwoStagePower(id),
+            SpeakerLoadApplicable = IsTwoStagePower(id) || IsMultiGridPower(id),
+            ReferencePreAvailable = refAvailable,
+            NfbMeaningful = p.NfbAmount > 0f && p.DefaultNfbScale > 0f,
+            ShortSummary = amp?.ShortSummary ?? p.ShortName,
+            Note = p.Character,
+        };
+    }
 }
