@@ -50,8 +50,9 @@ public sealed partial class TubeColorEngine
         _calEvenGain = cal.EvenGain;
         _calOddGain = cal.OddGain;
         _calH4Gain = cal.H4Gain;
-        // Calibrations are cached and shared; the live trim scales the levels in place.
-        _calLevels = cal.Levels is { } lv ? (TubeSignatureCalibrator.LevelGain[])lv.Clone() : Array.Empty<TubeSignatureCalibrator.LevelGain>();
+        // Shared with the calibration cache on purpose: the offline trim scales these levels in
+        // place, and its cache entry carries only the scalar gains.
+        _calLevels = cal.Levels;
         _calPlateWeight = cal.PlatePrimacy;
         _calOutScaleMul = cal.OutScaleMul;
         _calIrWet = cal.IrWet;
