@@ -24,27 +24,11 @@ public class AlsaOutputTests
         var dir = TestAudio.TempDir();
         var src = TestAudio.Sine(44_100, 2, 1.0, 441);
         var wav = TestAudio.WriteWav(Path.Combine(dir, "tone.wav"), src, 44_100, 2);
-        var raw = Path.Combine(dir, "cap.raw");
-
-        using var ended = new ManualResetEventSlim();
-        string? failed = null;
-        var engine = new DirectAudioEngine(() => new AlsaDirectOutput(), AlsaDirectOutput.ListDevices);
-        engine.MediaEnded += ended.Set;
-        engine.Failed += m => { failed = m; ended.Set(); };
-        engine.ProEngineMode = false; // raw container path: bit-exact
-        engine.SetOutputDevice(CaptureDevice(raw));
-        engine.Open(wav);
-        Assert.Null(failed);
-        Assert.True(engine.IsOpen);
         var sw = Stopwatch.StartNew();
-        engine.Play();
-        Assert.True(ended.Wait(15_000));
-        _log.WriteLine($"played 1 s in {sw.ElapsedMilliseconds} ms · {engine.PathVerifier}");
-        engine.Dispose();
-        Assert.Null(failed);
-        Assert.Contains("S16_LE · 44100 Hz · 2ch", engine.PathVerifier);
+        var (cap, verifier) = TestAudio.PlayCaptured(wav, e => e.ProEngineMode = false); // raw container path: bit-exact
+        _log.WriteLine($"played 1 s in {sw.ElapsedMilliseconds} ms · {verifier}");
+        Assert.Contains("S16_LE · 44100 Hz · 2ch", verifier);
 
-        var cap = File.ReadAllBytes(raw);
         var expected = new short[src.Length];
         for (int i = 0; i < src.Length; i++) expected[i] = (short)Math.Round(src[i] * 32767);
         var got = new short[cap.Length / 2];

@@ -38,4 +38,61 @@ internal static class TestAudio
         }
         return path;
     }
+
+    /// <summary>Channel 0 of captured frames (S16_LE, S24_3LE or S32_LE, as the path line names), as floats.</summary>
+    public static float[] ReadChannel0(byte[] raw, string verifier, int channels)
+    {
+        int bytes = verifier.Contains("S24_3LE") ? 3 : verifier.Contains("S32_LE") ? 4 : 2;
+        int frames = raw.Length / (bytes * channels);
+        var s = new float[frames];
+        for (int i = 0; i < frames; i++)
+        {
+            int o = i * bytes * channels, v = 0;
+            for (int b = 0; b < bytes; b++) v |= raw[o + b] << (8 * (4 - bytes + b));
+            s[i] = v / 2147483648f;
+        }
+        return s;
+    }
+
+    /// <summary>Amplitude of one frequency over the signal (single-bin DFT).</summary>
+    public static double ToneLevel(float[] mono, int rate, double freq)
+    {
+        double re = 0, im = 0;
+        for (int i = 0; i < mono.Length; i++)
+        {
+            double ph = 2 * Math.PI * freq * i / rate;
+            re += mono[i] * Math.Cos(ph);
+            im += mono[i] * Math.Sin(ph);
+        }
+        return 2 * Math.Sqrt(re * re + im * im) / mono.Length;
+    }
+
+    /// <summary>
+    /// Plays a file through the engine and the ALSA output into ALSA's file plugin (no real-time
+    /// pacing) and returns the raw frames it wrote and the output's path line.
+    /// </summary>
+    public static (byte[] Raw, string Verifier) PlayCaptured(string path, Action<IxvoTo.Core.Audio.DirectAudioEngine>? setup = null)
+    {
+        var raw = Path.Combine(TempDir(), "cap.raw");
+        using var ended = new ManualResetEventSlim();
+        string? failed = null;
+        var engine = new IxvoTo.Core.Audio.DirectAudioEngine(() => new IxvoTo.Core.Audio.AlsaDirectOutput(), IxvoTo.Core.Audio.AlsaDirectOutput.ListDevices);
+        try
+        {
+            engine.MediaEnded += ended.Set;
+            engine.Failed += m => { failed = m; ended.Set(); };
+            engine.SetOutputDevice($"file:FILE={raw},FORMAT=raw");
+            setup?.Invoke(engine);
+            engine.Open(path);
+            if (failed is null && engine.IsOpen)
+            {
+                engine.Play();
+                if (!ended.Wait(30_000)) failed = "MediaEnded did not fire";
+            }
+            if (failed is not null || !engine.IsOpen) throw new InvalidOperationException(failed ?? engine.LastOpenError);
+        }
+        finally { engine.Dispose(); }
+        // The file plugin writes its last period when the output closes.
+        return (File.ReadAllBytes(raw), engine.PathVerifier);
+    }
 }

@@ -1,0 +1,71 @@
+using System.Text.Json;
+using Xunit;
+
+namespace IxvoTo.Core.Tests;
+
+/// <summary>Tone and engine settings, heard in what the engine plays.</summary>
+public class ToneTests
+{
+    private static string TwoTones(int rate)
+    {
+        var s = new float[rate * 2];
+        for (int i = 0; i < rate; i++)
+            s[2 * i] = s[2 * i + 1] = (float)(0.2 * Math.Sin(2 * Math.PI * 1000 * i / rate) + 0.2 * Math.Sin(2 * Math.PI * 250 * i / rate));
+        return TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "two.wav"), s, rate, 2);
+    }
+
+    private static double Ratio1kTo250(string wav, Action<IxvoTo.Core.Audio.DirectAudioEngine> setup)
+    {
+        var (raw, verifier) = TestAudio.PlayCaptured(wav, setup);
+        var s = TestAudio.ReadChannel0(raw, verifier, 2);
+        return TestAudio.ToneLevel(s, 44_100, 1000) / TestAudio.ToneLevel(s, 44_100, 250);
+    }
+
+    [Fact]
+    public void EqBandGainRaisesThatBandInThePlayedOutput()
+    {
+        var wav = TwoTones(44_100);
+        var flat = Ratio1kTo250(wav, e => e.Equalizer.Enabled = true);
+        var boosted = Ratio1kTo250(wav, e => { e.Equalizer.Enabled = true; e.Equalizer.SetGainDb(10, 6); });
+
+        Assert.InRange(20 * Math.Log10(boosted / flat), 5.0, 7.0);
+    }
+
+    [Fact]
+    public void SrcRefLinPlays44kAtAHigherDeviceRate()
+    {
+        var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "t.wav"), TestAudio.Sine(44_100, 2, 1.0, 1000), 44_100, 2);
+        var (raw, verifier) = TestAudio.PlayCaptured(wav, e => e.SrcProgram = IxvoTo.Core.Dsp.Upsample.SrcProgram.RefLin);
+
+        var rate = int.Parse(System.Text.RegularExpressions.Regex.Match(verifier, @"(\d+) Hz").Groups[1].Value);
+        Assert.True(rate > 44_100, verifier);
+        var s = TestAudio.ReadChannel0(raw, verifier, 2);
+        Assert.True(TestAudio.ToneLevel(s, rate, 1000) > 0.3, $"the 1 kHz tone keeps its pitch at the new rate: {TestAudio.ToneLevel(s, rate, 1000)} · {s.Length} frames · {verifier}");
+    }
+
+    [Fact]
+    public void EachProfileSetsWhatItsStatusLineSays()
+    {
+        var output = PlayerTests.RunPlayer(PlayerTests.NewHome(),
+            "profile lossy", "tube", "lossy", "src",
+            "profile pure", "tube", "lossy",
+            "profile valve", "tube", "lossy",
+            "profile lean", "tube", "lossy", "quit");
+        var blocks = output.Split("PROFILE · ").Skip(1).ToArray();
+
+        Assert.Equal(4, blocks.Length);
+        Assert.StartsWith("Lossy Glorious · RGL on · Master 80%", blocks[0]);
+        Assert.Contains("tube on · amp ValveKingAi", blocks[0]);
+        Assert.Contains("lossy: on", blocks[0]);
+        Assert.Contains("src: SRC OFF", blocks[0], StringComparison.OrdinalIgnoreCase);
+        Assert.StartsWith("Pure Direct", blocks[1]);
+        Assert.Contains("tube off", blocks[1]);
+        Assert.Contains("lossy: off", blocks[1]);
+        Assert.StartsWith("Valve Reference", blocks[2]);
+        Assert.Contains("tube on · amp ValveKingAi", blocks[2]);
+        Assert.Contains("lossy: off", blocks[2]);
+        Assert.StartsWith("Lean", blocks[3]);
+        Assert.Contains("tube off", blocks[3]);
+        Assert.Contains("lossy: off", blocks[3]);
+    }
+}
