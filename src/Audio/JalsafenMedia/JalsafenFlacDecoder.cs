@@ -950,7 +950,7 @@ internal static class JalsafenFlacDecoder
                 return 0;
             var u = (uint)Read(bits);
             var signBit = 1u << (bits - 1);
-            if ((u & signBit) != 0)
+            if ((u & signBit) != 0 && bits < 32)
                 return (int)u | unchecked((int)(-1 << bits));
             return (int)u;
         }

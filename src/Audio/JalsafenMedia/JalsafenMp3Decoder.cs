@@ -16,7 +16,7 @@ internal static class JalsafenMp3Decoder
         }
         if (!JalsafenMp3Native.IsAvailable)
         {
-            error = "JalsafenMp3 engine unavailable (librenni_mp3). Build native/jalsafen-mp3.";
+            error = "JalsafenMp3 engine unavailable (libmpg123.so.0 not found).";
             return null;
         }
         try

@@ -142,10 +142,9 @@ internal static class JalsafenWavAiffDecoder
                 // WAVEFORMATEXTENSIBLE: valid bits and sub-format
                 if (wfmt == 0xFFFE && size32 >= 40 && payload + 40 <= file.Length)
                 {
-                    // With the extensible format the valid-bits field replaces the container bits,
-                    // and the sub-format's leading bytes take the place of the format tag, so 1
-                    // and 3 are still recognised.
-                    bits = BinaryPrimitives.ReadUInt16LittleEndian(file.AsSpan(payload + 18));
+                    // The container bits stay the sample width (valid bits are left-justified in
+                    // them), and the sub-format's leading bytes take the place of the format tag,
+                    // so 1 and 3 are still recognised.
                     // SubFormat GUID first two bytes at +24 (after WAVEFORMATEX fields)
                     wfmt = BinaryPrimitives.ReadUInt16LittleEndian(file.AsSpan(payload + 24));
                 }
@@ -295,6 +294,7 @@ internal static class JalsafenWavAiffDecoder
         int sampleRate = 0;
         int ssOff = -1, ssLen = 0;
         bool isAifcFloat = false;
+        bool isSowt = false;
 
         int pos = 12;
         while (pos + 8 <= file.Length)
@@ -325,7 +325,8 @@ internal static class JalsafenWavAiffDecoder
                     else if (comp == "NONE" || comp == "twos" || comp == "sowt" ||
                              comp == "raw " || comp == "in24" || comp == "in32")
                     {
-                        // ok integer AIFF
+                        // ok integer AIFF; sowt is stored little-endian
+                        isSowt = comp == "sowt";
                     }
                     else if (comp != "sowt")
                     {
@@ -408,7 +409,7 @@ internal static class JalsafenWavAiffDecoder
         }
 
         // Whole-sample byte reversal: 24-bit samples swap bytes 0 and 2, and 8-bit is left as is.
-        SwapEndianInPlace(pcm, sampleBytes);
+        if (!isSowt) SwapEndianInPlace(pcm, sampleBytes);
         int outBits = bits switch
         {
             8 or 16 or 24 or 32 => bits,
