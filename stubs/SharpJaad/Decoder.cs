@@ -9,9 +9,13 @@ namespace SharpJaad.AAC;
 public sealed class Decoder
 {
     private IntPtr _handle;
+    // libfaad2 upmixes mono to two equal channels (room for parametric stereo); a mono config
+    // without PS is handed back as one channel.
+    private readonly bool _mono;
 
     public Decoder(byte[] asc)
     {
+        _mono = asc.Length >= 2 && ((asc[1] >> 3) & 0x0F) == 1;
         _handle = Faad.NeAACDecOpen();
         if (_handle == IntPtr.Zero) throw new InvalidOperationException("libfaad2: NeAACDecOpen failed.");
         unsafe
@@ -47,6 +51,14 @@ public sealed class Decoder
             throw new InvalidOperationException("libfaad2: " + Marshal.PtrToStringAnsi(Faad.NeAACDecGetErrorMessage(info.Error)));
         var data = new byte[(int)info.Samples * 4];
         if (pcm != IntPtr.Zero && data.Length > 0) Marshal.Copy(pcm, data, 0, data.Length);
+        int channels = info.Channels;
+        if (_mono && channels == 2 && info.Ps == 0)
+        {
+            var left = new byte[data.Length / 2];
+            for (int i = 0; i + 4 <= left.Length; i += 4) Buffer.BlockCopy(data, i * 2, left, i, 4);
+            data = left;
+            channels = 1;
+        }
         if (buffer.BigEndian)
         {
             for (int i = 0; i + 4 <= data.Length; i += 4)
@@ -55,7 +67,7 @@ public sealed class Decoder
                 (data[i + 1], data[i + 2]) = (data[i + 2], data[i + 1]);
             }
         }
-        buffer.Set(data, (int)info.SampleRate, info.Channels, 32);
+        buffer.Set(data, (int)info.SampleRate, channels, 32);
     }
 }
 

@@ -310,12 +310,14 @@ internal static class JalsafenMp4Demux
                         if (aot != 31 || asc.Length < 3)
                         {
                             int[] rates = { 96000, 88200, 64000, 48000, 44100, 32000, 24000, 22050, 16000, 12000, 11025, 8000, 7350 };
-                            // The sample entry's rate and channels take priority. The config only
-                            // fills in values that the mp4a scan left at zero.
+                            // The sample entry's rate takes priority; the config only fills it in
+                            // when the mp4a scan left it at zero. The channel count comes from the
+                            // config when it has one, since MP4 sample entries often hold the
+                            // template value 2 even for mono.
                             if (freqIdx >= 0 && freqIdx < rates.Length && rate <= 0) rate = rates[freqIdx];
                             // Channel configuration 7 stands for eight channels. Codes 1 to 6 map
                             // directly to the channel count.
-                            if (chCode > 0 && ch <= 0) ch = chCode == 7 ? 8 : chCode;
+                            if (chCode > 0) ch = chCode == 7 ? 8 : chCode;
                         }
                     }
                     return true;

@@ -1,5 +1,7 @@
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using IxvoTo.Core.Security;
 
 namespace IxvoTo.Core.Audio.JalsafenMedia;
 
@@ -15,6 +17,11 @@ public sealed class JalsafenOggFlacStream
     private int _rate = 44100;
     private int _channels = 2;
     private int _bits = 16;
+    private int _maxBlock = 4096;
+    // Where Pull stopped inside the first queued page when dest ran short: the next segment and
+    // its byte offset in the page body (0 = start the page normally).
+    private int _resumeSeg;
+    private int _resumeOff;
     private int[][] _chBuf = System.Array.Empty<int[]>();
     private bool _haveInfo;
     private bool _mappingSeen;
@@ -23,13 +30,20 @@ public sealed class JalsafenOggFlacStream
     public int Channels => _channels;
     public bool HasStreamInfo => _haveInfo;
 
+    /// <summary>
+    /// Room one FLAC frame needs in dest: DecodeFramesToFloat wants 4096 floats free and then the
+    /// whole block for every channel.
+    /// </summary>
+    private int FrameRoom => Math.Max(4096, _maxBlock * _channels);
+
     public void Reset()
     {
         _in.Clear();
         _packetCont.Clear();
         _haveInfo = false;
         _mappingSeen = false;
-        _rate = 44100; _channels = 2; _bits = 16;
+        _rate = 44100; _channels = 2; _bits = 16; _maxBlock = 4096;
+        _resumeSeg = _resumeOff = 0;
         _chBuf = System.Array.Empty<int[]>();
     }
 
@@ -55,8 +69,8 @@ public sealed class JalsafenOggFlacStream
 
     public int Pull(System.Span<float> dest)
     {
-        // Every decoded packet is given at least 256 floats of room. Too small a destination
-        // yields nothing and consumes nothing.
+        // Every packet is handed over only with room for a whole frame (FrameRoom). Too small a
+        // destination yields nothing and consumes nothing.
         if (dest.Length < 64) return 0;
         int floats = 0;
         int pos = 0;
@@ -64,7 +78,7 @@ public sealed class JalsafenOggFlacStream
         int guard = 0;
         // Stops at an incomplete page so it can be completed by later pushes. The guard limits one
         // call to 256 scan steps.
-        while (pos + 27 <= b.Count && floats + 256 <= dest.Length && guard++ < 256)
+        while (pos + 27 <= b.Count && floats + FrameRoom <= dest.Length && guard++ < 256)
         {
             if (b[pos] != (byte)'O' || b[pos + 1] != (byte)'g' ||
                 b[pos + 2] != (byte)'g' || b[pos + 3] != (byte)'S')
@@ -87,9 +101,16 @@ public sealed class JalsafenOggFlacStream
 
             int seg0 = 0;
             int off = data;
+            // A page left part-way by the last call resumes after its last handled packet.
+            if (_resumeSeg > 0)
+            {
+                seg0 = _resumeSeg;
+                off = data + _resumeOff;
+                _resumeSeg = _resumeOff = 0;
+            }
             // The page continues a packet whose start was never seen. Its leading segments are
             // skipped up to the first one that ends a packet.
-            if (cont && _packetCont.Count == 0)
+            else if (cont && _packetCont.Count == 0)
             {
                 for (; seg0 < nseg; seg0++)
                 {
@@ -108,12 +129,13 @@ public sealed class JalsafenOggFlacStream
                 {
                     floats += HandlePacket(_packetCont, dest[floats..]);
                     _packetCont.Clear();
-                    // Returns early and drops only the bytes through the current page. Packets
-                    // still on this page are lost, but later pages stay queued.
-                    if (floats + 256 > dest.Length)
+                    // Returns early when dest has no room for another frame. This page stays
+                    // queued and the next call resumes after the packet just handled.
+                    if (floats + FrameRoom > dest.Length && i + 1 < nseg)
                     {
-                        // Consume only through this page — never clear valid FLAC tail after it
-                        if (data + payload <= b.Count) b.RemoveRange(0, data + payload);
+                        if (pos > 0) b.RemoveRange(0, pos);
+                        _resumeSeg = i + 1;
+                        _resumeOff = off - data;
                         return floats;
                     }
                 }
@@ -124,6 +146,124 @@ public sealed class JalsafenOggFlacStream
         // Drops only what was scanned. An incomplete page at the tail stays for the next call.
         if (pos > 0 && pos <= b.Count) b.RemoveRange(0, pos);
         return floats;
+    }
+
+    /// <summary>
+    /// Decodes a whole Ogg FLAC file to float32. A file whose first packet is not the Ogg FLAC
+    /// mapping header returns null with an empty error, so the caller can try other codecs.
+    /// </summary>
+    internal static JalsafenDecodeResult? TryDecodeFloat(string path, out string? error)
+    {
+        error = "";
+        path = PathSecurity.TryValidateMediaFile(path, true) ?? "";
+        if (path.Length == 0) return null;
+        try
+        {
+            if (!JalsafenHostGuard.TryReadFileBytes(path, out var file, out error)) return null;
+            if (!TryReadStreamInfo(file, out int rate, out int ch, out _, out long total)) return null;
+            long estBytes = (total > 0 ? total : file.Length * 4L) * ch * 4;
+            if (estBytes > JalsafenPcmDecoder.MaxPcmBytes || JalsafenHostGuard.WouldExceedBudget(estBytes, "Ogg FLAC decode"))
+            {
+                error = estBytes > JalsafenPcmDecoder.MaxPcmBytes ? "Ogg FLAC PCM exceeds memory budget." : JalsafenHostGuard.LastRefuseReason;
+                return null;
+            }
+            ProcessSafetyGuard.CheckNow("oggflac-decode");
+
+            var stream = new JalsafenOggFlacStream();
+            using var outMs = new System.IO.MemoryStream();
+            var buf = new float[65536 * 8];
+            int fed = 0;
+            while (true)
+            {
+                while (fed < file.Length && stream.TryPush(file.AsSpan(fed, Math.Min(64 * 1024, file.Length - fed))))
+                    fed += Math.Min(64 * 1024, file.Length - fed);
+                int queued = stream.BufferedBytes;
+                int n = stream.Pull(buf);
+                if (n > 0)
+                {
+                    if (outMs.Length + n * 4L > JalsafenPcmDecoder.MaxPcmBytes)
+                    {
+                        error = "Ogg FLAC hit memory budget.";
+                        return null;
+                    }
+                    outMs.Write(MemoryMarshal.AsBytes(buf.AsSpan(0, n)));
+                }
+                else if (fed >= file.Length && stream.BufferedBytes == queued)
+                {
+                    break;
+                }
+            }
+            if (outMs.Length < 8)
+            {
+                error = "Ogg FLAC produced no PCM.";
+                return null;
+            }
+            var pcm = outMs.ToArray();
+            return new JalsafenDecodeResult
+            {
+                Interleaved = pcm,
+                SampleRate = stream.SampleRate,
+                Channels = stream.Channels,
+                BitsPerSample = 32,
+                IsFloat32 = true,
+                EngineLabel = "JalsafenMedia Ogg FLAC f32",
+                DurationSeconds = (double)(pcm.Length / 4) / ((long)stream.SampleRate * stream.Channels),
+                IsNative = true,
+                CodecFamily = "flac"
+            };
+        }
+        catch (OutOfMemoryException)
+        {
+            error = "Ogg FLAC OOM — host protected.";
+            ProcessSafetyGuard.CheckNow("oggflac-oom");
+            return null;
+        }
+        catch (Exception ex) { error = "Ogg FLAC: " + ex.Message; return null; }
+    }
+
+    internal static bool TryProbe(string path, out int rate, out int ch, out int bits, out double dur, out string? error)
+    {
+        rate = ch = bits = 0; dur = 0; error = "";
+        path = PathSecurity.TryValidateMediaFile(path, true) ?? "";
+        if (path.Length == 0) return false;
+        try
+        {
+            if (!JalsafenHostGuard.TryReadFileBytes(path, out var file, out error)) return false;
+            if (!TryReadStreamInfo(file, out rate, out ch, out bits, out long total)) return false;
+            dur = (double)total / rate;
+            return true;
+        }
+        catch (Exception ex) { error = ex.Message; return false; }
+    }
+
+    /// <summary>
+    /// Reads STREAMINFO from the first page's mapping packet (0x7F "FLAC", version, header count,
+    /// "fLaC", block header, STREAMINFO). The length is the last page's granule position, which
+    /// counts samples; STREAMINFO's total is used when there is none.
+    /// </summary>
+    private static bool TryReadStreamInfo(byte[] file, out int rate, out int ch, out int bits, out long total)
+    {
+        rate = ch = bits = 0;
+        total = 0;
+        if (file.Length < 27 + 1 + 51 || file[0] != 'O' || file[1] != 'g' || file[2] != 'g' || file[3] != 'S') return false;
+        int p = 27 + file[26];
+        if (p + 51 > file.Length || file[p] != 0x7F || file[p + 1] != 'F' || file[p + 2] != 'L' || file[p + 3] != 'A' || file[p + 4] != 'C')
+            return false;
+        int si = p + 17;
+        rate = (file[si + 10] << 12) | (file[si + 11] << 4) | (file[si + 12] >> 4);
+        ch = ((file[si + 12] >> 1) & 7) + 1;
+        bits = (((file[si + 12] & 1) << 4) | (file[si + 13] >> 4)) + 1;
+        total = ((long)(file[si + 13] & 0x0F) << 32) | BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(si + 14));
+        for (int i = file.Length - 27; i >= 0; i--)
+        {
+            if (file[i] == 'O' && file[i + 1] == 'g' && file[i + 2] == 'g' && file[i + 3] == 'S')
+            {
+                long granule = BinaryPrimitives.ReadInt64LittleEndian(file.AsSpan(i + 6));
+                if (granule > 0) total = granule;
+                break;
+            }
+        }
+        return rate > 0;
     }
 
     private int HandlePacket(List<byte> packet, System.Span<float> dest)
@@ -232,6 +372,8 @@ public sealed class JalsafenOggFlacStream
         // Values outside these ranges keep the previous setting instead of failing.
         if (rate >= 8000 && rate <= 384000) _rate = rate;
         if (ch >= 1 && ch <= 8) _channels = ch;
+        int maxBlock = (packet[off + 2] << 8) | packet[off + 3];
+        if (maxBlock >= 16) _maxBlock = maxBlock;
         if (bits >= 8 && bits <= 32) _bits = bits;
         EnsureChannelBuffers();
         _haveInfo = true;

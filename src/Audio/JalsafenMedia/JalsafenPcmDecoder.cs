@@ -266,12 +266,19 @@ public static class JalsafenPcmDecoder
 
         if (ext is ".ogg" or ".oga")
         {
-            // Ogg may carry Opus or Vorbis.
+            // Ogg may carry Opus, FLAC or Vorbis.
             var opus = JalsafenOpusDecoder.TryDecodeFloat(path, out string? opusErr);
             if (opus != null)
             {
                 LastError = "";
                 return opus;
+            }
+
+            var oggFlac = JalsafenOggFlacStream.TryDecodeFloat(path, out string? flacErr);
+            if (oggFlac != null)
+            {
+                LastError = "";
+                return oggFlac;
             }
 
             var vorbis = JalsafenVorbisDecoder.TryDecodeFloat(path, out string? vorbisErr);
@@ -281,8 +288,10 @@ public static class JalsafenPcmDecoder
                 return vorbis;
             }
 
-            // When both fail, the Vorbis error wins, then the Opus error, then a generic message.
-            SetError(!string.IsNullOrEmpty(vorbisErr) ? vorbisErr : opusErr ?? "Ogg decode failed.");
+            // When all fail, an Ogg FLAC error wins (it is empty unless the stream is FLAC), then
+            // the Vorbis error, then the Opus error, then a generic message.
+            SetError(!string.IsNullOrEmpty(flacErr) ? flacErr
+                : !string.IsNullOrEmpty(vorbisErr) ? vorbisErr : opusErr ?? "Ogg decode failed.");
             return null;
         }
 
@@ -371,6 +380,8 @@ public static class JalsafenPcmDecoder
         if (ext is ".ogg" or ".oga")
         {
             if (JalsafenOpusDecoder.TryProbe(path, out sampleRate, out channels, out bitsPerSample, out durationSec, out err))
+                return true;
+            if (JalsafenOggFlacStream.TryProbe(path, out sampleRate, out channels, out bitsPerSample, out durationSec, out err))
                 return true;
             if (JalsafenVorbisDecoder.TryProbe(path, out sampleRate, out channels, out bitsPerSample, out durationSec, out err))
                 return true;

@@ -44,6 +44,7 @@ public static class JalsafenTags
             ".mp3" => ReadId3v2File(path, includePicture),
             ".m4a" or ".mp4" or ".m4b" => ReadMp4(path, includePicture),
             ".opus" or ".oga" or ".ogg" => ReadOggComments(path),
+            ".wv" => ReadWavPackTags(path),
             ".wav" or ".aif" or ".aiff" or ".aifc" or ".rf64" or ".wave" => ReadWavAiffTags(path),
             _ => null
         };
@@ -509,7 +510,16 @@ public static class JalsafenTags
         if (file.Length < 64) return null;
         string? title = null, artist = null, albumArtist = null, album = null, lyrics = null;
         float? trackGain = null, albumGain = null, trackPeak = null, albumPeak = null;
-        // Opus: "OpusTags" ; Vorbis: 0x03 "vorbis"
+        // Opus: "OpusTags" ; Vorbis: 0x03 "vorbis" ; FLAC: the VORBIS_COMMENT block (type 4) that
+        // follows the 0x7F "FLAC" mapping packet.
+        if (JalsafenOgg.TryReadPackets(file, out var streams, out _) && streams[0].Count > 1
+            && streams[0][0].Length > 5 && streams[0][0][0] == 0x7F && Encoding.ASCII.GetString(streams[0][0], 1, 4) == "FLAC"
+            && streams[0][1].Length > 4 && (streams[0][1][0] & 0x7F) == 4)
+        {
+            ParseVorbisComment(streams[0][1].AsSpan(4).ToArray(), ref title, ref artist, ref albumArtist, ref album, ref lyrics,
+                               ref trackGain, ref albumGain, ref trackPeak, ref albumPeak);
+        }
+        else
         for (int i = 0; i + 12 < file.Length; i++)
         {
             // The comment block is taken from just after the first marker to the end of the head
@@ -539,6 +549,27 @@ public static class JalsafenTags
             TrackPeak = trackPeak,
             AlbumPeak = albumPeak,
             EngineLabel = "JalsafenTags Ogg"
+        };
+    }
+
+    // ── WavPack (APEv2 tags through libwavpack) ─────────────────────────
+    private static Info? ReadWavPackTags(string path)
+    {
+        var t = JalsafenWavPackDecoder.ReadTags(path, "Title", "Artist", "Album Artist", "Album", "Lyrics",
+            "REPLAYGAIN_TRACK_GAIN", "REPLAYGAIN_ALBUM_GAIN", "REPLAYGAIN_TRACK_PEAK", "REPLAYGAIN_ALBUM_PEAK");
+        if (t is null) return null;
+        return new Info
+        {
+            Title = t[0],
+            Artist = t[1],
+            AlbumArtist = t[2],
+            Album = t[3],
+            Lyrics = t[4],
+            TrackGainDb = ParseDb(t[5]),
+            AlbumGainDb = ParseDb(t[6]),
+            TrackPeak = ParsePeak(t[7]),
+            AlbumPeak = ParsePeak(t[8]),
+            EngineLabel = "JalsafenTags WavPack"
         };
     }
 
@@ -681,7 +712,10 @@ public static class JalsafenTags
             return enc switch
             {
                 0 => Encoding.Latin1.GetString(data).TrimEnd('\0'),
-                1 => Encoding.Unicode.GetString(data).TrimEnd('\0'), // UTF-16 w/ BOM (UnicodeEncoding handles BOM)
+                // UTF-16 with BOM: the BOM picks the byte order and is dropped (GetString keeps it).
+                1 => (data.Length >= 2 && data[0] == 0xFE && data[1] == 0xFF
+                    ? Encoding.BigEndianUnicode.GetString(data[2..])
+                    : Encoding.Unicode.GetString(data.Length >= 2 && data[0] == 0xFF && data[1] == 0xFE ? data[2..] : data)).TrimEnd('\0'),
                 2 => Encoding.BigEndianUnicode.GetString(data).TrimEnd('\0'),
                 3 => Encoding.UTF8.GetString(data).TrimEnd('\0'),
                 _ => Encoding.UTF8.GetString(data).TrimEnd('\0')

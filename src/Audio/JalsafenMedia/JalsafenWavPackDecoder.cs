@@ -11,7 +11,7 @@ namespace IxvoTo.Core.Audio.JalsafenMedia;
 internal static class JalsafenWavPackDecoder
 {
     private const string Lib = "libwavpack.so.1";
-    private const int OpenNormalize = 0x10;
+    private const int OpenTags = 0x2, OpenNormalize = 0x10;
     private const int ModeFloat = 0x8;
 
     [DllImport(Lib)] private static extern IntPtr WavpackOpenFileInput([MarshalAs(UnmanagedType.LPUTF8Str)] string path, byte[] error, int flags, int normOffset);
@@ -23,6 +23,35 @@ internal static class JalsafenWavPackDecoder
     [DllImport(Lib)] private static extern int WavpackGetMode(IntPtr wpc);
     [DllImport(Lib)] private static extern uint WavpackUnpackSamples(IntPtr wpc, int[] buffer, uint samples);
     [DllImport(Lib)] private static extern IntPtr WavpackCloseFile(IntPtr wpc);
+    [DllImport(Lib)] private static extern int WavpackGetTagItem(IntPtr wpc, [MarshalAs(UnmanagedType.LPUTF8Str)] string item, byte[] value, int size);
+
+    /// <summary>
+    /// Values of the named APEv2/ID3v1 tag items (null where absent), or null when the file does
+    /// not open.
+    /// </summary>
+    public static string?[]? ReadTags(string path, params string[] items)
+    {
+        path = PathSecurity.TryValidateMediaFile(path, true) ?? "";
+        if (path.Length == 0) return null;
+        var err = new byte[128];
+        IntPtr wpc = WavpackOpenFileInput(path, err, OpenTags, 0);
+        if (wpc == IntPtr.Zero) return null;
+        try
+        {
+            var values = new string?[items.Length];
+            var buf = new byte[4096];
+            for (int i = 0; i < items.Length; i++)
+            {
+                int n = WavpackGetTagItem(wpc, items[i], buf, buf.Length);
+                if (n > 0) values[i] = System.Text.Encoding.UTF8.GetString(buf, 0, Math.Min(n, buf.Length - 1));
+            }
+            return values;
+        }
+        finally
+        {
+            WavpackCloseFile(wpc);
+        }
+    }
 
     public static JalsafenDecodeResult? TryDecode(string path, out string? error)
     {
