@@ -32,9 +32,10 @@ public sealed class JalsafenOggFlacStream
 
     /// <summary>
     /// Room one FLAC frame needs in dest: DecodeFramesToFloat wants 4096 floats free and then the
-    /// whole block for every channel.
+    /// whole block for every channel. Until STREAMINFO is read only the 4096 are asked for, so
+    /// the header packets get through.
     /// </summary>
-    private int FrameRoom => Math.Max(4096, _maxBlock * _channels);
+    private int FrameRoom => _haveInfo ? Math.Max(4096, _maxBlock * _channels) : 4096;
 
     public void Reset()
     {
