@@ -105,15 +105,15 @@ public static class KaiserSinc
         // Cutoff is placed slightly below half of Nyquist (0.49) before the half-band structure is
         // forced.
         var h = DesignLowpass(numTaps, fcNorm * 0.98, attenDb);
-        // Zero odd-offset taps, center tap fixed at 0.5
+        // Zero even-offset taps, center tap fixed at 0.5
         int mid = numTaps / 2;
         for (int n = 0; n < numTaps; n++)
         {
             int k = n - mid;
-            // Even offsets keep their designed value; odd offsets are zeroed and the center
+            // Odd offsets keep their designed value; even offsets are zeroed and the center
             // becomes 0.5, so even-indexed output phases pass input samples through.
             if (k == 0) h[n] = 0.5;
-            else if ((k & 1) != 0) h[n] = 0.0;
+            else if ((k & 1) == 0) h[n] = 0.0;
         }
         // Symmetrize (numerical)
         for (int i = 0; i < mid; i++)
