@@ -147,7 +147,7 @@ public static class DsdNativeDecoder
 
     /// <summary>A DSD byte with its oldest bit in the MSB; DSF bytes are bit-reversed.</summary>
     private static byte MsbFirst(byte b, bool lsbFirst) =>
-        lsbFirst ? (byte)(((b * 0x0802u & 0x22110u) | (b * 0x8020u & 0x88440u)) * 0x10101u >> 16) : b;
+        lsbFirst ? JalsafenSacd.SacdDsfWriter.BitReverse[b] : b;
 }
 
 public static class DsdProgramUtil

@@ -20,7 +20,7 @@ internal sealed class SacdDsfWriter : IDisposable
     /// Maps each byte to its bit-mirrored value, turning MSB-first DSD into the LSB-first order DSF
     /// expects, e.g. 0x01 becomes 0x80.
     /// </summary>
-    private static readonly byte[] BitReverse = BuildBitReverse();
+    internal static readonly byte[] BitReverse = BuildBitReverse();
 
     private readonly FileStream _fs;
     private readonly int _channels;
