@@ -114,6 +114,8 @@ public sealed partial class PlayerApp
         }
         if (Refuse(TrialGuard.RestrictToLossyPlaylist)) return;
         var n = int.Parse(w[2], CultureInfo.InvariantCulture);
+        var count = SacdIsoService.ListTracks(iso).Count;
+        if (n < 1 || n > count) { _out.WriteLine($"error: no track {n} on {Path.GetFileName(iso)} ({count} tracks)"); return; }
         if (w.Length > 3 && w[3].Equals("dsf", StringComparison.OrdinalIgnoreCase))
         {
             _out.WriteLine("dsf: " + SacdIsoService.EnsureTrackDsf(iso, n));
@@ -133,6 +135,7 @@ public sealed partial class PlayerApp
         if (w.Length > 2 && w[1].Equals("scan", StringComparison.OrdinalIgnoreCase))
         {
             var dir = line.Trim()[7..].Trim()[4..].Trim();
+            if (!Directory.Exists(dir)) { _out.WriteLine($"error: not found: {dir}"); return; }
             var store = AlbumLibraryMemory.Load();
             var albums = AlbumLibraryMemory.ScanRoot(dir);
             AlbumLibraryMemory.MergeAlbums(store, albums, dir);

@@ -1,10 +1,16 @@
 using IxvoTo.Core.Audio;
 using IxvoTo.Core.Dsp.Tube;
 using IxvoTo.Core.Dsp.Upsample;
+using IxvoTo.Core.Licensing;
+using IxvoTo.Core.Session;
 
 namespace IxvoTo.Player;
 
-/// <summary>PlayerSession onto the engine at start, and back from it at quit.</summary>
+/// <summary>
+/// PlayerSession onto the engine at start, and back from it at quit. While the trial gate locks
+/// tone and engine, their saved settings are neither applied nor overwritten: the engine keeps its
+/// own defaults, as the gated commands do.
+/// </summary>
 public sealed partial class PlayerApp
 {
     private void ApplySession()
@@ -15,8 +21,14 @@ public sealed partial class PlayerApp
         e.HiResDirect = s.HiResDirect;
         e.Volume = s.Volume / 100.0;
         e.GaplessEnabled = s.Gapless;
-        e.ReplayGainMode = (ReplayGainMode)s.ReplayGainMode;
         e.DsdProgram = (DsdProgram)s.DsdProgram;
+        _current = s.LastTrack is null ? -1 : _playlist.IndexOf(s.LastTrack);
+        if (!TrialGuard.LockToneAndEngine) ApplyToneAndEngine(s, e);
+    }
+
+    private static void ApplyToneAndEngine(PlayerSession s, DirectAudioEngine e)
+    {
+        e.ReplayGainMode = (ReplayGainMode)s.ReplayGainMode;
         e.ProEngineMode = s.ProEngineMode;
         e.DacHelpersEnabled = s.DacHelpersEnabled;
         e.DacCorrectionEnabled = s.DacCorrectionEnabled;
@@ -58,8 +70,6 @@ public sealed partial class PlayerApp
         t.Drive = (float)s.TubeDrive;
         t.ValveOnly = s.ValveOnly;
         t.Enabled = s.TubeEnabled;
-
-        _current = s.LastTrack is null ? -1 : _playlist.IndexOf(s.LastTrack);
     }
 
     private void SaveSession()
@@ -69,8 +79,16 @@ public sealed partial class PlayerApp
         s.HiResDirect = e.HiResDirect;
         s.Volume = e.Volume * 100.0;
         s.Gapless = e.GaplessEnabled;
-        s.ReplayGainMode = (int)e.ReplayGainMode;
         s.DsdProgram = (int)e.DsdProgram;
+        s.Playlist = new List<string>(_playlist);
+        if (!TrialGuard.LockToneAndEngine) SaveToneAndEngine(s, e);
+        s.Save();
+        _out.WriteLine("session saved");
+    }
+
+    private static void SaveToneAndEngine(PlayerSession s, DirectAudioEngine e)
+    {
+        s.ReplayGainMode = (int)e.ReplayGainMode;
         s.ProEngineMode = e.ProEngineMode;
         s.DacHelpersEnabled = e.DacHelpersEnabled;
         s.DacCorrectionEnabled = e.DacCorrectionEnabled;
@@ -111,9 +129,5 @@ public sealed partial class PlayerApp
         s.TubeDrive = t.Drive;
         s.ValveOnly = t.ValveOnly;
         s.TubeEnabled = t.Enabled;
-
-        s.Playlist = new List<string>(_playlist);
-        s.Save();
-        _out.WriteLine("session saved");
     }
 }

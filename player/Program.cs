@@ -12,6 +12,10 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        // A missing ~/.config or ~/.local/share reads as "", which would put every per-user store
+        // under the start folder: make both before anything reads them.
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         ProcessSafetyGuard.Start();
         TrialGuard.Touch();
         Console.WriteLine(TrialGuard.StatusLine());

@@ -81,4 +81,28 @@ public class LicenceTests : IDisposable
         Assert.False(TrialHardening.ConfirmActivatedLicense());
         Assert.Equal("", ProductLicense.StatusLine());
     }
+
+    /// <summary>The player's own run: a saved EQ boost is heard on the trial, not once it has ended.</summary>
+    [Fact]
+    public void EndedTrialPlaysWithoutTheSavedEqBoostAndKeepsIt()
+    {
+        var home = PlayerTests.NewHome();
+        var mp3 = Path.Combine(AppContext.BaseDirectory, "fixtures", "sine1k_16k_mono.mp3");
+        double Rms(string raw)
+        {
+            var s = TestAudio.ReadChannel0(File.ReadAllBytes(raw), "S24_3LE", 1);
+            return Math.Sqrt(s.Average(v => (double)v * v));
+        }
+        var (boosted, plain) = (Path.Combine(home, "boosted.raw"), Path.Combine(home, "plain.raw"));
+
+        var first = PlayerTests.RunPlayer(home, $"device file:FILE={boosted},FORMAT=raw", "eq on", "eq preamp 6", $"add {mp3}", "play", "?end of playlist", "quit");
+        var ended = PlayerTests.RunPlayerUnderFaketime("+20 days", home, $"device file:FILE={plain},FORMAT=raw", "play", "?end of playlist", "quit");
+
+        Assert.Contains("TRIAL ·", first);
+        Assert.Contains("TRIAL ENDED", ended);
+        Assert.Contains("playing 1/1: sine1k_16k_mono.mp3", ended);
+        Assert.True(Rms(boosted) > 1.3 * Rms(plain), $"rms {Rms(boosted):0.000} boosted, {Rms(plain):0.000} on the ended trial");
+        var session = File.ReadAllText(Path.Combine(home, ".config", "IxvoTo.Linux", "session.json"));
+        Assert.Contains("\"eqPreampDb\": 6", session);
+    }
 }

@@ -8,18 +8,22 @@ namespace IxvoTo.Core.Tests;
 /// <summary>Runs the player program as a user does: commands on standard input, its own home folder.</summary>
 public class PlayerTests
 {
+    internal static string RunPlayer(string home, params string[] lines) => RunPlayerUnderFaketime(null, home, lines);
+
     /// <summary>
-    /// Sends each line to the player; a line "?TEXT" waits (up to 30 s) until TEXT has been printed.
-    /// Returns everything printed.
+    /// Starts the player from a new working folder, as a new user whose home has no ~/.config yet
+    /// (under Debian's faketime when an offset is given). Sends each line to the player; a line
+    /// "?TEXT" waits (up to 30 s) until TEXT has been printed. Returns everything printed.
     /// </summary>
-    internal static string RunPlayer(string home, params string[] lines)
+    internal static string RunPlayerUnderFaketime(string? offset, string home, params string[] lines)
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo(offset is null ? "dotnet" : "faketime")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = TestAudio.TempDir() };
+        if (offset is not null) { psi.ArgumentList.Add(offset); psi.ArgumentList.Add("dotnet"); }
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "IxvoTo.Player.dll"));
         psi.Environment["HOME"] = home;
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, ".config");
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(home, ".local", "share");
-        Directory.CreateDirectory(Path.Combine(home, ".config"));
         using var p = Process.Start(psi)!;
         var output = new StringBuilder();
         p.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -66,7 +70,7 @@ public class PlayerTests
         Assert.Equal(40, root.GetProperty("volume").GetDouble(), 3);
         Assert.Equal("null", root.GetProperty("deviceId").GetString());
 
-        // The next start applies the saved session and keeps the playlist.
+        // The next start, from another folder, applies the session saved under HOME and keeps the playlist.
         var again = RunPlayer(home, "vol", "list", "quit");
         Assert.Contains("volume 40", again);
         Assert.Contains("2 tracks", again);
@@ -114,5 +118,20 @@ public class PlayerTests
         Assert.Contains("2 albums", list);
         Assert.Contains("First Album", list);
         Assert.Contains("Second Album", list);
+    }
+
+    [Fact]
+    public void MistakenLibraryScanAndSacdTrackLeaveStateAsItWas()
+    {
+        var (iso, _) = SacdIsoTests.BuildIso();
+        var missing = Path.Combine(TestAudio.TempDir(), "Nope");
+
+        var output = RunPlayer(NewHome(), $"library scan {missing}", "library", $"sacd {iso} 5", "list", "quit");
+
+        Assert.Contains($"error: not found: {missing}", output);
+        Assert.DoesNotContain("scanned", output);
+        Assert.Contains("0 albums", output);
+        Assert.Contains("error: no track 5 on disc.iso (2 tracks)", output);
+        Assert.Contains("0 tracks", output);
     }
 }

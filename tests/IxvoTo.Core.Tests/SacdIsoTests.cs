@@ -95,7 +95,7 @@ public class SacdIsoTests : IDisposable
     private static void Ascii(byte[] b, int at, string s) => Encoding.ASCII.GetBytes(s).CopyTo(b, at);
 
     /// <summary>Two tracks: 6 frames (28 sectors) and 3 frames (14 sectors).</summary>
-    private static (string Iso, byte[][] Audio) BuildIso(byte frameFormat = 2)
+    internal static (string Iso, byte[][] Audio) BuildIso(byte frameFormat = 2)
     {
         var audio = new[] { Dsd(6, 1000), Dsd(3, 500) };
         var iso = Path.Combine(TestAudio.TempDir(), "disc.iso");
