@@ -101,7 +101,8 @@ public class LicenceTests : IDisposable
         Assert.Contains("TRIAL ·", first);
         Assert.Contains("TRIAL ENDED", ended);
         Assert.Contains("playing 1/1: sine1k_16k_mono.mp3", ended);
-        Assert.True(Rms(boosted) > 1.3 * Rms(plain), $"rms {Rms(boosted):0.000} boosted, {Rms(plain):0.000} on the ended trial");
+        var (rmsBoosted, rmsPlain) = (Rms(boosted), Rms(plain));
+        Assert.True(rmsBoosted > 1.3 * rmsPlain, $"rms {rmsBoosted:0.000} boosted, {rmsPlain:0.000} on the ended trial");
         var session = File.ReadAllText(Path.Combine(home, ".config", "IxvoTo.Linux", "session.json"));
         Assert.Contains("\"eqPreampDb\": 6", session);
     }
