@@ -470,8 +470,9 @@ public sealed class StudioDeEsser
     private void RebuildFilters()
     {
         if (_sampleRate < 8000) return;
-        // Sibilance window around the set frequency: 6.8 kHz default → ~5.1–8.3 kHz.
-        double hp = Math.Clamp(_frequencyHz * 0.75, 2800, _sampleRate * 0.34);
+        // Sibilance window around the set frequency: 6.8 kHz default → ~5.1–8.3 kHz. The high-pass
+        // stays at 2.8 kHz or above, except below about 8.2 kHz, where the 0.34× rate ceiling wins.
+        double hp = Math.Min(Math.Max(_frequencyHz * 0.75, 2800), _sampleRate * 0.34);
         // The low-pass is kept at least 1.2× the high-pass and at most 8.8 kHz, so settings above
         // about 7.2 kHz narrow the window; below about 18 kHz the 0.38× rate ceiling wins.
         double lp = Math.Min(Math.Max(_frequencyHz * 1.22, hp * 1.2), Math.Min(8800, _sampleRate * 0.38));

@@ -18,16 +18,19 @@ public class AlsaOutputTests
 
     private static string CaptureDevice(string rawPath) => $"file:FILE={rawPath},FORMAT=raw";
 
-    [Fact]
-    public void EnginePlaysWavThroughAlsaBitExact()
+    /// <summary>8 kHz is the lowest rate the engine opens: the de-esser's filters must fit below its Nyquist.</summary>
+    [Theory]
+    [InlineData(44_100)]
+    [InlineData(8_000)]
+    public void EnginePlaysWavThroughAlsaBitExact(int rate)
     {
         var dir = TestAudio.TempDir();
-        var src = TestAudio.Sine(44_100, 2, 1.0, 441);
-        var wav = TestAudio.WriteWav(Path.Combine(dir, "tone.wav"), src, 44_100, 2);
+        var src = TestAudio.Sine(rate, 2, 1.0, 441);
+        var wav = TestAudio.WriteWav(Path.Combine(dir, "tone.wav"), src, rate, 2);
         var sw = Stopwatch.StartNew();
         var (cap, verifier) = TestAudio.PlayCaptured(wav, e => e.ProEngineMode = false); // raw container path: bit-exact
         _log.WriteLine($"played 1 s in {sw.ElapsedMilliseconds} ms · {verifier}");
-        Assert.Contains("S16_LE · 44100 Hz · 2ch", verifier);
+        Assert.Contains($"S16_LE · {rate} Hz · 2ch", verifier);
 
         var expected = new short[src.Length];
         for (int i = 0; i < src.Length; i++) expected[i] = (short)Math.Round(src[i] * 32767);
