@@ -94,10 +94,13 @@ public class DecoderTests
         AssertTags(path);
     }
 
-    [Fact]
-    public void AlacM4aDecodesBitExactAndProbesItsLength()
+    /// <summary>ALAC through the MP4 demux and JalsafenAlacDecoder; WavPack through libwavpack.</summary>
+    [Theory]
+    [InlineData("sine440_8k_stereo_alac.m4a")]
+    [InlineData("sine440_8k_stereo.wv")]
+    public void AlacAndWavPackDecodeBitExactAndProbeTheirLength(string fixture)
     {
-        var path = Fixture("sine440_8k_stereo_alac.m4a");
+        var path = Fixture(fixture);
 
         var r = JalsafenPcmDecoder.TryDecodeLosslessInteger(path);
 
@@ -109,24 +112,6 @@ public class DecoderTests
         Assert.Equal(ReferencePcm16(8_000, 0.1), r.Interleaved);
         Assert.True(JalsafenPcmDecoder.TryProbePublic(path, out int rate, out int ch, out int bits, out double dur));
         Assert.Equal((8_000, 2, 16), (rate, ch, bits));
-        Assert.Equal(0.1, dur, 6);
-        AssertTags(path);
-    }
-
-    [Fact]
-    public void WavPackDecodesBitExactThroughLibwavpack()
-    {
-        var path = Fixture("sine440_8k_stereo.wv");
-
-        var r = JalsafenPcmDecoder.TryDecodeLosslessInteger(path);
-
-        Assert.NotNull(r);
-        Assert.Equal(8_000, r!.SampleRate);
-        Assert.Equal(2, r.Channels);
-        Assert.Equal(16, r.BitsPerSample);
-        Assert.Equal(0.1, r.DurationSeconds, 6);
-        Assert.Equal(ReferencePcm16(8_000, 0.1), r.Interleaved);
-        Assert.True(JalsafenPcmDecoder.TryProbePublic(path, out _, out _, out _, out double dur));
         Assert.Equal(0.1, dur, 6);
         AssertTags(path);
     }
