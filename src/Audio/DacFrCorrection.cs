@@ -313,6 +313,7 @@ public sealed class DacFrCorrection
             {
                 string id = new string(br.ReadChars(4));
                 int chunkSize = br.ReadInt32();
+                if (chunkSize < 0) return false;
                 long next = fs.Position + chunkSize;
                 if (id == "fmt ")
                 {
