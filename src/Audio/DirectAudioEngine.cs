@@ -1142,7 +1142,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
     private void ApplyDacCorrectionIfNeeded(Span<float> f)
     {
         if (!_dacCorrection.IsActive || IsDsdStream) return;
-        _dacCorrection.Configure(_sampleRate, _channels);
+        _dacCorrection.Configure(ColourProcessRate, _channels);
         _dacCorrection.Process(f);
     }
 
@@ -3981,6 +3981,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
     {
         if (frames <= 0) return;
         float pad = BluetoothPadLin;
+        if (_output is { IsOpen: true, DeviceIsFloat: true }) { PcmGain.ApplyF32(data, pad); return; }
         // Widths other than 16, 24 and 32 bits pass through without the pad.
         if (bits == PcmFormat.BitsS16) { PcmGain.ApplyS16(data, pad); return; }
         if (bits == PcmFormat.BitsS24) { PcmGain.ApplyS24Packed(data, pad); return; }
