@@ -106,13 +106,12 @@ internal static class JalsafenFlacDecoder
                 error = "FLAC STREAMINFO invalid.";
                 return null;
             }
-            if (total <= 0)
-                total = (long)rate * 60 * 15;
+            var estTotal = total > 0 ? total : (long)rate * 60 * 15;
             var outBits = bps <= 16 ? 16 : bps <= 24 ? 24 : 32;
             var outBytesPerSample = outBits / 8;
             // The output is widened to 16, 24 or 32 bits per sample. For example, 5 minutes of
             // 24-bit stereo at 96 kHz gives 28,800,000 × 2 × 3 ≈ 165 MiB.
-            var pcmTotal = total * channels * outBytesPerSample;
+            var pcmTotal = estTotal * channels * outBytesPerSample;
             if (pcmTotal > JalsafenPcmDecoder.MaxPcmBytes)
             {
                 var needMb = pcmTotal / (1024 * 1024);
@@ -206,7 +205,7 @@ internal static class JalsafenFlacDecoder
                 {
                     for (var ch = 0; ch < channels; ch++)
                     {
-                        var s = chBuf[ch][i];
+                        var s = chBuf[ch][i] << (outBits - bps);
                         WriteSampleLe(tmp, ref ti, s, outBits);
                     }
                 }
