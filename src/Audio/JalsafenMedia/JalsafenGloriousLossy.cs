@@ -116,7 +116,8 @@ public static class JalsafenGloriousLossy
         if (img.Applied) notes.Add(img.Note);
 
         // 8) Anti-crunch + safety
-        float safetyGain = JalsafenLossyMaster.Apply(interleaved, channels).PadLin;
+        var safety = JalsafenLossyMaster.Apply(interleaved, channels);
+        float safetyGain = safety.PadLin;
         float safetyDb = JalsafenLossyMaster.GainToDb(safetyGain);
         if (safetyGain < 0.9995f)
             notes.Add($"TP pad {safetyDb:0.0} dB");
@@ -131,12 +132,15 @@ public static class JalsafenGloriousLossy
         // skipped.
         if (entering > 1e-12 && leaving > 1e-12)
         {
-            // The correction is held to about ±0.6 dB, for example an energy ratio of 1.2 gives
-            // sqrt 1.095 (+0.79 dB), clamped to +0.6 dB (×1.072).
+            // The correction is held to about ±0.6 dB, and a boost also to the headroom left under
+            // the true-peak ceiling, so the safety stage holds; for example an energy ratio of 1.2
+            // gives sqrt 1.095 (+0.79 dB), clamped to +0.6 dB (×1.072), or to 0 dB after a pad.
+            double boostCap = System.Math.Min(Dsp.AudioMath.DbToLin(0.6), System.Math.Max(1.0,
+                JalsafenLossyMaster.TargetTruePeakLin / System.Math.Max(safety.TruePeakBeforeApply * safetyGain, 1e-12)));
             float lufsLock = (float)System.Math.Clamp(
                 System.Math.Sqrt(entering / leaving),
                 Dsp.AudioMath.DbToLin(-0.6),
-                Dsp.AudioMath.DbToLin(0.6));
+                boostCap);
             // Corrections under about 0.03 dB are not applied.
             if (System.MathF.Abs(lufsLock - 1f) > 0.003f)
             {
