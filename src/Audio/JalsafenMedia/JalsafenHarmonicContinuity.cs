@@ -121,9 +121,9 @@ public static class JalsafenHarmonicContinuity
         var hpState = default(BiquadState);
         double lowE = 0, hiE = 0;
         long eN = 0;
-        // Every second frame is enough for the energy ratio and halves the cost, but the filters
-        // then run at half the real rate.
-        for (int i = 0; i < frames; i += 2)
+        // Every frame is filtered so the filters run at the rate they were designed for and the
+        // energy ratio is not skewed by aliasing.
+        for (int i = 0; i < frames; i++)
         {
             int b = i * channels;
             float m = 0f;
