@@ -237,8 +237,9 @@ public sealed class JalsafenLiveLossyPath
         if (bandHi <= bandLo * 1.2) bandHi = bandLo * 1.5;
         // Math.Clamp(value, min, max) is called here with 9800 as the value. Example: at 44100 Hz
         // the range is [8168, 9075.8], so place1Cut = 9075.8 and probeCut = 9075.8 clamped to
-        // [9075.8, 9940] stays 9075.8. If min exceeds max at some rate, Math.Clamp throws.
-        double place1Cut = Math.Clamp(9800.0, bandHi * 1.35, nyq * 0.42);
+        // [9075.8, 9940] stays 9075.8. The lower bound is capped at the upper one, so the range is
+        // never inverted (at 16000 Hz bandHi * 1.35 = 4860 exceeds nyq * 0.42 = 3292.8).
+        double place1Cut = Math.Clamp(9800.0, Math.Min(bandHi * 1.35, nyq * 0.42), nyq * 0.42);
         double probeCut = Math.Clamp(12500.0, place1Cut, nyq * 0.46);
         _bpMid = BiquadDesign.BandPass(rate, Math.Sqrt(bandLo * bandHi), 0.85);
         _lpMid = BiquadDesign.LowPass(rate, bandHi, 0.707);
