@@ -36,11 +36,11 @@ public static class JalsafenLossyMaster
         float mx = 0f;
         for (int ch = 0; ch < channels; ch++)
         {
-            // Seeds the four-sample window; the update at the top of the loop shifts it once, so
-            // each frame interpolates between its next two samples and not its own.
-            float y0 = interleaved[ch], y1 = frames > 1 ? interleaved[channels + ch] : y0;
-            float y2 = frames > 2 ? interleaved[2 * channels + ch] : y1;
-            float y3 = frames > 3 ? interleaved[3 * channels + ch] : y2;
+            // Seeds the four-sample window one frame early; the update at the top of the loop
+            // shifts it once, so each frame interpolates between its own sample and the next.
+            float y0 = interleaved[ch], y1 = y0;
+            float y2 = y0;
+            float y3 = frames > 1 ? interleaved[channels + ch] : y2;
             for (int f = 0; f < frames; f++)
             {
                 float a = Math.Abs(interleaved[f * channels + ch]);
@@ -49,7 +49,7 @@ public static class JalsafenLossyMaster
                 y0 = y1; y1 = y2; y2 = y3;
                 // Near the end the last real sample is repeated, so the window never reads past
                 // the block.
-                y3 = f + 3 < frames ? interleaved[(f + 3) * channels + ch] : y2;
+                y3 = f + 2 < frames ? interleaved[(f + 2) * channels + ch] : y2;
                 for (int t4 = 1; t4 <= 3; t4++)
                 {
                     // Quarter steps give the three points between samples, making four points per
