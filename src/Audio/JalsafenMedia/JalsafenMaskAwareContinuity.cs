@@ -98,9 +98,8 @@ public sealed class JalsafenMaskAwareContinuity
         // changes.
         if (frames < 8)
             return LastScale;
-        // Buffers over 512 frames are decimated by 2 for speed; the filters then run at half the
-        // configured rate, so band centres shift for those calls.
-        int stride = frames > 512 ? 2 : 1;
+        // Every frame is processed, so the filters always run at the configured rate.
+        int stride = 1;
         int blocks = 0;
         float peakBlock = 0f;
         Span<double> sumSq = stackalloc double[BandCount];
@@ -131,10 +130,10 @@ public sealed class JalsafenMaskAwareContinuity
             _ema[b] += (rms - _ema[b]) * 0.18f;
         }
         if (peakBlock > _bodyFast)
-            _bodyFast += (peakBlock - _bodyFast) * _bodyAtk;
+            _bodyFast += (peakBlock - _bodyFast) * (1f - MathF.Pow(1f - _bodyAtk, frames));
         else
-            _bodyFast += (peakBlock - _bodyFast) * _bodyRel;
-        _bodySlow += (peakBlock - _bodySlow) * _bodySlowCoef;
+            _bodyFast += (peakBlock - _bodyFast) * (1f - MathF.Pow(1f - _bodyRel, frames));
+        _bodySlow += (peakBlock - _bodySlow) * (1f - MathF.Pow(1f - _bodySlowCoef, frames));
         // Fast above slow by 8% marks an attack, below by 8% a decay; between them the boost
         // relaxes toward 1.
         bool transient = _bodyFast > _bodySlow * 1.08f;
