@@ -168,8 +168,10 @@ public static class JalsafenMultiChannelFold
         float lfe = src[o + 3] * Lfe;
         float ls = (channels > 4) ? src[o + 4] * C : 0f;
         float rs = (channels > 5) ? src[o + 5] * C : 0f;
-        l = src[o] + cx + lfe + ls;
-        r = src[o + 1] + cx + lfe + rs;
+        float lb = (channels > 6) ? src[o + 6] * C : 0f;
+        float rb = (channels > 7) ? src[o + 7] * C : lb;
+        l = src[o] + cx + lfe + ls + lb;
+        r = src[o + 1] + cx + lfe + rs + rb;
     }
 
     private static void FoldFrameIntToFloat(ReadOnlySpan<int> ch, int channels, double toFloat,
@@ -199,8 +201,10 @@ public static class JalsafenMultiChannelFold
             double lfe = ch[3] * (double)Lfe;
             double slL = channels > 4 ? ch[4] * (double)C : 0;
             double slR = channels > 5 ? ch[5] * (double)C : 0;
-            l = (float)((ch[0] + cx + lfe + slL) * toFloat);
-            r = (float)((ch[1] + cx + lfe + slR) * toFloat);
+            double blL = channels > 6 ? ch[6] * (double)C : 0;
+            double blR = channels > 7 ? ch[7] * (double)C : blL;
+            l = (float)((ch[0] + cx + lfe + slL + blL) * toFloat);
+            r = (float)((ch[1] + cx + lfe + slR + blR) * toFloat);
         }
     }
 
