@@ -40,7 +40,7 @@ internal static class JalsafenOpusDecoder
             using var chunks = new MemoryStream();
             long started = Environment.TickCount64;
             long totalFrames = 0;
-            int toSkip = preSkip;
+            int toSkip = (int)((long)preSkip * rate / 48000);
             for (int pi = 0; pi < packets.Count; pi++)
             {
                 // Every 32 packets, checks process health, a 120-second wall-clock limit and
