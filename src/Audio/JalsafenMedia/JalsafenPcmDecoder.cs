@@ -182,7 +182,7 @@ public static class JalsafenPcmDecoder
 
         // These formats only have an integer decoder, so a float call for them passes on the
         // integer path's failure instead of trying again.
-        if (ext is ".flac" or ".wv" or ".rf64")
+        if (ext is ".flac" or ".wv")
         {
             SetError(string.IsNullOrWhiteSpace(previousError)
                 ? "Lossless '" + ext + "' decode failed (integer path)."
