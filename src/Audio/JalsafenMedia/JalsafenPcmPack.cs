@@ -72,6 +72,7 @@ internal static class JalsafenPcmPack
     {
         int outBits = CanonicalBits(sourceBits);
         int bytesPer = outBits / 8;
+        int shift = sourceBits > 0 && sourceBits < outBits ? outBits - sourceBits : 0;
         // The output is interleaved frame by frame, so frames * channels * bytesPer must fit in
         // int or the array size overflows.
         byte[] outBytes = new byte[frames * channels * bytesPer];
@@ -79,7 +80,7 @@ internal static class JalsafenPcmPack
         for (int i = 0; i < frames; i++)
         {
             for (int c = 0; c < channels; c++)
-                WriteSampleLe(outBytes, ref o, planar[c][i], outBits);
+                WriteSampleLe(outBytes, ref o, planar[c][i] << shift, outBits);
         }
 
         return outBytes;
