@@ -19,6 +19,7 @@ public sealed class JalsafenStereoCoherence
     private BiquadCoeffs _hp;
     private int _bitrateKbps;
     private float _strength = 0.55f;
+    private float _emaRate = 0.10f;
     private string _codec = "mp3";
 
     public bool Enabled { get; set; } = true;
@@ -107,18 +108,18 @@ public sealed class JalsafenStereoCoherence
         double denom = Math.Sqrt(Math.Max(1e-18, l2 * r2));
         float corr = denom > 0 ? (float)(acc / denom) : 1f;
         corr = Math.Clamp(corr, -1f, 1f);
-        // Every average moves 10% per call, so the response depends on how often Process runs and
-        // how large the buffers are.
-        _corrEma += (corr - _corrEma) * 0.10f;
+        // Every average moves by the smoothing rate (10%) per call, so the response depends on how
+        // often Process runs and how large the buffers are.
+        _corrEma += (corr - _corrEma) * _emaRate;
 
         float sideRms = MathF.Sqrt((float)(sideE / Math.Max(1, frames)));
         float midRms = MathF.Sqrt((float)(midE / Math.Max(1, frames)));
         float hfSide = MathF.Sqrt((float)(sideHf / Math.Max(1, frames)));
         float hfMid = MathF.Sqrt((float)(midHf / Math.Max(1, frames)));
-        _sideEma += (sideRms - _sideEma) * 0.10f;
-        _midEma += (midRms - _midEma) * 0.10f;
-        _hfSideEma += (hfSide - _hfSideEma) * 0.10f;
-        _hfMidEma += (hfMid - _hfMidEma) * 0.10f;
+        _sideEma += (sideRms - _sideEma) * _emaRate;
+        _midEma += (midRms - _midEma) * _emaRate;
+        _hfSideEma += (hfSide - _hfSideEma) * _emaRate;
+        _hfMidEma += (hfMid - _hfMidEma) * _emaRate;
 
         // Correlation of 0.86 or lower means no need; it reaches 1 at full correlation, e.g. an
         // average of 0.93 gives 0.5.
@@ -176,9 +177,10 @@ public sealed class JalsafenStereoCoherence
     {
         if (channels < 2)
             return default;
-        // A fresh instance has no history, so one call sees unaveraged-in estimates starting from
-        // the defaults.
+        // A fresh instance has no history, so the one call takes its estimates directly from this
+        // buffer.
         var c = new JalsafenStereoCoherence();
+        c._emaRate = 1f;
         c.Configure(sampleRate, channels, bitrateKbps, codecFamily);
         c.Process(interleaved);
         return new Result
