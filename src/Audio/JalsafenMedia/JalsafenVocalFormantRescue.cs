@@ -39,7 +39,7 @@ public static class JalsafenVocalFormantRescue
             return new Result { Note = "skip" };
 
         int frames = interleaved.Length / channels;
-        // Needs at least 256 frames so the half-rate probe below collects enough points for its
+        // Needs at least 256 frames so the probe below collects enough points for its
         // RMS estimates.
         if (frames < 256)
             return new Result { Note = "short" };
@@ -60,8 +60,8 @@ public static class JalsafenVocalFormantRescue
         long n = 0;
         float peak = 0f;
 
-        // Probe every other frame.
-        for (int f = 0; f < frames; f += 2)
+        // Probe every frame.
+        for (int f = 0; f < frames; f++)
         {
             // The probe runs on the channel average, a mid signal, so wide stereo content weighs
             // less than centred vocals.
