@@ -182,7 +182,7 @@ internal sealed class SacdDsfWriter : IDisposable
         BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(o), FormatChunkSize); o += 8;
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(o), 1); o += 4; // version
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(o), 0); o += 4; // sacd_file_format
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(o), 2); o += 4; // stereo
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(o), _channels switch { 5 => 6u, 6 => 7u, _ => (uint)_channels }); o += 4; // channel type
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(o), (uint)_channels); o += 4;
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(o), SampleFrequencyHz); o += 4;
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(o), SampleBits); o += 4;
