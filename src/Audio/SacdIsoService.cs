@@ -190,12 +190,13 @@ public static class SacdIsoService
             true, true, Path.GetDirectoryName(tool), false))
             ?? throw new InvalidOperationException("Failed to start sacd_extract");
 
-        // Stdout is read to the end before stderr; a child that fills the stderr pipe first could
-        // block until the timeout kills it.
-        string stdout = p.StandardOutput.ReadToEnd();
-        string stderr = p.StandardError.ReadToEnd();
+        // Both pipes are drained asynchronously so the timeout wait is always reached.
+        Task<string> outTask = p.StandardOutput.ReadToEndAsync();
+        Task<string> errTask = p.StandardError.ReadToEndAsync();
         if (!ProcessLaunch.WaitOrKill(p, 60_000))
             throw new TimeoutException("sacd_extract -P timed out");
+        string stdout = outTask.GetAwaiter().GetResult();
+        string stderr = errTask.GetAwaiter().GetResult();
 
         // Both streams are parsed together since the tool's listing may appear on either.
         string text = stdout + "\n" + stderr;
@@ -404,8 +405,10 @@ public static class SacdIsoService
 
             var files = new List<FileInfo>();
             long total = 0;
-            // Only .dsf files are counted and removed; cached WAV files do not add to the total.
-            foreach (string f in Directory.EnumerateFiles(cacheRoot, "*.dsf", SearchOption.AllDirectories))
+            // Cached .dsf and .wav files are counted and removed.
+            foreach (string f in Directory.EnumerateFiles(cacheRoot, "*", SearchOption.AllDirectories)
+                .Where(f => f.EndsWith(".dsf", StringComparison.OrdinalIgnoreCase) ||
+                            f.EndsWith(".wav", StringComparison.OrdinalIgnoreCase)))
             {
                 try
                 {
