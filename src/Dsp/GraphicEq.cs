@@ -334,7 +334,7 @@ namespace IxvoTo.Core.Dsp
 
             // Covers the case where the coefficients were never computed because the format never
             // changed from its defaults.
-            if (_smoothCoef < 1e-8f)
+            if (_smoothCoef < 1e-8f || _xfadeStep >= 1.0)
             {
                 _smoothCoef = (float)(1d - Math.Exp(-1d / (SmoothTauSec * _sampleRate)));
                 _wetCoef = (float)(1d - Math.Exp(-1d / (WetTauSec * _sampleRate)));
