@@ -2997,6 +2997,9 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
 
             if (output is not { IsOpen: true } || (!liveMode && data is null))
                 break;
+            // While the pump skips the linear-phase EQ it is marked off, so SyncFrom clears its
+            // old audio when the EQ is used again.
+            if (!_eqLinearPhase || !IsEqActive) _linearPhaseEq.Enabled = false;
 
             if (liveMode)
             {

@@ -97,9 +97,11 @@ public sealed class LinearPhaseEq
         {
             _inRing[ch] = new float[_fftSize];
             _ola[ch] = new float[_fftSize];
-            // Output queues start empty, so for the first frames Process leaves the dry input in
-            // place until a hop has been produced.
+            // Output queues start with one hop of silence, so every block can be filled even when
+            // its length is not a multiple of the hop.
             _outQ[ch] = new Queue<float>(_hop * 8);
+            for (int i = 0; i < _hop; i++)
+                _outQ[ch].Enqueue(0f);
             _inWrite[ch] = 0;
             _inFill[ch] = 0;
         }
@@ -189,6 +191,8 @@ public sealed class LinearPhaseEq
         if (_enabled != shouldEnable)
         {
             _enabled = shouldEnable;
+            if (shouldEnable)
+                ResetStreamState();
             dirty = true;
         }
         if (dirty)
@@ -220,6 +224,20 @@ public sealed class LinearPhaseEq
                 if (_outQ[ch].Count > 0)
                     interleaved[fi * _channels + ch] = _outQ[ch].Dequeue();
             }
+        }
+    }
+
+    private void ResetStreamState()
+    {
+        for (int ch = 0; ch < _inRing.Length; ch++)
+        {
+            Array.Clear(_inRing[ch], 0, _inRing[ch].Length);
+            Array.Clear(_ola[ch], 0, _ola[ch].Length);
+            _outQ[ch].Clear();
+            for (int i = 0; i < _hop; i++)
+                _outQ[ch].Enqueue(0f);
+            _inWrite[ch] = 0;
+            _inFill[ch] = 0;
         }
     }
 
@@ -352,9 +370,8 @@ public sealed class LinearPhaseEq
 
     private double DesignResponseDb(double frequencyHz)
     {
-        // Preamp is included in the designed curve and again through _preampLin, so it is applied
-        // twice in the bin gains.
-        double total = _preampDb;
+        // Preamp is not included in the designed curve; it is applied once through _preampLin.
+        double total = 0.0;
         for (int i = 0; i < 20; i++)
         {
             double fc = GraphicEq.BandFrequencies[i];
