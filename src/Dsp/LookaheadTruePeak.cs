@@ -115,9 +115,9 @@ public sealed class LookaheadTruePeak
                 read += nd;
             int br = read * channels;
 
-            // Until the ring has filled once, the oldest slot holds no real audio, so the current
-            // sample is passed through undelayed.
-            if (_filled >= nd)
+            // Until the ring has filled once, the oldest slot holds no real audio, so silence is
+            // output to keep the stream at a constant delay of nd - 1 frames.
+            if (_filled >= nd - 1)
             {
                 for (int c = 0; c < channels; c++)
                     interleaved[n * channels + c] = _delay[br + c] * _gr;
@@ -125,7 +125,7 @@ public sealed class LookaheadTruePeak
             else
             {
                 for (int c = 0; c < channels; c++)
-                    interleaved[n * channels + c] = interleaved[n * channels + c] * _gr;
+                    interleaved[n * channels + c] = 0f;
             }
 
             _write++;
