@@ -43,9 +43,9 @@ public static class ProAudioPipeline
             // Sliding window of four samples for one channel; the interpolation points fall
             // between p1 and p2.
             float p0 = interleaved[c];
-            float p1 = frames > 1 ? interleaved[channels + c] : p0;
-            float p2 = frames > 2 ? interleaved[2 * channels + c] : p1;
-            float p3 = frames > 3 ? interleaved[3 * channels + c] : p2;
+            float p1 = p0;
+            float p2 = p0;
+            float p3 = interleaved[channels + c];
 
             for (int n = 0; n < frames; n++)
             {
@@ -57,10 +57,10 @@ public static class ProAudioPipeline
                 p1 = p2;
                 p2 = p3;
                 // At the end of the buffer the last sample is repeated to supply p3.
-                p3 = (n + 3 < frames) ? interleaved[(n + 3) * channels + c] : p2;
+                p3 = (n + 2 < frames) ? interleaved[(n + 2) * channels + c] : p2;
 
                 // 4x interpolation points between p1 and p2.
-                for (int k = 1; k <= 3; k++)
+                for (int k = 1; k <= 3 && n + 1 < frames; k++)
                 {
                     float t = k * 0.25f;
                     float tt = t * t;
