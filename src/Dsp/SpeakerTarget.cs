@@ -27,7 +27,7 @@ public sealed class SpeakerTarget
                 // profile so the switch always has a curve to apply.
                 if (string.IsNullOrEmpty(_profileId) || _profileId == "off")
                     SetProfile("bw-707-s2");
-                else
+                else if (!_profileId.StartsWith("user:", StringComparison.Ordinal))
                     SetProfile(_profileId);
                 // Forced on after SetProfile, because SetProfile copies the old _enabled state and
                 // "off" clears _enabled back to false.
