@@ -5,8 +5,8 @@ namespace IxvoTo.Core.Dsp;
 public sealed partial class SpectralBalanceAnalyzer
 {
     /// <summary>
-    /// Real-time constant of the slow power average taken over the fast band energies, so one
-    /// block's instant (a 31.5 Hz band swings within a 60-sample window) does not move the result.
+    /// Real-time constant of the slow power average taken over the band energies, so one block
+    /// does not move the result.
     /// </summary>
     private const double SlowTauSec = 1.5;
 

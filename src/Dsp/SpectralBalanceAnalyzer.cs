@@ -33,7 +33,7 @@ public sealed partial class SpectralBalanceAnalyzer
     private double[] _suggestDb = new double[BandCount];
 
     /// <summary>
-    /// Overwritten in Configure; about 0.0165 for a 60-sample time constant (1 - e^(-1/60)).
+    /// Overwritten in Configure from a time constant of about 0.3 s of audio (1 - e^(-1/tauSamples)).
     /// </summary>
     private double _emaCoef = 0.02;
     private float _score = 50f;
@@ -66,7 +66,7 @@ public sealed partial class SpectralBalanceAnalyzer
 
         _rate = sampleRate;
         _ch = channels;
-        const double tauSamples = 60.0;
+        double tauSamples = sampleRate * 0.3;
         _emaCoef = 1.0 - Math.Exp(-1.0 / tauSamples);
 
         _bp = new BiquadCoeffs[BandCount];
