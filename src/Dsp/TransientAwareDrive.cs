@@ -62,14 +62,14 @@ public sealed class TransientAwareDrive
         float rms = MathF.Sqrt((float)(sumSq / Math.Max(1, frames * _channels)));
 
         // Attack: 3 ms or under — catches the single fastest impulse
-        float atkCoef = 1f - MathF.Exp(-1f / (0.003f * _sampleRate));
+        float atkCoef = 1f - MathF.Exp(-frames / (0.003f * _sampleRate));
         // Release: hold the gap-reduction for ~80 ms — spans a short transient hold
-        float relCoef = 1f - MathF.Exp(-1f / (0.080f * _sampleRate));
+        float relCoef = 1f - MathF.Exp(-frames / (0.080f * _sampleRate));
 
         if (peak > _envFast) _envFast += (peak - _envFast) * atkCoef;
         else _envFast += (peak - _envFast) * relCoef;
 
-        _envSlow += (peak - _envSlow) * (1f - MathF.Exp(-1f / (0.200f * _sampleRate)));
+        _envSlow += (peak - _envSlow) * (1f - MathF.Exp(-frames / (0.200f * _sampleRate)));
 
         // Crest factor: how much the peak stands above the body
         float crest = _envFast - _envSlow * 1.05f;
