@@ -502,6 +502,8 @@ public sealed partial class TubeColorEngine
                 _ampSpeaker = am;
             else if ((_ampPassive?.SpeakerLoad ?? 0f) > 0.05f)
                 _ampSpeaker = AmpSpeakerModel.Default8Ohm2Way;
+            else
+                _ampSpeaker = null;
             return;
         }
 
