@@ -241,8 +241,8 @@ public sealed class TubeHalfBandOs
         {
             hist[w] = input[n];
 
-            int half = mid / 2;
-            // The even output is the input delayed by mid/2 = 7 samples. Adding cap*8 keeps the
+            int half = (mid + 1) / 2;
+            // The even output is the input delayed by (mid+1)/2 = 8 samples. Adding cap*8 keeps the
             // modulo operand non-negative.
             int evenIdx = (w - half + cap * 8) % cap;
             output[n * 2] = hist[evenIdx];
@@ -254,7 +254,7 @@ public sealed class TubeHalfBandOs
                 var (k, hk) = nz[t];
                 // This maps tap k to the input-rate index m/2. Taps that land on odd
                 // (zero-stuffed) positions contribute nothing and are skipped.
-                int m = (2 * n + 1) - (k - mid);
+                int m = (2 * n) - k;
                 if ((m & 1) != 0)
                     continue;
                 int i = m >> 1;
@@ -301,7 +301,7 @@ public sealed class TubeHalfBandOs
                 for (int t = 0; t < nz.Length; t++)
                 {
                     var (nkRaw, hk) = nz[t];
-                    int m = n - (nkRaw - mid);
+                    int m = n - nkRaw;
                     int ni = n - m;
                     if ((uint)ni >= (uint)cap)
                         continue;
