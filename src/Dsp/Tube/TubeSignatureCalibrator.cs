@@ -806,6 +806,7 @@ public static class TubeSignatureCalibrator
         double sr = 48000.0;
         int N = (int)(sr * nCycles / 1000.0);
         N = Math.Clamp(N, 512, 4096);
+        N -= N % (int)(sr / ToneHz);
 
         double sumC1 = 0, sumS1 = 0, sumC2 = 0, sumS2 = 0, sumC3 = 0, sumS3 = 0, sumC4 = 0, sumS4 = 0;
         double sumY2 = 0;
@@ -858,6 +859,7 @@ public static class TubeSignatureCalibrator
         double sr = 48000.0;
         int N = (int)(sr * nCycles / 1000.0);
         N = Math.Clamp(N, 512, 4096);
+        N -= N % (int)(sr / ToneHz);
 
         var warm = default(KorenPlateState);
         warm.EnsureInit(in p);
@@ -1002,12 +1004,13 @@ public static class TubeSignatureCalibrator
         {
             float dry = ampEach * (MathF.Sin((float)(w1 * n)) + MathF.Sin((float)(w2 * n)));
             float wet = st.Process(dry, in kp, 1f, 1f, 1f, -1f, 0f, 0f) + ResidualHarmonics(dry, in profile, 1f, evenG, oddG, h4G);
-            c1 += wet * Math.Cos(w1 * n);
-            s1 += wet * Math.Sin(w1 * n);
-            c2 += wet * Math.Cos(w2 * n);
-            s2 += wet * Math.Sin(w2 * n);
-            c3 += wet * Math.Cos(wd * n);
-            s3 += wet * Math.Sin(wd * n);
+            double wh = wet * (0.5 - 0.5 * Math.Cos(2.0 * Math.PI * n / N));
+            c1 += wh * Math.Cos(w1 * n);
+            s1 += wh * Math.Sin(w1 * n);
+            c2 += wh * Math.Cos(w2 * n);
+            s2 += wh * Math.Sin(w2 * n);
+            c3 += wh * Math.Cos(wd * n);
+            s3 += wh * Math.Sin(wd * n);
         }
 
         double m1 = Math.Sqrt(c1 * c1 + s1 * s1) / (N * 0.5);
