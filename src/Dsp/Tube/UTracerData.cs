@@ -258,17 +258,17 @@ public static class UTracerData
         for (int i = 0; i < cols.Length; i++)
         {
             string h = cols[i].ToLowerInvariant().Replace(" ", "").Replace("(", "").Replace(")", "");
-            if (h is "va" or "vp" or "anode" or "plate" or "va(v)" or "vp(v)" or "vav")
+            if (h is "va" or "vp" or "anode" or "plate" or "va(v)" or "vp(v)" or "vav" or "vpv")
                 iVa = i;
             else if (h is "vg" or "grid" or "vg(v)" or "vgv")
                 iVg = i;
-            else if (h is "ia" or "ip" or "ia(ma)" or "ip(ma)" or "iama" or "anodecurrent" or "platecurrent")
+            else if (h is "ia" or "ip" or "ia(ma)" or "ip(ma)" or "iama" or "ipma" or "anodecurrent" or "platecurrent")
                 iIa = i;
             else if (h is "is" or "is(ma)" or "isma" or "screen" or "ig2")
                 iIs = i;
             else if (h is "vs" or "vg2" or "vs(v)" or "vsv")
                 iVs = i;
-            else if (h is "vf" or "vh" or "filament" or "heater" or "vf(v)")
+            else if (h is "vf" or "vh" or "filament" or "heater" or "vf(v)" or "vfv" or "vhv")
                 iVf = i;
         }
         // If any of Ia, Va or Vg is unmapped, all indices are reset to the default positional
