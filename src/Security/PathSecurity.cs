@@ -168,6 +168,15 @@ public static class PathSecurity
                     if (attempt > 0)
                         Thread.Sleep(80 * attempt);
 
+                    try
+                    {
+                        var attrs = File.GetAttributes(full);
+                        if (attrs.HasFlag(FileAttributes.Device) ||
+                            (attrs.HasFlag(FileAttributes.ReparsePoint) && IsDangerousReparse(full)))
+                            return null;
+                    }
+                    catch { }
+
                     using var fs = OpenMediaReadStream(full, network, preferSequential: false);
                     long len = 0;
                     try { len = fs.Length; } catch { len = 0; }
