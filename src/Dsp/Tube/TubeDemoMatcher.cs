@@ -460,6 +460,8 @@ public static class TubeDemoMatcher
         {
             string id = Encoding.ASCII.GetString(br.ReadBytes(4));
             int size = br.ReadInt32();
+            if (size < 0)
+                throw new InvalidDataException("Bad chunk size: " + path);
             long next = fs.Position + size;
             if (id == "fmt ")
             {
