@@ -207,31 +207,58 @@ public class DecoderTests
     public void Flac32BitVerbatimNegativesKeepTheirValue()
     {
         int[] samples = Enumerable.Repeat(new[] { -1, -123_456_789, int.MinValue + 1, 5, int.MaxValue, -40_000 }, 3).SelectMany(x => x).ToArray();
-        var path = Path.Combine(TestAudio.TempDir(), "s32.flac");
-        using (var bw = new BinaryWriter(File.Create(path)))
+        var path = WriteVerbatimFlac("s32.flac", samples.Length, 32, knownLength: true, bw =>
         {
-            int n = samples.Length;
-            bw.Write("fLaC"u8);
-            bw.Write(new byte[] { 0x80, 0, 0, 34 }); // last block, STREAMINFO, 34 bytes
-            var si = new byte[34];
-            BinaryPrimitives.WriteUInt16BigEndian(si, (ushort)n);
-            BinaryPrimitives.WriteUInt16BigEndian(si.AsSpan(2), (ushort)n);
-            // 20-bit rate 8000, 3-bit channels-1 = 0, 5-bit bps-1 = 31, 36-bit total n.
-            si[10] = 8000 >> 12; si[11] = (8000 >> 4) & 0xFF; si[12] = (byte)(((8000 & 0xF) << 4) | (0 << 1) | (31 >> 4));
-            si[13] = (byte)((31 & 0xF) << 4);
-            BinaryPrimitives.WriteUInt32BigEndian(si.AsSpan(14), (uint)n);
-            bw.Write(si);
-            // Frame: sync, 8-bit block size code / 8 kHz, mono with bits from STREAMINFO, frame 0,
-            // block size - 1, CRC-8 (unchecked), then a VERBATIM subframe and the CRC-16.
-            bw.Write(new byte[] { 0xFF, 0xF8, 0x64, 0x00, 0x00, (byte)(n - 1), 0x00, 0x02 });
             foreach (var s in samples) { var b = new byte[4]; BinaryPrimitives.WriteInt32BigEndian(b, s); bw.Write(b); }
-            bw.Write(new byte[2]);
-        }
+        });
 
         var r = JalsafenPcmDecoder.TryDecodeLosslessInteger(path);
 
         Assert.True(r != null, JalsafenPcmDecoder.LastError);
         Assert.Equal(32, r!.BitsPerSample);
         Assert.Equal(samples, Enumerable.Range(0, samples.Length).Select(i => BitConverter.ToInt32(r.Interleaved, i * 4)));
+    }
+
+    [Fact]
+    public void Flac8BitOfUnknownLengthDecodesAtFullScale()
+    {
+        sbyte[] samples = Enumerable.Repeat(new sbyte[] { -1, 100, sbyte.MinValue, 5, sbyte.MaxValue, -40 }, 3).SelectMany(x => x).ToArray();
+        var path = WriteVerbatimFlac("s8.flac", samples.Length, 8, knownLength: false, bw =>
+        {
+            foreach (var s in samples) bw.Write(s);
+        });
+
+        var r = JalsafenPcmDecoder.TryDecodeLosslessInteger(path);
+
+        Assert.True(r != null, JalsafenPcmDecoder.LastError);
+        Assert.Equal(16, r!.BitsPerSample);
+        Assert.Equal(samples.Select(s => s << 8), Enumerable.Range(0, samples.Length).Select(i => (int)BitConverter.ToInt16(r.Interleaved, i * 2)));
+    }
+
+    /// <summary>
+    /// Mono 8 kHz FLAC of one frame with a VERBATIM subframe of n samples at the given bit depth,
+    /// which writeSamples writes; without knownLength the STREAMINFO total stays 0 (unknown).
+    /// </summary>
+    private static string WriteVerbatimFlac(string name, int n, int bits, bool knownLength, Action<BinaryWriter> writeSamples)
+    {
+        var path = Path.Combine(TestAudio.TempDir(), name);
+        using var bw = new BinaryWriter(File.Create(path));
+        bw.Write("fLaC"u8);
+        bw.Write(new byte[] { 0x80, 0, 0, 34 }); // last block, STREAMINFO, 34 bytes
+        var si = new byte[34];
+        BinaryPrimitives.WriteUInt16BigEndian(si, (ushort)n);
+        BinaryPrimitives.WriteUInt16BigEndian(si.AsSpan(2), (ushort)n);
+        // 20-bit rate 8000, 3-bit channels-1 = 0, 5-bit bps-1, 36-bit total n.
+        si[10] = 8000 >> 12; si[11] = (8000 >> 4) & 0xFF; si[12] = (byte)(((8000 & 0xF) << 4) | ((bits - 1) >> 4));
+        si[13] = (byte)(((bits - 1) & 0xF) << 4);
+        if (knownLength)
+            BinaryPrimitives.WriteUInt32BigEndian(si.AsSpan(14), (uint)n);
+        bw.Write(si);
+        // Frame: sync, 8-bit block size code / 8 kHz, mono with bits from STREAMINFO, frame 0,
+        // block size - 1, CRC-8 (unchecked), then a VERBATIM subframe and the CRC-16.
+        bw.Write(new byte[] { 0xFF, 0xF8, 0x64, 0x00, 0x00, (byte)(n - 1), 0x00, 0x02 });
+        writeSamples(bw);
+        bw.Write(new byte[2]);
+        return path;
     }
 }

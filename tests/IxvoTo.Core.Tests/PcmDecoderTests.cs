@@ -21,4 +21,29 @@ public class PcmDecoderTests
         for (int i = 0; i < src.Length; i += 97)
             Assert.Equal(src[i], BitConverter.ToInt16(r.Interleaved, i * 2) / 32767f, 3);
     }
+
+    [Fact]
+    public void FloatRf64DecodesOnTheFloatPath()
+    {
+        var src = TestAudio.Sine(44_100, 2, 0.5, 441);
+        var path = Path.Combine(TestAudio.TempDir(), "tone.rf64");
+        using (var bw = new BinaryWriter(File.Create(path)))
+        {
+            int dataLen = src.Length * 4;
+            bw.Write("RF64"u8); bw.Write(-1); bw.Write("WAVE"u8);
+            // ds64: RIFF size, data size, sample count, empty table.
+            bw.Write("ds64"u8); bw.Write(28); bw.Write(72L + dataLen); bw.Write((long)dataLen); bw.Write((long)src.Length / 2); bw.Write(0);
+            bw.Write("fmt "u8); bw.Write(16); bw.Write((short)3); bw.Write((short)2);
+            bw.Write(44_100); bw.Write(44_100 * 8); bw.Write((short)8); bw.Write((short)32);
+            bw.Write("data"u8); bw.Write(-1);
+            foreach (var f in src) bw.Write(f);
+        }
+
+        // The integer path passes float files on, as the engine's open does.
+        var r = JalsafenPcmDecoder.TryDecodeLosslessInteger(path) ?? JalsafenPcmDecoder.TryDecodeFloat32(path);
+
+        Assert.True(r != null, JalsafenPcmDecoder.LastError);
+        Assert.True(r!.IsFloat32);
+        Assert.Equal(src, Enumerable.Range(0, src.Length).Select(i => BitConverter.ToSingle(r.Interleaved, i * 4)));
+    }
 }

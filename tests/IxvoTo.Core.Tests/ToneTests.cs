@@ -68,4 +68,16 @@ public class ToneTests
         Assert.Contains("tube off", blocks[3]);
         Assert.Contains("lossy: off", blocks[3]);
     }
+
+    [Fact]
+    public void SevenOneFoldKeepsTheBackChannels()
+    {
+        // Channel c plays 100 * (c + 1) Hz, so the back pair Lb, Rb plays 700 and 800 Hz.
+        var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "71.wav"), TestAudio.Sine(44_100, 8, 1.0, 100, 0.1), 44_100, 8);
+        var (raw, verifier) = TestAudio.PlayCaptured(wav);
+
+        var left = TestAudio.ReadChannel0(raw, verifier, 2);
+        // Lb folds in at -3 dB, as Ls (500 Hz) does.
+        Assert.InRange(TestAudio.ToneLevel(left, 44_100, 700) / TestAudio.ToneLevel(left, 44_100, 500), 0.9, 1.1);
+    }
 }
