@@ -56,15 +56,11 @@ public static class JalsafenPresenceContinuity
             }
 
             mid /= channels;
-            // Only every other frame is measured, which halves the cost; the band-pass state also
-            // advances only on those frames.
-            if ((i & 1) == 0)
-            {
-                float bpx = bp.Process(in coeff, mid);
-                accWet += (double)bpx * bpx;
-                accMain += (double)mid * mid;
-                n++;
-            }
+            // Every frame is measured, so the band-pass runs at the rate it was designed for.
+            float bpx = bp.Process(in coeff, mid);
+            accWet += (double)bpx * bpx;
+            accMain += (double)mid * mid;
+            n++;
         }
 
         if (n < 8)
