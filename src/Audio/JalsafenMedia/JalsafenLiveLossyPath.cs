@@ -377,16 +377,11 @@ public sealed class JalsafenLiveLossyPath
             }
             mid /= ch;
 
-            // Band statistics use every other frame, which halves the analysis cost. The analysis
-            // filter therefore runs at half the sample rate, so its response is not the one
-            // designed for _rate.
-            if ((n & 1) == 0)
-            {
-                float band = _presAn.Process(_presBp, mid);
-                sumMid2 += (double)band * band;
-                sumBody2 += (double)mid * mid;
-                cnt++;
-            }
+            // Band statistics use every frame, so the analysis filter runs at _rate as designed.
+            float band = _presAn.Process(_presBp, mid);
+            sumMid2 += (double)band * band;
+            sumBody2 += (double)mid * mid;
+            cnt++;
         }
 
         if (cnt > 0)
@@ -439,8 +434,8 @@ public sealed class JalsafenLiveLossyPath
 
         float peakGlobal = 0f;
         double sumMid2 = 0, sumHi2 = 0; long cnt = 0;
-        // The spectral analysis is refreshed only on every second call, and then only on even
-        // frames within that block.
+        // The spectral analysis is refreshed only on every second call, on every frame of that
+        // block so the analysis filters run at the rate they were designed for.
         bool analyze = (++_scAnalyzeTick & 1) == 0;
         for (int n = 0; n < frames; n++)
         {
@@ -454,7 +449,7 @@ public sealed class JalsafenLiveLossyPath
                 if (ax > peakGlobal) peakGlobal = ax;
             }
             mid /= ch;
-            if (analyze && (n & 1) == 0)
+            if (analyze)
             {
                 float m = _anMid.Process(_bpMid, mid);
                 m = _anMidLp.Process(_lpMid, m);
@@ -475,11 +470,11 @@ public sealed class JalsafenLiveLossyPath
         float midE = Math.Max(_midEma, 1e-5f);
         float hf = _highEma;
 
-        // The envelopes update once per block from the block peak, so the coefficients built per
-        // sample are scaled up by 4 and 2 here. The effective timing still depends on block size.
-        if (peakGlobal > _bodyFast) _bodyFast += (peakGlobal - _bodyFast) * _bodyAtk * 4f;
-        else _bodyFast += (peakGlobal - _bodyFast) * _bodyRel * 2f;
-        _bodySlow += (peakGlobal - _bodySlow) * _bodySlowCoef * 2f;
+        // The envelopes update once per block from the block peak, so the per-sample coefficients
+        // are raised to the block length and the timing does not depend on block size.
+        if (peakGlobal > _bodyFast) _bodyFast += (peakGlobal - _bodyFast) * (1f - MathF.Pow(1f - _bodyAtk, frames));
+        else _bodyFast += (peakGlobal - _bodyFast) * (1f - MathF.Pow(1f - _bodyRel, frames));
+        _bodySlow += (peakGlobal - _bodySlow) * (1f - MathF.Pow(1f - _bodySlowCoef, frames));
 
         if (peakGlobal > _bodyPeakHold) _bodyPeakHold = peakGlobal;
         else _bodyPeakHold *= 0.992f;
