@@ -28,6 +28,9 @@ public sealed class JalsafenMaskAwareContinuity
     private float _bodyRel;
     private float _bodySlowCoef;
     private float _temporalBoost = 1f;
+    // Set by Analyze: its one call takes every estimate from the buffer instead of a step from
+    // the defaults.
+    private bool _oneShot;
     public float LastGritRisk { get; private set; }
     public float LastTemporalBoost => _temporalBoost;
 
@@ -127,7 +130,7 @@ public sealed class JalsafenMaskAwareContinuity
         {
             float rms = (float)Math.Sqrt(sumSq[b] / blocks);
             // Per-call smoothing of band RMS; the 0.18 step depends on call cadence, not time.
-            _ema[b] += (rms - _ema[b]) * 0.18f;
+            _ema[b] += (rms - _ema[b]) * (_oneShot ? 1f : 0.18f);
         }
         if (peakBlock > _bodyFast)
             _bodyFast += (peakBlock - _bodyFast) * (1f - MathF.Pow(1f - _bodyAtk, frames));
@@ -143,13 +146,13 @@ public sealed class JalsafenMaskAwareContinuity
             boostTarget = 1.16f;
         else if (decay)
             boostTarget = 0.92f;
-        _temporalBoost += (boostTarget - _temporalBoost) * (transient ? 0.15f : 0.08f);
+        _temporalBoost += (boostTarget - _temporalBoost) * (_oneShot ? 1f : transient ? 0.15f : 0.08f);
         float rawScale = ComputeScaleFromEma();
         rawScale *= _temporalBoost;
         // Clamped to WetFloor..1.25 before slewing, so LastScale stays in that range; falling
         // moves faster (0.12) than rising (0.08).
         rawScale = Math.Clamp(rawScale, WetFloor, 1.25f);
-        float slew = rawScale < _scaleEma ? 0.12f : 0.08f;
+        float slew = _oneShot ? 1f : rawScale < _scaleEma ? 0.12f : 0.08f;
         _scaleEma += (rawScale - _scaleEma) * slew;
         LastScale = _scaleEma;
         ReportLabel = $"MAC · scale {LastScale:0%} · T={_temporalBoost:0%} · grit {LastGritRisk:0%}";
@@ -168,11 +171,9 @@ public sealed class JalsafenMaskAwareContinuity
 
     public static Result Analyze(ReadOnlySpan<float> interleaved, int channels, int sampleRate)
     {
-        var mac = new JalsafenMaskAwareContinuity();
+        var mac = new JalsafenMaskAwareContinuity { _oneShot = true };
         mac.Configure(sampleRate);
         float s = mac.Process(interleaved, channels);
-        // Second pass to settle EMA
-        s = mac.Process(interleaved, channels);
         return new Result { Scale = s, GritRisk = mac.LastGritRisk, Note = mac.ReportLabel };
     }
 
