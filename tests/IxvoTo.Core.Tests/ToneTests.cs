@@ -44,6 +44,19 @@ public class ToneTests
     }
 
     [Fact]
+    public void LiveLossyPathRunsA16kHzStream()
+    {
+        // As OpenLiveStream arms it for a 16 kHz MP3 radio stream, then one block of the feed.
+        var live = new IxvoTo.Core.Audio.JalsafenMedia.JalsafenLiveLossyPath();
+        live.Configure(16_000, 2, 64, "mp3");
+        var block = TestAudio.Sine(16_000, 2, 0.5, 440);
+        live.Process(block);
+
+        Assert.StartsWith("LIVE · mp3 64k", live.ReportLabel);
+        Assert.True(TestAudio.ToneLevel(block.Where((_, i) => i % 2 == 0).ToArray(), 16_000, 440) > 0.4);
+    }
+
+    [Fact]
     public void EachProfileSetsWhatItsStatusLineSays()
     {
         var output = PlayerTests.RunPlayer(PlayerTests.NewHome(),
