@@ -32,6 +32,37 @@ public class ToneTests
     }
 
     [Fact]
+    public void LinearPhaseEqAppliesThePreampOnce()
+    {
+        var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "t.wav"), TestAudio.Sine(44_100, 2, 1.0, 1000, 0.25), 44_100, 2);
+        double Level(bool linear)
+        {
+            var (raw, verifier) = TestAudio.PlayCaptured(wav, e => { e.EqLinearPhase = linear; e.Equalizer.Enabled = true; e.Equalizer.PreampDb = -6; });
+            var s = TestAudio.ReadChannel0(raw, verifier, 2);
+            return TestAudio.ToneLevel(s[(s.Length / 2)..], 44_100, 1000);
+        }
+
+        Assert.InRange(20 * Math.Log10(Level(true) / Level(false)), -1.0, 1.0);
+    }
+
+    [Fact]
+    public void LinearPhaseEqTurnedBackOnPlaysNoOldAudio()
+    {
+        // Half a second of tone, then silence; the EQ is off from 0.3 s to 1 s.
+        var s = new float[44_100 * 2 * 2];
+        Array.Copy(TestAudio.Sine(44_100, 2, 0.5, 1000, 0.25), s, 44_100);
+        var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "t.wav"), s, 44_100, 2);
+        var (raw, verifier) = TestAudio.PlayCaptured(wav, e =>
+        {
+            e.EqLinearPhase = true; e.Equalizer.Enabled = true; e.Equalizer.SetGainDb(10, 3);
+            e.Tick += () => e.Equalizer.Enabled = e.Position.TotalSeconds is <= 0.3 or >= 1.0;
+        });
+        var played = TestAudio.ReadChannel0(raw, verifier, 2);
+
+        Assert.True(played[(int)(0.6 * 44_100)..].Max(Math.Abs) < 0.01, "the tone from before the EQ was turned off plays again");
+    }
+
+    [Fact]
     public void SrcRefLinPlays44kAtAHigherDeviceRate()
     {
         var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "t.wav"), TestAudio.Sine(44_100, 2, 1.0, 1000), 44_100, 2);
