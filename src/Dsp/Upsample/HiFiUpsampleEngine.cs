@@ -102,7 +102,7 @@ public static class HiFiUpsampleEngine
     }
 
     /// <summary>Places the first minimum-phase tap at the centre index, so centred indexing applies it without lead.</summary>
-    private static double[] AlignMinimumPhase(double[] h)
+    internal static double[] AlignMinimumPhase(double[] h)
     {
         var padded = new double[h.Length * 2 - 1];
         Array.Copy(h, 0, padded, h.Length - 1, h.Length);
