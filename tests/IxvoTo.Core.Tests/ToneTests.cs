@@ -88,6 +88,25 @@ public class ToneTests
     }
 
     [Fact]
+    public void LookaheadTruePeakDelaysTheStreamWithoutRepeatingIt()
+    {
+        // Called the way DirectAudioEngine does: Configure and Process per block.
+        var tp = new IxvoTo.Core.Dsp.LookaheadTruePeak { Enabled = true };
+        var x = new float[4096];
+        for (int i = 0; i < x.Length; i++) x[i] = (i + 1) * 1e-4f;
+        var y = (float[])x.Clone();
+        for (int o = 0; o < y.Length; o += 512)
+        {
+            tp.Configure(48_000, 1, 4.0f);
+            tp.Process(y.AsSpan(o, 512));
+        }
+        int d = Array.IndexOf(y, x[0]);
+        Assert.InRange(d, 1, 200);
+        for (int i = 0; i < d; i++) Assert.Equal(0f, y[i]);
+        for (int i = d; i < y.Length; i++) Assert.Equal(x[i - d], y[i]);
+    }
+
+    [Fact]
     public void EachProfileSetsWhatItsStatusLineSays()
     {
         var output = PlayerTests.RunPlayer(PlayerTests.NewHome(),

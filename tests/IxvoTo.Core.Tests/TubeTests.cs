@@ -78,6 +78,24 @@ public class TubeTests
     }
 
     [Fact]
+    public void HalfBandOversamplingRoundTripKeepsTheTone()
+    {
+        // The engine's default 4x: up, then down again, block by block.
+        var os = new TubeHalfBandOs(1, 4);
+        var x = TestAudio.Sine(Rate, 1, 0.5, 1000, 0.5);
+        var y = new float[x.Length];
+        var up = new float[1000 * 4];
+        for (int o = 0; o < x.Length; o += 1000)
+        {
+            os.UpsampleMono(x.AsSpan(o, 1000), up, 0);
+            os.DownsampleMono(up, y.AsSpan(o, 1000), 0);
+        }
+        var tail = y.AsSpan(Rate / 4).ToArray();
+        Assert.InRange(TestAudio.ToneLevel(tail, Rate, 1000), 0.49, 0.51);
+        Assert.InRange(TestAudio.ToneLevel(tail, Rate, 2000), 0, 0.0005);
+    }
+
+    [Fact]
     public void EveryAmpAndBottleProcessesFiniteAudio()
     {
         var stage = new TubeStage();
