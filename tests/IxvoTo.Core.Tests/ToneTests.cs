@@ -32,6 +32,37 @@ public class ToneTests
     }
 
     [Fact]
+    public void LinearPhaseEqAppliesThePreampOnce()
+    {
+        var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "t.wav"), TestAudio.Sine(44_100, 2, 1.0, 1000, 0.25), 44_100, 2);
+        double Level(bool linear)
+        {
+            var (raw, verifier) = TestAudio.PlayCaptured(wav, e => { e.EqLinearPhase = linear; e.Equalizer.Enabled = true; e.Equalizer.PreampDb = -6; });
+            var s = TestAudio.ReadChannel0(raw, verifier, 2);
+            return TestAudio.ToneLevel(s[(s.Length / 2)..], 44_100, 1000);
+        }
+
+        Assert.InRange(20 * Math.Log10(Level(true) / Level(false)), -1.0, 1.0);
+    }
+
+    [Fact]
+    public void LinearPhaseEqTurnedBackOnPlaysNoOldAudio()
+    {
+        // Half a second of tone, then silence; the EQ is off from 0.3 s to 1 s.
+        var s = new float[44_100 * 2 * 2];
+        Array.Copy(TestAudio.Sine(44_100, 2, 0.5, 1000, 0.25), s, 44_100);
+        var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "t.wav"), s, 44_100, 2);
+        var (raw, verifier) = TestAudio.PlayCaptured(wav, e =>
+        {
+            e.EqLinearPhase = true; e.Equalizer.Enabled = true; e.Equalizer.SetGainDb(10, 3);
+            e.Tick += () => e.Equalizer.Enabled = e.Position.TotalSeconds is <= 0.3 or >= 1.0;
+        });
+        var played = TestAudio.ReadChannel0(raw, verifier, 2);
+
+        Assert.True(played[(int)(0.6 * 44_100)..].Max(Math.Abs) < 0.01, "the tone from before the EQ was turned off plays again");
+    }
+
+    [Fact]
     public void SrcRefLinPlays44kAtAHigherDeviceRate()
     {
         var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "t.wav"), TestAudio.Sine(44_100, 2, 1.0, 1000), 44_100, 2);
@@ -41,6 +72,38 @@ public class ToneTests
         Assert.True(rate > 44_100, verifier);
         var s = TestAudio.ReadChannel0(raw, verifier, 2);
         Assert.True(TestAudio.ToneLevel(s, rate, 1000) > 0.3, $"the 1 kHz tone keeps its pitch at the new rate: {TestAudio.ToneLevel(s, rate, 1000)} · {s.Length} frames · {verifier}");
+    }
+
+    [Fact]
+    public void LiveLossyPathRunsA16kHzStream()
+    {
+        // As OpenLiveStream arms it for a 16 kHz MP3 radio stream, then one block of the feed.
+        var live = new IxvoTo.Core.Audio.JalsafenMedia.JalsafenLiveLossyPath();
+        live.Configure(16_000, 2, 64, "mp3");
+        var block = TestAudio.Sine(16_000, 2, 0.5, 440);
+        live.Process(block);
+
+        Assert.StartsWith("LIVE · mp3 64k", live.ReportLabel);
+        Assert.True(TestAudio.ToneLevel(block.Where((_, i) => i % 2 == 0).ToArray(), 16_000, 440) > 0.4);
+    }
+
+    [Fact]
+    public void LookaheadTruePeakDelaysTheStreamWithoutRepeatingIt()
+    {
+        // Called the way DirectAudioEngine does: Configure and Process per block.
+        var tp = new IxvoTo.Core.Dsp.LookaheadTruePeak { Enabled = true };
+        var x = new float[4096];
+        for (int i = 0; i < x.Length; i++) x[i] = (i + 1) * 1e-4f;
+        var y = (float[])x.Clone();
+        for (int o = 0; o < y.Length; o += 512)
+        {
+            tp.Configure(48_000, 1, 4.0f);
+            tp.Process(y.AsSpan(o, 512));
+        }
+        int d = Array.IndexOf(y, x[0]);
+        Assert.InRange(d, 1, 200);
+        for (int i = 0; i < d; i++) Assert.Equal(0f, y[i]);
+        for (int i = d; i < y.Length; i++) Assert.Equal(x[i - d], y[i]);
     }
 
     [Fact]
@@ -67,5 +130,17 @@ public class ToneTests
         Assert.StartsWith("Lean", blocks[3]);
         Assert.Contains("tube off", blocks[3]);
         Assert.Contains("lossy: off", blocks[3]);
+    }
+
+    [Fact]
+    public void SevenOneFoldKeepsTheBackChannels()
+    {
+        // Channel c plays 100 * (c + 1) Hz, so the back pair Lb, Rb plays 700 and 800 Hz.
+        var wav = TestAudio.WriteWav(Path.Combine(TestAudio.TempDir(), "71.wav"), TestAudio.Sine(44_100, 8, 1.0, 100, 0.1), 44_100, 8);
+        var (raw, verifier) = TestAudio.PlayCaptured(wav);
+
+        var left = TestAudio.ReadChannel0(raw, verifier, 2);
+        // Lb folds in at -3 dB, as Ls (500 Hz) does.
+        Assert.InRange(TestAudio.ToneLevel(left, 44_100, 700) / TestAudio.ToneLevel(left, 44_100, 500), 0.9, 1.1);
     }
 }

@@ -28,6 +28,9 @@ public sealed class JalsafenMaskAwareContinuity
     private float _bodyRel;
     private float _bodySlowCoef;
     private float _temporalBoost = 1f;
+    // Set by Analyze: its one call takes every estimate from the buffer instead of a step from
+    // the defaults.
+    private bool _oneShot;
     public float LastGritRisk { get; private set; }
     public float LastTemporalBoost => _temporalBoost;
 
@@ -98,9 +101,8 @@ public sealed class JalsafenMaskAwareContinuity
         // changes.
         if (frames < 8)
             return LastScale;
-        // Buffers over 512 frames are decimated by 2 for speed; the filters then run at half the
-        // configured rate, so band centres shift for those calls.
-        int stride = frames > 512 ? 2 : 1;
+        // Every frame is processed, so the filters always run at the configured rate.
+        int stride = 1;
         int blocks = 0;
         float peakBlock = 0f;
         Span<double> sumSq = stackalloc double[BandCount];
@@ -128,13 +130,13 @@ public sealed class JalsafenMaskAwareContinuity
         {
             float rms = (float)Math.Sqrt(sumSq[b] / blocks);
             // Per-call smoothing of band RMS; the 0.18 step depends on call cadence, not time.
-            _ema[b] += (rms - _ema[b]) * 0.18f;
+            _ema[b] += (rms - _ema[b]) * (_oneShot ? 1f : 0.18f);
         }
         if (peakBlock > _bodyFast)
-            _bodyFast += (peakBlock - _bodyFast) * _bodyAtk;
+            _bodyFast += (peakBlock - _bodyFast) * (1f - MathF.Pow(1f - _bodyAtk, frames));
         else
-            _bodyFast += (peakBlock - _bodyFast) * _bodyRel;
-        _bodySlow += (peakBlock - _bodySlow) * _bodySlowCoef;
+            _bodyFast += (peakBlock - _bodyFast) * (1f - MathF.Pow(1f - _bodyRel, frames));
+        _bodySlow += (peakBlock - _bodySlow) * (1f - MathF.Pow(1f - _bodySlowCoef, frames));
         // Fast above slow by 8% marks an attack, below by 8% a decay; between them the boost
         // relaxes toward 1.
         bool transient = _bodyFast > _bodySlow * 1.08f;
@@ -144,13 +146,13 @@ public sealed class JalsafenMaskAwareContinuity
             boostTarget = 1.16f;
         else if (decay)
             boostTarget = 0.92f;
-        _temporalBoost += (boostTarget - _temporalBoost) * (transient ? 0.15f : 0.08f);
+        _temporalBoost += (boostTarget - _temporalBoost) * (_oneShot ? 1f : transient ? 0.15f : 0.08f);
         float rawScale = ComputeScaleFromEma();
         rawScale *= _temporalBoost;
         // Clamped to WetFloor..1.25 before slewing, so LastScale stays in that range; falling
         // moves faster (0.12) than rising (0.08).
         rawScale = Math.Clamp(rawScale, WetFloor, 1.25f);
-        float slew = rawScale < _scaleEma ? 0.12f : 0.08f;
+        float slew = _oneShot ? 1f : rawScale < _scaleEma ? 0.12f : 0.08f;
         _scaleEma += (rawScale - _scaleEma) * slew;
         LastScale = _scaleEma;
         ReportLabel = $"MAC · scale {LastScale:0%} · T={_temporalBoost:0%} · grit {LastGritRisk:0%}";
@@ -169,11 +171,9 @@ public sealed class JalsafenMaskAwareContinuity
 
     public static Result Analyze(ReadOnlySpan<float> interleaved, int channels, int sampleRate)
     {
-        var mac = new JalsafenMaskAwareContinuity();
+        var mac = new JalsafenMaskAwareContinuity { _oneShot = true };
         mac.Configure(sampleRate);
         float s = mac.Process(interleaved, channels);
-        // Second pass to settle EMA
-        s = mac.Process(interleaved, channels);
         return new Result { Scale = s, GritRisk = mac.LastGritRisk, Note = mac.ReportLabel };
     }
 
