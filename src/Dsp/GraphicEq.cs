@@ -35,6 +35,10 @@ namespace IxvoTo.Core.Dsp
         /// requested.
         /// </summary>
         private const double RedesignStepDb = 0.06d;
+        /// <summary>
+        /// Gains and boosts below this many dB count as flat.
+        /// </summary>
+        private const double FlatThresholdDb = 0.02d;
 
         // 20 bands: 31.5Hz .. 16kHz
         public static readonly double[] BandFrequencies =
@@ -216,9 +220,8 @@ namespace IxvoTo.Core.Dsp
         public double EstimateTruePeakPadDb(double intersampleMarginDb = 0.65)
         {
             var cascadeBoost = EstimateCascadePeakBoostDb();
-            // The CrossfadeSec constant (0.02) is reused here as a dB threshold below which no pad
-            // is needed.
-            if (cascadeBoost <= CrossfadeSec)
+            // Boosts up to FlatThresholdDb (0.02 dB) need no pad.
+            if (cascadeBoost <= FlatThresholdDb)
             {
                 return 0d;
             }
@@ -257,7 +260,7 @@ namespace IxvoTo.Core.Dsp
                 {
                     var gainDb = gains[band];
                     // Bands under 0.02 dB are treated as flat and skipped.
-                    if (Math.Abs(gainDb) < CrossfadeSec)
+                    if (Math.Abs(gainDb) < FlatThresholdDb)
                     {
                         continue;
                     }
@@ -277,14 +280,14 @@ namespace IxvoTo.Core.Dsp
 
         public bool IsCutsOnlyOrFlat()
         {
-            if (_targetPreamp > CrossfadeSec)
+            if (_targetPreamp > FlatThresholdDb)
             {
                 return false;
             }
 
             for (var i = 0; i < BandCount; i++)
             {
-                if (_targetGains[i] > CrossfadeSec)
+                if (_targetGains[i] > FlatThresholdDb)
                 {
                     return false;
                 }
@@ -538,7 +541,7 @@ namespace IxvoTo.Core.Dsp
 
         private bool IsActiveSmooth()
         {
-            var th = CrossfadeSec;
+            var th = FlatThresholdDb;
             if (Math.Abs(_smoothPreamp) >= th)
             {
                 return true;
@@ -670,7 +673,7 @@ namespace IxvoTo.Core.Dsp
         private static BiquadCoeffs DesignBand(int index, double gainDb, int sampleRate)
         {
             // Near-zero gain is an exact passthrough.
-            if (Math.Abs(gainDb) < CrossfadeSec)
+            if (Math.Abs(gainDb) < FlatThresholdDb)
             {
                 return BiquadCoeffs.Identity;
             }
