@@ -44,10 +44,7 @@ public sealed class StudioDeEsser
     private float _amount = DefaultAmount;
     private float _lookaheadMs = DefaultLookaheadMs;
     private float _attackMs = DefaultAttackMs;
-    /// <summary>
-    /// Initialised from the literal 55, which equals DefaultReleaseMs.
-    /// </summary>
-    private float _releaseMs = 55f;
+    private float _releaseMs = DefaultReleaseMs;
     private double _kneeDb = DefaultKneeDb;
     private float _ratio = DefaultRatio;
     private float _relative = 0.82f; // dynamic vs absolute blend
@@ -254,7 +251,7 @@ public sealed class StudioDeEsser
         Ratio = DefaultRatio;
         AttackMs = DefaultAttackMs;
         ReleaseMs = DefaultReleaseMs;
-        KneeDb = 8.0;
+        KneeDb = DefaultKneeDb;
         LookaheadMs = DefaultLookaheadMs;
     }
 
@@ -303,7 +300,7 @@ public sealed class StudioDeEsser
         {
             // ---- sibilance-band peak detection (raw input) ----
             float detPeak = 0f;
-            float eqPeak = 0f;
+            float bodyPeak = 0f;
             int baseIn = n * ch;
             for (int c = 0; c < ch; c++)
             {
@@ -319,7 +316,7 @@ public sealed class StudioDeEsser
                 detPeak = Math.Max(detPeak, MathF.Abs(d));
 
                 float b = _bodyState[c].Process(in _bodyBp, x);
-                eqPeak = Math.Max(eqPeak, MathF.Abs(b));
+                bodyPeak = Math.Max(bodyPeak, MathF.Abs(b));
             }
 
             // stereo-linked dynamics use relative sibilance; absolute ceiling stays.
@@ -331,10 +328,10 @@ public sealed class StudioDeEsser
 
             // moderate body sidechain: settles on vocal/music, stays blind to sustained
             // static treble that would otherwise anchor "Relative" forever.
-            if (eqPeak > _bodyEnv)
-                _bodyEnv += (eqPeak - _bodyEnv) * 0.07f;
+            if (bodyPeak > _bodyEnv)
+                _bodyEnv += (bodyPeak - _bodyEnv) * 0.07f;
             else
-                _bodyEnv += (eqPeak - _bodyEnv) * 0.018f;
+                _bodyEnv += (bodyPeak - _bodyEnv) * 0.018f;
             // The body envelope is floored at 1e-6 because it sits in the relative ratio's
             // denominator.
             _bodyEnv = AudioMath.FlushDenormal(Math.Max(_bodyEnv, 1e-6f));
@@ -347,7 +344,7 @@ public sealed class StudioDeEsser
 
             // The ratio is referenced to a mix of 65% body and 35% threshold; 5 dB above that
             // counts as zero, and the result is scaled by the constant 0.7.
-            float relOver = (float)(AudioMath.LinToDb(_essEnv / (_bodyEnv * 0.65f + thrLin * 0.35f + 1e-9f)) - 5.0) * DefaultAttackMs * bodyGate;
+            float relOver = (float)(AudioMath.LinToDb(_essEnv / (_bodyEnv * 0.65f + thrLin * 0.35f + 1e-9f)) - 5.0) * 0.7f * bodyGate;
 
             float mixed;
             if (rel < 0.02f)
