@@ -24,7 +24,7 @@ public sealed class LinearPhaseEq
     private bool _autoMakeup;
     private bool _configured;
 
-    private readonly double[] _gainsDb = new double[20];
+    private readonly double[] _gainsDb = new double[GraphicEq.BandCount];
     private double _preampDb;
     private double _autoMakeupDb;
 
@@ -125,8 +125,8 @@ public sealed class LinearPhaseEq
 
     public void SetGainDb(int band, double gainDb)
     {
-        if (band < 0 || band >= 20) return;
-        gainDb = Math.Clamp(gainDb, -6.0, 6.0);
+        if (band < 0 || band >= GraphicEq.BandCount) return;
+        gainDb = Math.Clamp(gainDb, GraphicEq.MinGainDb, GraphicEq.MaxGainDb);
         // Changes under 0.001 dB are ignored to avoid needless curve rebuilds.
         if (Math.Abs(_gainsDb[band] - gainDb) < 0.001) return;
         _gainsDb[band] = gainDb;
@@ -135,14 +135,14 @@ public sealed class LinearPhaseEq
 
     public void SetAllGainsDb(IReadOnlyList<double> gains)
     {
-        for (int i = 0; i < 20; i++)
-            _gainsDb[i] = i < gains.Count ? Math.Clamp(gains[i], -6.0, 6.0) : 0.0;
+        for (int i = 0; i < GraphicEq.BandCount; i++)
+            _gainsDb[i] = i < gains.Count ? Math.Clamp(gains[i], GraphicEq.MinGainDb, GraphicEq.MaxGainDb) : 0.0;
         _curveDirty = true;
     }
 
     public void SetPreampDb(double gainDb)
     {
-        gainDb = Math.Clamp(gainDb, -6.0, 6.0);
+        gainDb = Math.Clamp(gainDb, GraphicEq.MinPreampDb, GraphicEq.MaxPreampDb);
         if (Math.Abs(_preampDb - gainDb) < 0.001) return;
         _preampDb = gainDb;
         _preampLinTarget = AudioMath.DbToLinF(gainDb);
@@ -171,7 +171,7 @@ public sealed class LinearPhaseEq
     public void SyncFrom(GraphicEq eq)
     {
         bool dirty = false;
-        for (int i = 0; i < 20; i++)
+        for (int i = 0; i < GraphicEq.BandCount; i++)
         {
             double g = eq.GetGainDb(i);
             if (Math.Abs(_gainsDb[i] - g) < 0.001) continue;
@@ -372,7 +372,7 @@ public sealed class LinearPhaseEq
     {
         // Preamp is not included in the designed curve; it is applied once through _preampLin.
         double total = 0.0;
-        for (int i = 0; i < 20; i++)
+        for (int i = 0; i < GraphicEq.BandCount; i++)
         {
             double fc = GraphicEq.BandFrequencies[i];
             double gain = _gainsDb[i];
@@ -381,9 +381,9 @@ public sealed class LinearPhaseEq
             // Band 0 is a low shelf and band 19 a high shelf, both at Q 0.85; the rest are peaking
             // filters.
             BiquadCoeffs c = i == 0
-                ? BiquadDesign.LowShelf(_sampleRate, fc, gain, 0.85)
-                : i == 19
-                    ? BiquadDesign.HighShelf(_sampleRate, fc, gain, 0.85)
+                ? BiquadDesign.LowShelf(_sampleRate, fc, gain, GraphicEq.ShelfSlope)
+                : i == GraphicEq.BandCount - 1
+                    ? BiquadDesign.HighShelf(_sampleRate, fc, gain, GraphicEq.ShelfSlope)
                     : BiquadDesign.PeakingEq(_sampleRate, fc, gain, GraphicEq.BandQ);
 
             total += c.MagnitudeDb(frequencyHz, _sampleRate);

@@ -1,3 +1,5 @@
+using IxvoTo.Core.Audio;
+
 namespace IxvoTo.Core.Dsp;
 
 /// <summary>
@@ -23,10 +25,10 @@ public sealed class TpdfDither
                        bool noiseShape16 = true, bool noiseShape24 = false,
                        bool adaptive = true, bool bluetoothAth = false)
     {
-        _bits = bitsPerSample switch { 24 => 24, 32 => 32, _ => 16 };
+        _bits = bitsPerSample switch { PcmFormat.BitsS24 => PcmFormat.BitsS24, PcmFormat.BitsS32 => PcmFormat.BitsS32, _ => PcmFormat.BitsS16 };
         _channels = Math.Max(1, channels);
-        _shape16 = noiseShape16 && _bits == 16;
-        _shape24 = noiseShape24 && _bits == 24;
+        _shape16 = noiseShape16 && _bits == PcmFormat.BitsS16;
+        _shape24 = noiseShape24 && _bits == PcmFormat.BitsS24;
         _adaptive = adaptive;
         // Bluetooth weighting: a stronger error-feedback coefficient for 16-bit noise shaping.
         _shapeCoef16 = _shape16 ? (bluetoothAth ? 0.92f : 0.85f) : 0f;
@@ -45,7 +47,7 @@ public sealed class TpdfDither
     public string ReportLabel { get; private set; }
 
     public int BitsPerSample => _bits;
-    public int BytesPerSample => _bits switch { 24 => 3, 32 => 4, _ => 2 };
+    public int BytesPerSample => _bits switch { PcmFormat.BitsS24 => 3, PcmFormat.BitsS32 => 4, _ => 2 };
 
     /// <summary>
     /// Convert float32 PCM to integer PCM with adaptive TPDF dither.
@@ -131,13 +133,13 @@ public sealed class TpdfDither
             if (x > -2e-6f && x < 2e-6f)
             {
                 _err[ch] = 0f;
-                if (_bits == 16)      { dest[d] = 0; dest[d+1] = 0; d += 2; }
-                else if (_bits == 24) { dest[d] = 0; dest[d+1] = 0; dest[d+2] = 0; d += 3; }
+                if (_bits == PcmFormat.BitsS16)      { dest[d] = 0; dest[d+1] = 0; d += 2; }
+                else if (_bits == PcmFormat.BitsS24) { dest[d] = 0; dest[d+1] = 0; dest[d+2] = 0; d += 3; }
                 else                  { dest[d] = 0; dest[d+1] = 0; dest[d+2] = 0; dest[d+3] = 0; d += 4; }
                 continue;
             }
 
-            if (_bits == 16)
+            if (_bits == PcmFormat.BitsS16)
             {
                 // Without shaping the full previous error is fed back, which is plain error
                 // feedback; with shaping it is scaled by 0.85 or 0.92.
@@ -154,7 +156,7 @@ public sealed class TpdfDither
                 dest[d+1] = (byte)((q >> 8) & 0xFF);
                 d += 2;
             }
-            else if (_bits == 24)
+            else if (_bits == PcmFormat.BitsS24)
             {
                 // Optional 24-bit noise shaping, with a gentler coefficient in adaptive mode.
                 float shapeCoef = _shape24 ? (_adaptive ? 0.28f : 0.35f) : 0f;
