@@ -122,14 +122,14 @@ public sealed class Bs2bCrossfeed
             var o = f * channels;
             // Only the first two channels of each frame are crossfed; any further channels pass
             // through unchanged.
-            var l = o + 1;
-            if (l >= interleaved.Length)
+            var r = o + 1;
+            if (r >= interleaved.Length)
             {
                 break;
             }
 
             var dryL = (double)interleaved[o];
-            var dryR = (double)interleaved[l];
+            var dryR = (double)interleaved[r];
 
             // Low-pass filter (libbs2b lo-filter types)
             _lo0 = _a0Lo * dryL + _b1Lo * _lo0;
@@ -159,7 +159,7 @@ public sealed class Bs2bCrossfeed
             }
 
             interleaved[o] = AudioMath.FlushDenormal((float)left);
-            interleaved[l] = AudioMath.FlushDenormal((float)right);
+            interleaved[r] = AudioMath.FlushDenormal((float)right);
         }
 
         // Flushing the histories once per block stops them decaying into denormals during silence.

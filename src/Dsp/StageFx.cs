@@ -157,7 +157,7 @@ public sealed class StageFx
         float airCut;
         float pinnaCut;
         float airScatter;
-        float wKK;
+        float overflowDepth;
         int sideDelay1;
         int sideDelay1R;
         int lateDelay;
@@ -176,7 +176,7 @@ public sealed class StageFx
             airCut = 0.014f;
             pinnaCut = 0.0085f;
             airScatter = 0.28f;
-            wKK = 0.12f;
+            overflowDepth = 0.12f;
             sideDelay1 = MsToFrames(4.2f);
             sideDelay1R = MsToFrames(4.9f);
             lateDelay = MsToFrames(6.6f);
@@ -194,7 +194,7 @@ public sealed class StageFx
             airCut = 0.018f;
             pinnaCut = 0.011f;
             airScatter = 0.34f;
-            wKK = 0.15f;
+            overflowDepth = 0.15f;
             sideDelay1 = MsToFrames(3.9f);
             sideDelay1R = MsToFrames(5.1f);
             lateDelay = MsToFrames(6.2f);
@@ -234,7 +234,7 @@ public sealed class StageFx
 
         // The same pinnaDb gives a lift on the left and the inverse cut on the right, e.g. 0.48 dB
         // maps to ×1.057 and ×0.946.
-        var lateLinear = AudioMath.DbToLinF(pinnaDb);
+        var pinnaLift = AudioMath.DbToLinF(pinnaDb);
         var pinnaMul = AudioMath.DbToLinF(-pinnaDb);
         // The third tap on each side runs at 55% of the pinna tap level.
         var pinnaLin = pinnaCut * 0.55f;
@@ -253,7 +253,7 @@ public sealed class StageFx
 
             var bell = SoftBell(_env, 0.32f, 0.28f);
             // soft side overflow around moderate levels, fading out when loud
-            var sum = 1f + wKK * bell * (1f - Math.Clamp((_env - 0.22f) / 0.45f, 0f, 1f));
+            var sum = 1f + overflowDepth * bell * (1f - Math.Clamp((_env - 0.22f) / 0.45f, 0f, 1f));
 
             // The sample is written before the taps are read; MsToFrames keeps every tap at 1
             // frame or more, so no tap reads the current frame.
@@ -304,7 +304,7 @@ public sealed class StageFx
             // pinna: opposite high-shelf tilt per side
             var loL = _pinnaZL = AudioMath.FlushDenormal(_pinnaZL + _pinnaA * (mixedL - _pinnaZL));
             var loR = _pinnaZR = AudioMath.FlushDenormal(_pinnaZR + _pinnaA * (mixedR - _pinnaZR));
-            mixedL = loL + (mixedL - loL) * lateLinear;
+            mixedL = loL + (mixedL - loL) * pinnaLift;
             // The one-pole low part is kept and only the content above it is scaled, which makes a
             // high shelf.
             mixedR = loR + (mixedR - loR) * pinnaMul;

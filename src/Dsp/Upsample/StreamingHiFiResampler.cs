@@ -183,7 +183,7 @@ public sealed class StreamingHiFiResampler
         double[] h = _h;
         int mid = _mid;
         float[] ringRef = _ring;
-        int ringFram = _ringFrames;
+        int ringFrames = _ringFrames;
         int taps = h.Length;
 
         for (int o = 0; o < outFrames; o++)
@@ -208,8 +208,8 @@ public sealed class StreamingHiFiResampler
                     int offset = t - mid; // center
                     // Two filtered values at adjacent whole input frames are blended by frac to
                     // reach the fractional position.
-                    acc0 += coef * ReadFrameFast(srcFrame - offset, c, ringRef, ringFram, ch);
-                    acc1 += coef * ReadFrameFast(srcFrame + 1 - offset, c, ringRef, ringFram, ch);
+                    acc0 += coef * ReadFrameFast(srcFrame - offset, c, ringRef, ringFrames, ch);
+                    acc1 += coef * ReadFrameFast(srcFrame + 1 - offset, c, ringRef, ringFrames, ch);
                 }
                 // linear fractional interpolation between neighboring output-rate samples
                 double v = acc0 + (acc1 - acc0) * frac;
@@ -240,7 +240,7 @@ public sealed class StreamingHiFiResampler
         double[] h = _h;
         int mid = _mid;
         float[] ringRef = _ring;
-        int ringFram = _ringFrames;
+        int ringFrames = _ringFrames;
         int taps = h.Length;
 
         while (produced < outFrames && _pos < endSrc)
@@ -259,8 +259,8 @@ public sealed class StreamingHiFiResampler
                     double coef = h[t];
                     if (coef == 0.0) continue;
                     int offset = t - mid;
-                    acc0 += coef * ReadFrameFast(srcFrame - offset, c, ringRef, ringFram, ch);
-                    acc1 += coef * ReadFrameFast(srcFrame + 1 - offset, c, ringRef, ringFram, ch);
+                    acc0 += coef * ReadFrameFast(srcFrame - offset, c, ringRef, ringFrames, ch);
+                    acc1 += coef * ReadFrameFast(srcFrame + 1 - offset, c, ringRef, ringFrames, ch);
                 }
                 interleavedOut[produced * ch + c] = (float)(acc0 + (acc1 - acc0) * frac);
             }
