@@ -45,10 +45,9 @@ public struct BiquadState
     /// </summary>
     public float Process(in BiquadCoeffs c, float x)
     {
-        var input = x;
-        var y = c.B0 * input + Z1;
-        Z1 = c.B1 * input - c.A1 * y + Z2;
-        Z2 = c.B2 * input - c.A2 * y;
+        var y = c.B0 * x + Z1;
+        Z1 = c.B1 * x - c.A1 * y + Z2;
+        Z2 = c.B2 * x - c.A2 * y;
         // Flushing the state stops decaying tails from falling into slow denormal arithmetic after
         // input goes silent.
         Z1 = AudioMath.FlushDenormal(Z1);
