@@ -39,8 +39,8 @@ public enum UpsampleQuality
 }
 
 /// <summary>
-/// Documented SRC programs. Option A (elliptic) quarantined to <see cref="Custom"/> only.
-/// Validation: 6f-20 — Option A traded fidelity for attenuation and aliased.
+/// Documented SRC programs. The elliptic design is quarantined to <see cref="Custom"/> only:
+/// it traded fidelity for attenuation and aliased.
 /// </summary>
 public enum SrcProgram
 {
@@ -52,7 +52,7 @@ public enum SrcProgram
     RefLin = 1,
     /// <summary>Minimum-phase family (SoX minimum-latency / I21 fast path).</summary>
     AnalogueMin = 2,
-    /// <summary>Legacy Option A elliptic — diagnostic only, never default or A/B.</summary>
+    /// <summary>Legacy elliptic — diagnostic only, never default or A/B.</summary>
     Custom = 3,
 }
 
