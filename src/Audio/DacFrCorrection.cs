@@ -117,7 +117,7 @@ public sealed class DacFrCorrection
         }
     }
 
-    /// <summary>Mono convolution [L3-000]; each channel has its own history ring and uses the same impulse.</summary>
+    /// <summary>Mono convolution; each channel has its own history ring and uses the same impulse.</summary>
     private void ProcessFir(Span<float> interleaved, float[] fir)
     {
         int ch = _channels;
@@ -291,7 +291,7 @@ public sealed class DacFrCorrection
     }
 
     /// <summary>
-    /// Load a 16-bit / 32-bit float mono FIR impulse from WAV [L3-000].
+    /// Load a 16-bit / 32-bit float mono FIR impulse from WAV.
     /// Takes the first channel if multichannel; resamples assumed at SR from WAV header (no file resample).
     /// </summary>
     public bool LoadFirWav(string path)

@@ -256,7 +256,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
     }
 
     /// <summary>
-    /// D114: TPDF noise-shaping on 24-bit *lossy* sources — adaptive, fail-safe (see TpdfDither).
+    /// TPDF noise-shaping on 24-bit *lossy* sources — adaptive, fail-safe (see TpdfDither).
     /// Lossy only; lossless/DSD/SRC-summit seal paths are never shaped by this flag.
     /// </summary>
     public bool NoiseShape24Lossy { get => _noiseShape24Lossy; set { _noiseShape24Lossy = value; _dspDither = null; } }
@@ -836,7 +836,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         }
         if (Fx.Night.IsActive)
         {
-            // Night is level-neutral (D111); guard OFF adds nothing.
+            // Night is level-neutral; guard OFF adds nothing.
             if (!_levelGuardianUser || !IsEqActive)
             {
                 double n = Math.Clamp(Fx.Night.Amount, 0f, 1f);
@@ -1157,7 +1157,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             _lossyMaster.Configure(sr, ch);
             _lossyMaster.Process(f);
         }
-        // Mutually exclusive with lossy master when lossy source (same D121 as legacy).
+        // Mutually exclusive with lossy master when lossy source.
         if (!ampSurgical && _midSideEq.IsActive)
         {
             // Mid/side runs only when the lossy master is not active on a lossy source; the two
@@ -1168,7 +1168,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                 _midSideEq.Process(f);
             }
         }
-        // D122: L3 DAC correction LAST (FIR = linear tilt + residual validation per profile gate).
+        // L3 DAC correction LAST (FIR = linear tilt + residual validation per profile gate).
         ApplyDacCorrectionIfNeeded(f);
         var targeted = false;
         if (_speakerTarget.IsActive)
@@ -1232,7 +1232,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
 
     /// <summary>
     /// Final pad at the DEVICE rate after all lossy DSP (tube / EQ / mid-side / OS).
-    /// D109 unified PCM tube path is above headroom — this is the hard digital clip guard.
+    /// The unified PCM tube path is above headroom — this is the hard digital clip guard.
     /// </summary>
     private void ApplyLossyPostOsPeakPad(Span<float> f)
     {
@@ -2161,7 +2161,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             // This is the last serial check before shared state is written under _gate. Past this
             // point the open commits, or its failures are handled below.
             if (!StillCurrent()) return;
-            // Advertise lossy source early so tube/EQ build the full world (30a perfection intent).
+            // Advertise lossy source early so tube/EQ build the full world.
             CurrentPath = path;
             _pcm = pcm;
             _sampleRate = sampleRate;
@@ -2573,7 +2573,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                 _isFloat = true;
                 _floatThrough = true;
                 _lossySource = isLossySource;
-                // D122: Ogg/ICY live is mp3-like unless GainRadio passes truth.
+                // Ogg/ICY live is mp3-like unless GainRadio passes truth.
                 try
                 {
                     // The user's SoftCeiling setting is saved once per live session. Opening a
@@ -3434,7 +3434,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         // PLATE / ENGINE RATE — tube, noise kernel, and OSA must see the SAME nominal rate
         // as the OS carrier (e.g. 384 kHz), never a 0.77 SRC lane.
         var colourRate = ColourProcessRate;
-        // TEMPORAL (Balanced profile, default): observe only — must never prime pad/guard/lim (D109).
+        // TEMPORAL (Balanced profile, default): observe only — must never prime pad/guard/lim.
         if (!_liveMode)
         {
             // Live mode skips this observe because its pump already feeds the same samples to the
@@ -3617,7 +3617,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         if (BluetoothSafeMode && Fx.HasColouringFx && !btValveWarm)
             headroom = Math.Min(headroom, 0.75f);
 
-        // D117 LEGACY RULE: when no tube, headroom is a pure analytical worst-case
+        // LEGACY RULE: when no tube, headroom is a pure analytical worst-case
         // bound. Hard-commit a lower bound on the first block instead of smoothing down.
         float targetHead;
         // Without a tube a lower bound takes effect on this block; rising bounds still ease back
@@ -3652,7 +3652,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         }
         else if (IsEqActive) Equalizer.Process(f);
 
-        // D122: tube master gets NO master SoftCeiling / StageValveWarm mid-chain.
+        // Tube master gets NO master SoftCeiling / StageValveWarm mid-chain.
         if (!tubeActiveNow)
         {
             // FX path (no tube): stage/night/image are true post idiom. master ceiling on clean only.
@@ -3688,7 +3688,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         _volumeRamp.Configure(colourRate);
         if (BluetoothSafeMode)
         {
-            // D120 BT safety limit: never exceed the BT volume cap.
+            // BT safety limit: never exceed the BT volume cap.
             var btCap = ResolveBluetoothVolumeCap(btValveWarm);
             _volumeRamp.FadeTo(btCap, milliseconds: 8.0);
         }
@@ -4106,7 +4106,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             var rg = (double)_rgLin;
             for (var i = 0; i < n; i++) d[i] *= rg;
         }
-        // EQ-PURITY: linear headroom (unity by D109), then double IIR or linear-phase FIR.
+        // EQ-PURITY: linear headroom (unity), then double IIR or linear-phase FIR.
         var headroomLin = SmoothHeadroomLin(ComputeEqPurityHeadroomLin(), frames, ColourProcessRate);
         _lastHeadroomLin = headroomLin;
         if (headroomLin < 0.9995f)
@@ -4296,7 +4296,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                 lim = 0.8128305f;
             else if (_liveMode) lim = FullDspHeadroomLin;
             else lim = 0.7943282f; // Pro clean non-EQ: pad → −2 dB
-            // D122: the pad is a GUARD (protect the limiter), not a default cut on clean program.
+            // The pad is a GUARD (protect the limiter), not a default cut on clean program.
             if (_levelGuardianUser)
             {
                 _levelGuardian.Enabled = true;
@@ -4334,12 +4334,12 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         }
 
         var bits = outBits >= 32 ? 32 : outBits >= 24 ? 24 : 16;
-        // D114: noise-shape 24-bit *lossy* exits — adaptive, never the default lossless/SRC path.
+        // Noise-shape 24-bit *lossy* exits — adaptive, never the default lossless/SRC path.
         bool ns24 = _noiseShape24Lossy && AllowLossySauce && bits == 24 && !_liveMode;
         bool dc = !_liveMode && (BluetoothSafeMode || _proEngineMode);
         // Radio/live is insurance anchor — no quality-scaled TPDF that can steal low bits.
         bool adaptive = !_liveMode || bits <= 16;
-        // D119 artifact pass: adaptive colour TPDF forced on 16-bit BT HR presentation. Never when BT off.
+        // Adaptive colour TPDF forced on 16-bit BT HR presentation. Never when BT off.
         bool btColour16 = BluetoothSafeMode && bits == 16;
         // The dither is rebuilt when width, 24-bit shaping or adaptivity changes, or after being
         // cleared. Otherwise its error state carries across blocks.

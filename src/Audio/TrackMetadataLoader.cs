@@ -68,8 +68,8 @@ namespace IxvoTo.Core.Audio
             // clamped, so 1.0 gives 0 dBFS and 0.5 gives about -6.02 dBFS.
             if (linear is not > 1e-9f) return float.NaN;
             float v = linear.Value;
-            // This branch cannot be reached, because line 62 has already returned for every value
-            // that is not positive.
+            // This branch cannot be reached, because the check above has already returned for every
+            // value that is not positive.
             if (v < 0f) return v;
             return 20f * MathF.Log10(Math.Clamp(v, 1e-9f, 8f));
         }
