@@ -337,7 +337,7 @@ public sealed class DacFrCorrection
             if (dataPos <= 0 || dataLen <= 0 || ch < 1) return false;
             fs.Position = dataPos;
             // Frame size in bytes; for example, 24-bit stereo gives 3 × 2 = 6.
-            int bytesPerSample = (int)(bits / 8) * ch;
+            int bytesPerSample = (bits / 8) * ch;
             if (bytesPerSample <= 0) return false;
             int frames = dataLen / bytesPerSample;
             // Impulses longer than 4096 taps are truncated to their first 4096 samples, and

@@ -893,15 +893,15 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             if (g > 0) hfSum += g;
         }
         // positive preamp counts half
-        var er = Equalizer.PreampDb;
-        if (er > 0) hfSum += er * 0.5;
+        var preampDb = Equalizer.PreampDb;
+        if (preampDb > 0) hfSum += preampDb * 0.5;
         return (float)hfSum;
     }
 
     /// <summary>EQ-only headroom (double IIR / LIN Φ) — unity when guard OFF (clean values).</summary>
     private float ComputeEqPurityHeadroomLin()
     {
-        // D109: Never cut "to fit". Requantize + post-gain lim handle edges.
+        // Never cut "to fit". Requantize + post-gain lim handle edges.
         return 1f;
     }
 
@@ -1323,7 +1323,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         // divisor.
         var frames = pcm.Length / (channels * Math.Max(1, (bits + 7) / 8));
         if (bits == PcmFormat.BitsS24) frames = pcm.Length / (channels * 3);
-        else if (bits == 32) frames = pcm.Length / (channels * 4);
+        else if (bits == PcmFormat.BitsS32) frames = pcm.Length / (channels * 4);
         else frames = pcm.Length / (channels * 2);
 
         var outputBudget = JalsafenPcmDecoder.MaxPcmBytes;
@@ -1351,8 +1351,8 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
         if (_proEngineMode)
             ProAudioPipeline.ApplyCleanPeakPad(outF, 0.70794576f);
         var packed = new byte[outF.Length * 3];
-        var dec = new TpdfDither(PcmFormat.BitsS24, channels, res.SampleRate, noiseShape16: false, noiseShape24: false, adaptive: true);
-        dec.FloatToPcm(outF, packed, !_proEngineMode);
+        var dither = new TpdfDither(PcmFormat.BitsS24, channels, res.SampleRate, noiseShape16: false, noiseShape24: false, adaptive: true);
+        dither.FloatToPcm(outF, packed, !_proEngineMode);
         pcm = packed;
         sampleRate = res.SampleRate;
         bits = PcmFormat.BitsS24;
@@ -1380,7 +1380,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                 f[i] = v / 8388608f;
             }
         }
-        else if (bits == 32)
+        else if (bits == PcmFormat.BitsS32)
         {
             var s32 = MemoryMarshal.Cast<byte, int>(pcm);
             for (var i = 0; i < count && i < s32.Length; i++) f[i] = s32[i] / 2147483648f;
@@ -2063,7 +2063,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                                 // 24-bit device path remains pure DIRECT (24≥16 preservation) — unlike 16-bit exclusive.
                                 pcm = FloatToPacked24(rend.Interleaved);
                                 sampleRate = rend.SampleRate;
-                                bits = 24;
+                                bits = PcmFormat.BitsS24;
                                 isFloat = false;
                                 _srcActive = false;
                                 // After pre-render the source rate is the new rate and SRC is a
@@ -2247,7 +2247,6 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                 // Gapless reuse: keep device open when format matches and no SRC lane switch.
                 // SoftReset keeps gapless fast (no device close/reopen click) AND is
                 // bullet-proof against a wedged device handle from a prior failed open.
-                var outBitsNow = outBits;
                 // Gapless reuse needs the same rate, channels, width and device with plain PCM,
                 // and no SRC or lossy source. Any mismatch closes and reopens the output.
                 bool reuse = _gaplessEnabled
@@ -2257,7 +2256,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                              && _output is { IsOpen: true }
                              && _lastOutRate == _sampleRate
                              && _lastOutCh == _channels
-                             && _lastOutBits == outBitsNow
+                             && _lastOutBits == outBits
                              && string.Equals(_lastOutDeviceId ?? "", _deviceId ?? "", StringComparison.Ordinal)
                              && _streamKind == AudioStreamKind.Pcm;
                 // The device may have agreed to a different rate than the one cached here. That
@@ -2280,7 +2279,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                     _engineLabel = $"{engine} · {_deviceLabel} · {gapLabel} #{_gaplessReuseCount}";
                     _lastOutRate = _sampleRate;
                     _lastOutCh = _channels;
-                    _lastOutBits = outBitsNow;
+                    _lastOutBits = outBits;
                     _lastOutDeviceId = _deviceId;
                 }
                 else
@@ -2295,7 +2294,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                     EnsureSrcMatchesDeviceClock();
                     _lastOutRate = _sampleRate;
                     _lastOutCh = _channels;
-                    _lastOutBits = outBitsNow;
+                    _lastOutBits = outBits;
                     _lastOutDeviceId = _deviceId;
                 }
                 _engineLabel = _engineLabel + " · " + PathModeLabel;
@@ -3134,18 +3133,18 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                     if (toRead <= 0) { endOfTrack = true; }
                     else
                     {
-                        var flags = toRead * _frameBytes;
-                        var flagsOff = framePos * _frameBytes;
+                        var byteCount = toRead * _frameBytes;
+                        var byteOffset = framePos * _frameBytes;
                         // A read past the PCM buffer stops the pump and reports failure rather
                         // than throwing on the audio thread.
-                        if (flagsOff < 0 || flagsOff + flags > data!.Length)
+                        if (byteOffset < 0 || byteOffset + byteCount > data!.Length)
                         {
                             _playing = false;
                             Failed?.Invoke("PCM buffer bounds error — pump stopped.");
                             return;
                         }
                         var inF = _srcInWork!.AsSpan(0, toRead * _channels);
-                        IntegerToFloat(data.AsSpan(flagsOff, flags), inF);
+                        IntegerToFloat(data.AsSpan(byteOffset, byteCount), inF);
                         // colourBefore is fixed when the loop starts. Colour runs either before
                         // SRC at the source rate or after it at the device rate, never both.
                         if (colourBefore)
@@ -3278,16 +3277,16 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
             }
 
             var toReadP = Math.Min(framesPerWrite, total - framePos);
-            var flagsP = toReadP * _frameBytes;
-            if (flagsP <= 0 || toReadP <= 0) { System.Threading.Thread.Sleep(2); continue; }
-            var flagsOffP = framePos * _frameBytes;
-            if (flagsOffP < 0 || flagsOffP + flagsP > data!.Length)
+            var byteCountP = toReadP * _frameBytes;
+            if (byteCountP <= 0 || toReadP <= 0) { System.Threading.Thread.Sleep(2); continue; }
+            var byteOffsetP = framePos * _frameBytes;
+            if (byteOffsetP < 0 || byteOffsetP + byteCountP > data!.Length)
             {
                 _playing = false;
                 Failed?.Invoke("PCM buffer bounds error — pump stopped.");
                 return;
             }
-            var src = data.AsSpan(flagsOffP, flagsP);
+            var src = data.AsSpan(byteOffsetP, byteCountP);
 
             // ── Direct Pure (standard + KS) ───────────────────────────────
             // Bit-perfect when truly bypassed (no SRC / gain / DSP / volume != unity):
@@ -3338,15 +3337,14 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                     EnsureDspOut(workLen);
                     _dspOutBits = outBits;
                     isPcmReading = true;
-                    var s = src;
                     var dspOut = _dspOut.AsSpan(0, workLen);
-                    if (eqPurity) ApplyEqPurity(s, toReadP, dspOut, outBits);
-                    else if (valveInject) { _lastHeadroomLin = 1f; ApplyValveInject(s, toReadP, dspOut, outBits); }
-                    else if (fullDsp) ApplyFullDsp(s, toReadP, dspOut, outBits);
-                    else if (_floatThrough && _lossySource) ApplyFullDsp(s, toReadP, dspOut, outBits);
+                    if (eqPurity) ApplyEqPurity(src, toReadP, dspOut, outBits);
+                    else if (valveInject) { _lastHeadroomLin = 1f; ApplyValveInject(src, toReadP, dspOut, outBits); }
+                    else if (fullDsp) ApplyFullDsp(src, toReadP, dspOut, outBits);
+                    else if (_floatThrough && _lossySource) ApplyFullDsp(src, toReadP, dspOut, outBits);
                     else if (_replayGainMode != ReplayGainMode.Off || BluetoothSafeMode || _floatThrough)
-                        ApplyFloatGainPath(s, toReadP, dspOut, outBits);
-                    else ApplyVolumeOnlyToDevice(s, toReadP, dspOut, outBits);
+                        ApplyFloatGainPath(src, toReadP, dspOut, outBits);
+                    else ApplyVolumeOnlyToDevice(src, toReadP, dspOut, outBits);
                     // The Bluetooth pad is applied to device-width bytes after conversion, so it
                     // works on the final integer values.
                     if (BluetoothSafeMode)
@@ -3606,10 +3604,10 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
 
         if (BluetoothSafeMode && IsTubeActive)
         {
-            var en = BluetoothValvePreLinForActiveAmp();
+            var valvePreLin = BluetoothValvePreLinForActiveAmp();
             // For Bluetooth tube paths, SE warm amps cap at their pre-plate level and other amps
             // at 0.89× of it. For example, line amps get 0.8913 × 0.89 ≈ 0.79.
-            var hardCap = btValveWarm ? en : en * 0.89f;
+            var hardCap = btValveWarm ? valvePreLin : valvePreLin * 0.89f;
             headroom = Math.Min(headroom, hardCap);
         }
         // BT with non-tube FX (no SE warm story): bounded worst-case pad is enough at BT max.
@@ -3633,8 +3631,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
 
         SyncTubeBluetoothSafe();
         Tube.Configure(colourRate, _channels);
-        var rawScale = AnalyzeTubeDriveScale(f);
-        var dfScale = rawScale;
+        var dfScale = AnalyzeTubeDriveScale(f);
         try { Tube.Process(f, dfScale); } catch (Exception) { /* fault-isolate: radio/program always audible */ }
         var tubeActiveNow = IsTubeActive;
 
@@ -4067,7 +4064,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
     private float ValveInjectDacPreLin()
     {
         if (!BluetoothSafeMode) return 1.0f;
-        float drive = Math.Clamp((float)Tube.Drive, 0f, 1f);
+        float drive = Math.Clamp(Tube.Drive, 0f, 1f);
         // The pad is 1.8 dB plus 0.55 dB × drive, plus 0.3 dB at 176.4 kHz+ or 0.15 dB at 88.2
         // kHz+, clamped to 1.5–2.8 dB. For example, drive 1 at 192 kHz gives 2.65 dB, which is
         // ×0.737.
@@ -4176,7 +4173,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                 d[i] = v / 8388608.0;
             }
         }
-        else if (_bits == 32)
+        else if (_bits == PcmFormat.BitsS32)
         {
             var s32 = MemoryMarshal.Cast<byte, int>(data);
             for (var i = 0; i < count && i < s32.Length; i++) d[i] = s32[i] / 2147483648.0;
@@ -4215,7 +4212,7 @@ public sealed class DirectAudioEngine : IAudioEngine, IDisposable
                 f[i] = v / 8388608f;
             }
         }
-        else if (_bits == 32)
+        else if (_bits == PcmFormat.BitsS32)
         {
             var s32 = MemoryMarshal.Cast<byte, int>(data);
             for (var i = 0; i < count && i < s32.Length; i++) f[i] = s32[i] / 2147483648f;
