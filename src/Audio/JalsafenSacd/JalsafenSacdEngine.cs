@@ -63,7 +63,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                     return null;
                 }
                 // The disc-level artist is used for any track whose performer is blank.
-                string disc2 = disc.BestArtist;
+                string discArtist = disc.BestArtist;
                 var list = new List<TrackItem>(disc.Tracks.Count);
                 // Every stereo track is listed as 2.8224 MHz 1-bit DSD, whatever the disc actually
                 // holds.
@@ -72,10 +72,10 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                     {
                         Path = SacdIsoService.MakeVirtualPath(isoPath, t.TrackNumber, false),
                         Title = t.Title,
-                        Artist = string.IsNullOrWhiteSpace(t.Performer) ? disc2 : t.Performer,
+                        Artist = string.IsNullOrWhiteSpace(t.Performer) ? discArtist : t.Performer,
                         Duration = t.Duration,
-                        SampleRateHz = 2_822_400,
-                        BitsPerSample = 1,
+                        SampleRateHz = ScarletBook.SamplingFrequency,
+                        BitsPerSample = ScarletBook.BitsPerSample,
                         IsDsd = true,
                     });
                 return list;
@@ -101,7 +101,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                           ?? throw new FileNotFoundException("SACD ISO not found or path rejected", isoPath);
                 // 255 is a cheap upper bound checked before the ISO is opened. The real count is
                 // checked after parsing.
-                if (trackNumber < 1 || trackNumber > 255)
+                if (trackNumber < 1 || trackNumber > ScarletBook.MaxTracks)
                 {
                     reason = JalsafenSacdFailReason.TrackOutOfRange;
                     detail = "track number out of range";
@@ -138,8 +138,8 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                     return null;
                 }
                 // A sector is 2048 bytes. The long math avoids overflow, and the 2 GiB ceiling
-                // also keeps the int cast of LengthLsn at line 478 in range.
-                long trackBytes = (long)track.LengthLsn * 2048;
+                // also keeps the int cast of LengthLsn below in range.
+                long trackBytes = (long)track.LengthLsn * ScarletBook.SectorSize;
                 if (trackBytes > MaxTrackSectorBytes)
                 {
                     reason = JalsafenSacdFailReason.HostPressure;
@@ -169,7 +169,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                 demux.Reset();
                 // One 1 MiB buffer is reused for every batch, so memory stays flat whatever the
                 // track length.
-                byte[] batchBuf = new byte[ExtractBatchSectors * 2048];
+                byte[] batchBuf = new byte[ExtractBatchSectors * ScarletBook.SectorSize];
                 int framesOut = 0;
                 long lastProg = startTick;
 
@@ -187,7 +187,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                         if (now - startTick > ExtractTimeoutMs)
                         {
                             // Early returns inside the loop leave the .partial file on disk. It is
-                            // removed on the next attempt at line 461.
+                            // removed by the cleanup before the loop on the next attempt.
                             reason = JalsafenSacdFailReason.Timeout;
                             detail = $"native extract exceeded {ExtractTimeoutMs / 1000}s";
                             return null;
@@ -262,8 +262,8 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                     return null;
                 }
 
-                // Overwrite covers an output that another writer created after the cleanup at line
-                // 462.
+                // Overwrite covers an output that another writer created after the cleanup before
+                // the loop.
                 File.Move(tmp, outputDsfPath, overwrite: true);
                 progress?.Report($"JalsafenSacd · T{trackNumber} done ({outInfo.Length / (1024.0 * 1024):0.0} MiB)");
                 return outputDsfPath;
@@ -297,7 +297,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
             {
                 isoPath = PathSecurity.TryValidateMediaFile(isoPath, true)
                           ?? throw new FileNotFoundException("SACD ISO not found or path rejected", isoPath);
-                if (trackNumber < 1 || trackNumber > 255)
+                if (trackNumber < 1 || trackNumber > ScarletBook.MaxTracks)
                 {
                     reason = JalsafenSacdFailReason.TrackOutOfRange;
                     detail = "track number out of range";
@@ -326,7 +326,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                     detail = "Track has zero length LSN";
                     return null;
                 }
-                long trackBytes = (long)track.LengthLsn * 2048;
+                long trackBytes = (long)track.LengthLsn * ScarletBook.SectorSize;
                 if (trackBytes > MaxTrackSectorBytes)
                 {
                     reason = JalsafenSacdFailReason.HostPressure;
@@ -349,13 +349,13 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                 long startTick = Environment.TickCount64;
                 var demux = new SacdFrameDemux();
                 demux.Reset();
-                byte[] batchBuf = new byte[ExtractBatchSectors * 2048];
+                byte[] batchBuf = new byte[ExtractBatchSectors * ScarletBook.SectorSize];
                 int framesOut = 0;
                 long lastProg = startTick;
 
                 // The source is fixed at 2.8224 MHz DSD and resampled to pcmRate while streaming,
                 // so the whole track is never held in memory.
-                using (var writer = new SacdPcmStreamWriter(tmp, disc.ChannelCount, 2_822_400, pcmRate))
+                using (var writer = new SacdPcmStreamWriter(tmp, disc.ChannelCount, ScarletBook.SamplingFrequency, pcmRate))
                 {
                     uint lsn = track.StartLsn;
                     int remainingSectors = (int)track.LengthLsn;
@@ -378,7 +378,7 @@ namespace IxvoTo.Core.Audio.JalsafenSacd
                             ProcessSafetyGuard.CheckNow("jalsafen-sacd-fast");
                             int done = (int)track.LengthLsn - remainingSectors;
                             // Math.Max guards the division, although a zero-length track has
-                            // already returned at line 608.
+                            // already returned above.
                             double pct = 100.0 * done / Math.Max(1u, track.LengthLsn);
                             // Seconds of PCM written so far. For example, 441,000 frames at 44.1
                             // kHz is 10.0 s.

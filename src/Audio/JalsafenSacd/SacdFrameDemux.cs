@@ -28,12 +28,12 @@ internal sealed class SacdFrameDemux
     {
         error = null;
         var pos = 0;
-        Span<(bool start, int infoCount, int packetLen)> packets = stackalloc (bool, int, int)[7];
+        Span<(bool start, int dataType, int packetLen)> packets = stackalloc (bool, int, int)[7];
         Span<(byte ch, byte size1, byte size2, int sectorCount)> frames = stackalloc (byte, byte, byte, int)[7];
 
         for (var blk = 0; blk < blockCount; blk++)
         {
-            var sectorBase = blk * 2048;
+            var sectorBase = blk * ScarletBook.SectorSize;
             pos = sectorBase;
             if (pos >= buffer.Length)
                 break;
@@ -54,7 +54,7 @@ internal sealed class SacdFrameDemux
 
             for (var i = 0; i < packetInfoCount; i++)
             {
-                if (pos + 2 > sectorBase + 2048)
+                if (pos + 2 > sectorBase + ScarletBook.SectorSize)
                 {
                     error = "sector overrun reading packet info";
                     return false;
@@ -66,7 +66,7 @@ internal sealed class SacdFrameDemux
                 // the low 3 bits with the next byte give an 11-bit length of up to 2047.
                 packets[i] = (
                     start: (b0 & 0x80) != 0,
-                    infoCount: (b0 >> 3) & 7,
+                    dataType: (b0 >> 3) & 7,
                     packetLen: ((b0 & 7) << 8) | b1);
             }
 
@@ -74,7 +74,7 @@ internal sealed class SacdFrameDemux
             for (var i = 0; i < frameCount; i++)
             {
                 var frameInfoBytes = dstFlag ? 4 : 3;
-                if (pos + frameInfoBytes > sectorBase + 2048)
+                if (pos + frameInfoBytes > sectorBase + ScarletBook.SectorSize)
                 {
                     error = "sector overrun reading frame info";
                     return false;
@@ -97,7 +97,7 @@ internal sealed class SacdFrameDemux
                 var p = packets[i];
                 // A sector holds at most 2045 payload bytes after the mandatory header byte and
                 // one packet-info pair.
-                if (p.packetLen > 2045)
+                if (p.packetLen > ScarletBook.MaxPacketSize)
                 {
                     error = "packet too large";
                     return false;
@@ -105,12 +105,12 @@ internal sealed class SacdFrameDemux
 
                 // A packet that would cross the sector end stops processing of this sector; the
                 // packets after it are skipped.
-                if (pos + p.packetLen > sectorBase + 2048)
+                if (pos + p.packetLen > sectorBase + ScarletBook.SectorSize)
                     break;
 
                 // Data type 2 is audio; other types only advance the read position.
-                var channel = p.infoCount;
-                if (channel == 2)
+                var dataType = p.dataType;
+                if (dataType == ScarletBook.DataTypeAudio)
                 {
                     if (p.start)
                     {
@@ -181,7 +181,7 @@ internal sealed class SacdFrameDemux
 
         // One plain-DSD stereo frame is 4704 bytes per channel; any other accumulated size is
         // discarded.
-        var expected = _channelCount * 4704;
+        var expected = _channelCount * ScarletBook.FrameSize64;
         if (_frameSize == expected && expected > 0)
         {
             onFrame(_frameBuf, _frameSize, _channelCount);

@@ -147,7 +147,7 @@ public sealed class SacdIsoReader : IDisposable
             if (fileLen > 0 && fileLen < minSacdBytes)
                 return false;
 
-            fs.Seek(510L * SectorSize, SeekOrigin.Begin);
+            fs.Seek(MasterTocStartLsn * (long)SectorSize, SeekOrigin.Begin);
             Span<byte> sig = stackalloc byte[8];
             var n = 0;
             while (n < 8)
@@ -177,7 +177,7 @@ public sealed class SacdIsoReader : IDisposable
         // sectors at byte 84. A length over 96 is rejected as implausible.
         var areaStart = ReadU32Be(mtoc, 64);
         var areaLen = ReadU16Be(mtoc, 84);
-        if (areaStart == 0 || areaLen == 0 || areaLen > 96)
+        if (areaStart == 0 || areaLen == 0 || areaLen > ScarletBook.MaxAreaTocSectors)
             throw new InvalidDataException("SACD ISO has no stereo (2ch) area TOC");
 
         var albumTitle = "";
@@ -358,9 +358,9 @@ public sealed class SacdIsoReader : IDisposable
                 var text = ReadCString(area, abs);
 
                 // type 1 => title, type 2 => performer; first wins
-                if (type == 1 && string.IsNullOrEmpty(titles[t]))
+                if (type == ScarletBook.TrackTypeTitle && string.IsNullOrEmpty(titles[t]))
                     titles[t] = text;
-                else if (type == 2 && string.IsNullOrEmpty(performers[t]))
+                else if (type == ScarletBook.TrackTypePerformer && string.IsNullOrEmpty(performers[t]))
                     performers[t] = text;
 
                 while (abs < area.Length && area[abs] != 0) abs++;

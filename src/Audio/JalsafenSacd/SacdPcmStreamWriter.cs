@@ -20,7 +20,7 @@ internal sealed class SacdPcmStreamWriter : IDisposable
     private long _pcmFrames;
     private bool _closed;
 
-    public SacdPcmStreamWriter(string wavPath, int channels, int dsdRate = 2_822_400, int pcmRate = 44_100)
+    public SacdPcmStreamWriter(string wavPath, int channels, int dsdRate = ScarletBook.SamplingFrequency, int pcmRate = 44_100)
     {
         if (channels < 1 || channels > 6) throw new ArgumentOutOfRangeException(nameof(channels));
         // With the defaults, 2,822,400 / 44,100 = 64, which gives six halving stages.
