@@ -53,13 +53,12 @@ public static class JalsafenCodecScarMap
         // so a high-rate source is left nearly untouched.
         if (emo < 0.06f)
         {
-            var clean = Weights.Identity with
+            return Weights.Identity with
             {
                 Intensity = emo,
                 Note = "hi-rate clean",
                 CodecKey = Key(fam)
             };
-            return clean;
         }
 
         // Bitrate bands make the lossy weights stronger at low rates: under 160k gives 1.12, under

@@ -110,7 +110,7 @@ internal static class JalsafenDsdToPcm
 
             JalsafenDecodeResult? result = null;
             string? runErr = null;
-            int btimeMs = large ? 600_000 : 120_000;
+            int btimeMs = large ? JalsafenHostGuard.MaxDsdConvertMs : JalsafenHostGuard.MaxNativeDecodeMs;
             if (!JalsafenHostGuard.TryRunBounded(() =>
             {
                 try
@@ -450,10 +450,10 @@ internal static class JalsafenDsdToPcm
         }
         if (dataBytesLong <= 0)
             return Fail(out error, "DSF data size unknown (empty network size?).");
-        if (dataBytesLong > 512L << 20)
+        if (dataBytesLong > JalsafenHostGuard.MaxDsdRawConvertBytes)
             return Fail(out error,
                 $"DSD payload {dataBytesLong >> 20} MiB exceeds convert ceiling " +
-                $"({512L << 20 >> 20} MiB). " +
+                $"({JalsafenHostGuard.MaxDsdRawConvertBytes >> 20} MiB). " +
                 "Long SACD tracks need more RAM or a shorter extract.");
         if (JalsafenHostGuard.WouldExceedBudget(dataBytesLong + (8L << 20), "DSD planar"))
             return Fail(out error, JalsafenHostGuard.LastRefuseReason);
@@ -577,7 +577,7 @@ internal static class JalsafenDsdToPcm
                     durationSec = size / channels * 8.0 / dsdRate;
                     return true;
                 }
-                if (size > 512L << 20)
+                if (size > JalsafenHostGuard.MaxDsdRawConvertBytes)
                     return Fail(out error, "DFF DSD chunk too large.");
                 // Only the last DSD chunk is kept if several appear.
                 dsdBytes = br.ReadBytes((int)size);

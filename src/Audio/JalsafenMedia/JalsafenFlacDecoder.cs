@@ -66,7 +66,7 @@ internal static class JalsafenFlacDecoder
             o += 4;
             var rate = 0;
             var channels = 0;
-            var outSamples = 0;
+            var maxBlockSize = 0;
             var blockSize = 0;
             var bps = 0;
             long total = 0;
@@ -85,7 +85,7 @@ internal static class JalsafenFlacDecoder
                 if (blockType == 0 && blockLen >= 34)
                 {
                     blockSize = (b[o] << 8) | b[o + 1];
-                    outSamples = (b[o + 2] << 8) | b[o + 3];
+                    maxBlockSize = (b[o + 2] << 8) | b[o + 3];
                     // The STREAMINFO sample rate is a 20-bit field spanning bytes 10–12. The
                     // channel count minus 1 is 3 bits and the bit depth minus 1 is 5 bits. The
                     // total sample count is 36 bits.
@@ -150,7 +150,7 @@ internal static class JalsafenFlacDecoder
             using var pcm = new MemoryStream(initialCap > 0 ? initialCap : 1024 * 1024);
             var chBuf = new int[channels][];
             for (var ch = 0; ch < channels; ch++)
-                chBuf[ch] = new int[Math.Max(outSamples, blockSize) > 0 ? Math.Max(outSamples, 4096) : 4096];
+                chBuf[ch] = new int[Math.Max(maxBlockSize, blockSize) > 0 ? Math.Max(maxBlockSize, 4096) : 4096];
             var br = new BitReader(b, o);
             long decodedSamples = 0;
             var guardFrames = 0;

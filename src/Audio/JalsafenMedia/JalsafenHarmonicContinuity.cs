@@ -50,7 +50,7 @@ public static class JalsafenHarmonicContinuity
 
         // Decimation factor for the pitch search, for example 6 at 48 kHz, giving an 8 kHz mono
         // analysis rate.
-        int maxLag = Math.Max(1, sampleRate / 8000);
+        int decimation = Math.Max(1, sampleRate / 8000);
         // Analyses an 80 ms window centred in the buffer, 3840 frames at 48 kHz.
         int lfFrames = Math.Min(frames, (int)(sampleRate * 0.08));
         int start = Math.Max(0, (frames - lfFrames) / 2);
@@ -61,7 +61,7 @@ public static class JalsafenHarmonicContinuity
         if (maxLagD <= fMax + 4)
             return new Result { Note = "lag" };
 
-        int D = Math.Max(1, maxLag);
+        int D = Math.Max(1, decimation);
         int nMono = lfFrames / D;
         // Requires at least 16 lags' worth of overlap beyond the longest lag so correlation sums
         // are not too short.

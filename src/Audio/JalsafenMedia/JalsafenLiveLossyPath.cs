@@ -554,18 +554,17 @@ public sealed class JalsafenLiveLossyPath
             else _bweEnvFast += (muPeak - _bweEnvFast) * _bweRel;
             _bweEnvSlow += (muPeak - _bweEnvSlow) * _bweSlow;
 
-            // The names are reversed relative to the condition: the fast envelope below the slow
-            // one means a falling level. Those frames get 20% of the addition, and rising-level
-            // frames get 68%.
-            bool inOnset = _bweEnvFast < _bweEnvSlow * 0.93f;
-            bool decayTail = _bweEnvFast > _bweEnvSlow * 1.06f;
+            // The fast envelope below the slow one means a falling level. Those frames get 20% of
+            // the addition, and rising-level frames get 68%.
+            bool falling = _bweEnvFast < _bweEnvSlow * 0.93f;
+            bool rising = _bweEnvFast > _bweEnvSlow * 1.06f;
 
             float muNorm = Math.Clamp(muPeak / Math.Max(1.0e-4f, _bweEnvSlow + 0.020f), 0f, 1f);
             muNorm *= muNorm;
 
             float gg = w * muNorm;
-            if (inOnset) gg *= 0.20f;
-            else if (decayTail) gg *= 0.68f;
+            if (falling) gg *= 0.20f;
+            else if (rising) gg *= 0.68f;
 
             // Below 0.011 peak, the addition fades linearly to zero, so near-silence does not gain
             // HF hiss.
@@ -608,12 +607,12 @@ public sealed class JalsafenLiveLossyPath
         // Ceiling for the pad: 0.87096358 is the linear gain of -1.2 dB, and the floor 0.70794576
         // is -3 dB. Example: a detected peak of 1.10 gives target 0.87096358 / 1.10 ≈ 0.792, which
         // lies above the floor, so about -2.0 dB is applied.
-        float peakCap = 0.87096358f;
+        float peakCap = JalsafenLossyMaster.TargetTruePeakLin;
         float target = 1f;
         if (peak > peakCap && peak > 1e-12f)
         {
             target = peakCap / peak;
-            if (target < 0.70794576f) target = 0.70794576f;
+            if (target < JalsafenLossyMaster.MinPadLin) target = JalsafenLossyMaster.MinPadLin;
         }
         _padTarget = target;
         // The gain falls faster (0.08 per block) than it recovers (0.04), so attenuation arrives

@@ -232,10 +232,9 @@ public static class JalsafenLossyClarityEnhance
         if (intensity < 0.100f) return false;
 
         int frames = interleaved.Length / channels;
-        // Despite the name this is a 3800 Hz band-pass, applied after the 2200 Hz first-order
-        // high-pass.
-        var hp = BiquadDesign.BandPass(sampleRate, 3800.0, 0.9);
-        var hp2 = BiquadDesign.HighPass1(sampleRate, 2200.0);
+        // A 3800 Hz band-pass, applied after the 2200 Hz first-order high-pass.
+        var bp = BiquadDesign.BandPass(sampleRate, 3800.0, 0.9);
+        var hp = BiquadDesign.HighPass1(sampleRate, 2200.0);
         var st1 = new BiquadState[channels];
         var st2 = new BiquadState[channels];
 
@@ -256,8 +255,8 @@ public static class JalsafenLossyClarityEnhance
             for (int ch = 0; ch < channels; ch++)
             {
                 float x = interleaved[b0 + ch];
-                float h = st1[ch].Process(in hp2, x);
-                h = st2[ch].Process(in hp, h);
+                float h = st1[ch].Process(in hp, x);
+                h = st2[ch].Process(in bp, h);
                 tmp[ch] = h;
                 // Onset detection uses the broadband cross-channel peak; only the added signal is
                 // filtered.

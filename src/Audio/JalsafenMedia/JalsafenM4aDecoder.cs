@@ -19,16 +19,16 @@ internal static class JalsafenM4aDecoder
         try
         {
             if (!JalsafenHostGuard.TryReadFileBytes(path, out byte[] file, out error)) return null;
-            if (!JalsafenMp4Demux.TryOpen(file, out var tag, out error))
+            if (!JalsafenMp4Demux.TryOpen(file, out var track, out error))
                 return null;
-            if (tag!.Codec == JalsafenMp4Demux.CodecKind.Alac)
+            if (track!.Codec == JalsafenMp4Demux.CodecKind.Alac)
             {
                 error = "ALAC is lossless — open via native ALAC path (not AAC).";
                 return null;
             }
-            byte[] asc = tag.DecoderConfig;
-            List<byte[]> samples = tag.Samples;
-            int sampleRateHint = tag.SampleRate, chHint = tag.Channels;
+            byte[] asc = track.DecoderConfig;
+            List<byte[]> samples = track.Samples;
+            int sampleRateHint = track.SampleRate, chHint = track.Channels;
 
             if (asc.Length == 0 || samples.Count == 0)
             {
@@ -199,9 +199,8 @@ internal static class JalsafenM4aDecoder
             return null;
         }
         byte[] pcm = ms.ToArray();
-        // frames counts floats, not sample frames. It is divided by rate times channels for the
-        // duration.
-        int frames = pcm.Length / 4;
+        // The float count is divided by rate times channels for the duration.
+        int floats = pcm.Length / 4;
         return new JalsafenDecodeResult
         {
             Interleaved = pcm,
@@ -210,7 +209,7 @@ internal static class JalsafenM4aDecoder
             BitsPerSample = 32,
             IsFloat32 = true,
             EngineLabel = "JalsafenMedia M4A AAC f32 (Jaad fallback)",
-            DurationSeconds = (double)frames / (outRate * outCh),
+            DurationSeconds = (double)floats / (outRate * outCh),
             IsNative = true,
         };
     }
@@ -224,11 +223,11 @@ internal static class JalsafenM4aDecoder
         {
             if (!JalsafenHostGuard.TryReadFileBytes(path, out byte[] file, out error)) return false;
             // Probing reports 16 bits whatever the decoder would output.
-            if (!JalsafenMp4Demux.TryOpen(file, out var tag, out error)) return false;
-            if (tag!.Codec != JalsafenMp4Demux.CodecKind.Aac) { error = "M4A is not AAC."; return false; }
-            var samples = tag.Samples;
-            rate = tag.SampleRate;
-            channels = tag.Channels;
+            if (!JalsafenMp4Demux.TryOpen(file, out var track, out error)) return false;
+            if (track!.Codec != JalsafenMp4Demux.CodecKind.Aac) { error = "M4A is not AAC."; return false; }
+            var samples = track.Samples;
+            rate = track.SampleRate;
+            channels = track.Channels;
             bits = 16;
             // The duration assumes 1024 PCM samples per AAC frame. For example, 43066 frames at
             // 44100 Hz are about 1000 s.

@@ -58,7 +58,7 @@ internal static class JalsafenOpusDecoder
                 {
                     n = dec.Decode(pk, scratch.AsSpan(0, maxFrame * channels), maxFrame, false);
                 }
-                catch (Exception plc) { error = $"Opus packet {pi}: {plc.Message}"; return null; }
+                catch (Exception ex) { error = $"Opus packet {pi}: {ex.Message}"; return null; }
                 if (n <= 0) continue;
                 int total = n * channels;
                 int start = 0;

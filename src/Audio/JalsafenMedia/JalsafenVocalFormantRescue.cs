@@ -50,7 +50,7 @@ public static class JalsafenVocalFormantRescue
             return new Result { Note = "hi-rate clean" };
 
         // Vocal core: band 450 Hz, midband 1.1k/2.4k body/presence, HP 5k = air mask (vocal only).
-        var hp450 = BiquadDesign.BandPass(sampleRate, 450.0, 0.7);
+        var bp450 = BiquadDesign.BandPass(sampleRate, 450.0, 0.7);
         var mid1 = BiquadDesign.BandPass(sampleRate, 1100, 1.1);
         var mid2 = BiquadDesign.BandPass(sampleRate, 2400, 1.0);
         var air = BiquadDesign.HighPass1(sampleRate, 5000);
@@ -77,7 +77,7 @@ public static class JalsafenVocalFormantRescue
             mid /= channels;
             float m1 = mA.Process(in mid1, mid);
             float h1 = hmc.Process(in mid2, mid);
-            float low = hA.Process(in hp450, mid);
+            float low = hA.Process(in bp450, mid);
             float ah = airA.Process(in air, mid);
             sumMid += (double)m1 * m1;
             sumHi += (double)h1 * h1;
@@ -110,10 +110,10 @@ public static class JalsafenVocalFormantRescue
         if (need < 0.03f)
             return new Result { Need = need, Note = "formant ok" };
 
-        // Despite its name this is a linear gain factor; it becomes dB only in the result below.
-        float wetDb = (0.032f + 0.07f * intensity) * need;
-        wetDb = JalsafenMaskAwareContinuity.ApplyToWet(wetDb, wetScale);
-        if (wetDb < 0.0001f)
+        // A linear gain factor; it becomes dB only in the result below.
+        float wetLin = (0.032f + 0.07f * intensity) * need;
+        wetLin = JalsafenMaskAwareContinuity.ApplyToWet(wetLin, wetScale);
+        if (wetLin < 0.0001f)
             return new Result { Need = need, Note = "idle" };
 
         var stL = new BiquadState[channels];
@@ -128,7 +128,7 @@ public static class JalsafenVocalFormantRescue
                 float x = interleaved[b + ch];
                 float l = stL[ch].Process(in mid1, x);
                 float h = stH[ch].Process(in mid2, x);
-                float add = (l * 0.55f + h * 0.45f) * wetDb;
+                float add = (l * 0.55f + h * 0.45f) * wetLin;
                 // Per-sample boost is capped at ±0.045.
                 if (add > 0.045f) add = 0.045f;
                 else if (add < -0.045f) add = -0.045f;
@@ -137,7 +137,7 @@ public static class JalsafenVocalFormantRescue
         }
 
         // Reports the linear gain as dB, e.g. 0.05 becomes 20·log10(1.05) ≈ 0.42 dB.
-        float db = 20f * MathF.Log10(1f + wetDb);
+        float db = 20f * MathF.Log10(1f + wetLin);
         return new Result
         {
             Applied = true,
