@@ -1,6 +1,6 @@
 namespace IxvoTo.Core.Dsp.Tube;
 
-/// <summary>Device-level triode/pentode/beam personality selector (P3-1).</summary>
+/// <summary>Device-level triode/pentode/beam personality selector.</summary>
 public enum TubeModelId
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace IxvoTo.Core.Dsp.Tube;
 
-/// <summary>Inter-stage coupling (detent / SCROLL P2).</summary>
+/// <summary>Inter-stage coupling (detent).</summary>
 public enum TubeInterstageMode
 {
     /// <summary>Inter-stage RC coupling (plate→coupling cap→grid).</summary>
@@ -9,7 +9,7 @@ public enum TubeInterstageMode
     Transformer,
 }
 
-/// <summary>Biasing flavour (SCROLL P2).</summary>
+/// <summary>Biasing flavour.</summary>
 public enum TubeBiasMode
 {
     /// <summary>
@@ -46,7 +46,7 @@ public enum TubeOutputIronKind
 }
 
 /// <summary>
-/// Role of a logical stage in an ordered tube circuit (SCROLL P5).
+/// Role of a logical stage in an ordered tube circuit.
 /// </summary>
 public enum TubeCircuitStageRole
 {
@@ -73,7 +73,7 @@ public enum TubeCoupleKind
     InterstageXfmr,
 }
 
-/// <summary>Which tube family we model (SCROLL P3-1): sets operating-point defaults,
+/// <summary>Which tube family we model: sets operating-point defaults,
 /// screen scale and grid-conduction severity.</summary>
 public enum TubeDeviceClass
 {
@@ -88,7 +88,7 @@ public enum TubeDeviceClass
 }
 
 /// <summary>
-/// Output stage connection (P3-1).
+/// Output stage connection.
 /// </summary>
 public enum TubeUlMode { Ultralinear, Pentode, TriodeStrap }
 
