@@ -472,37 +472,37 @@ public static class AmpSonicParity
             bool isArc = amp == TubeAmpId.ArcVtKt88 || amp == TubeAmpId.Arc6550;
             bool is6l6Ff = amp == TubeAmpId.Mc6L6;
             bool isZion = amp == TubeAmpId.ZionMb;
-            bool isFishr = amp == TubeAmpId.Fisher7591;
+            bool isFisher = amp == TubeAmpId.Fisher7591;
             float ffNfb = isKt88Ff ? 0.31f : isArc ? 0.28f : isZion ? 0.25f : 0.26f;
             p = p with
             {
-                LfEvenMul = is6l6Ff || isZion || isFishr ? 1.06f : isArc || isKt88Ff ? 0.92f : 1.00f,
+                LfEvenMul = is6l6Ff || isZion || isFisher ? 1.06f : isArc || isKt88Ff ? 0.92f : 1.00f,
                 HfOddMul = isArc ? 1.06f : isKt88Ff ? 1.12f : 1.10f,
-                FrLfDb = is6l6Ff || isZion ? 0.24f : isFishr ? 0.26f : isArc ? -0.04f : isKt88Ff ? -0.02f : 0.14f,
-                FrHfDb = isFishr ? -0.12f : is6l6Ff || isZion ? -0.08f : isArc ? 0.02f : isKt88Ff ? 0.02f : 0.0f,
-                FrLfDbLoad = is6l6Ff || isZion || isFishr ? 0.18f : isArc || isKt88Ff ? 0.02f : 0.10f,
-                FrHfDbLoad = isFishr ? -0.08f : 0.04f,
+                FrLfDb = is6l6Ff || isZion ? 0.24f : isFisher ? 0.26f : isArc ? -0.04f : isKt88Ff ? -0.02f : 0.14f,
+                FrHfDb = isFisher ? -0.12f : is6l6Ff || isZion ? -0.08f : isArc ? 0.02f : isKt88Ff ? 0.02f : 0.0f,
+                FrLfDbLoad = is6l6Ff || isZion || isFisher ? 0.18f : isArc || isKt88Ff ? 0.02f : 0.10f,
+                FrHfDbLoad = isFisher ? -0.08f : 0.04f,
                 Damping01 = Math.Clamp(measDf / 16f, isArc || isKt88Ff ? 0.72f : 0.55f, 0.94f),
-                OverloadKnee = isArc || isKt88Ff ? 0.78f : isFishr ? 0.70f : 0.74f,
-                OverloadBloom = isFishr || is6l6Ff || isZion ? 0.38f : isArc || isKt88Ff ? 0.22f : 0.30f,
+                OverloadKnee = isArc || isKt88Ff ? 0.78f : isFisher ? 0.70f : 0.74f,
+                OverloadBloom = isFisher || is6l6Ff || isZion ? 0.38f : isArc || isKt88Ff ? 0.22f : 0.30f,
                 ImdDensityDuck = 0.34f,
                 NfbBeta = ffNfb,
                 NfbMidPole = 0.19f,
-                NfbSlowPole = isFishr ? 0.07f : 0.065f,
+                NfbSlowPole = isFisher ? 0.07f : 0.065f,
                 NfbComp = isArc ? 0.26f : 0.24f,
-                ChassisHum01 = isArc ? 0.16f : isFishr || is6l6Ff ? 0.28f : 0.22f,
+                ChassisHum01 = isArc ? 0.16f : isFisher || is6l6Ff ? 0.28f : 0.22f,
                 HumFundMul = 0.70f,
                 HumH2Mul = 0.75f,
-                TransientSpeed01 = isArc ? 0.82f : isKt88Ff ? 0.78f : isZion ? 0.64f : isFishr ? 0.58f : 0.66f,
+                TransientSpeed01 = isArc ? 0.82f : isKt88Ff ? 0.78f : isZion ? 0.64f : isFisher ? 0.58f : 0.66f,
                 TransientOvershoot = 0.08f,
-                TransientRecovery = isArc ? 0.14f : isKt88Ff ? 0.16f : isFishr ? 0.34f : 0.22f,
-                NoiseFloor01 = isArc ? 0.14f : isFishr || is6l6Ff ? 0.24f : 0.18f,
-                NoiseFlicker01 = isFishr || is6l6Ff ? 0.34f : 0.28f,
+                TransientRecovery = isArc ? 0.14f : isKt88Ff ? 0.16f : isFisher ? 0.34f : 0.22f,
+                NoiseFloor01 = isArc ? 0.14f : isFisher || is6l6Ff ? 0.24f : 0.18f,
+                NoiseFlicker01 = isFisher || is6l6Ff ? 0.34f : 0.28f,
                 DualMonoDb = isZion ? 0.11f : 0.06f,
                 DualMonoLag01 = isZion ? 0.16f : 0.10f,
-                PowerBwLfScale = isFishr || is6l6Ff || isZion ? 0.30f : isArc ? 0.08f : isKt88Ff ? 0.10f : 0.22f,
-                PowerBwHfScale = isFishr ? 0.28f : isArc || isKt88Ff ? 0.14f : 0.20f,
-                ClipEvenBias = is6l6Ff || isZion || isFishr ? 0.38f : 0.28f,
+                PowerBwLfScale = isFisher || is6l6Ff || isZion ? 0.30f : isArc ? 0.08f : isKt88Ff ? 0.10f : 0.22f,
+                PowerBwHfScale = isFisher ? 0.28f : isArc || isKt88Ff ? 0.14f : 0.20f,
+                ClipEvenBias = is6l6Ff || isZion || isFisher ? 0.38f : 0.28f,
                 ClipOddBias = 0.55f,
                 ClipBlend = isArc || isKt88Ff ? 0.48f : 0.52f,
                 LineDriveLaw = 0f,
@@ -629,19 +629,19 @@ public static class AmpSonicParity
         evenMul = Math.Clamp(evenMul, 0.28f, 1.75f);
         oddMul = Math.Clamp(oddMul, 0.25f, 2.00f);
 
-        float h34;
+        float h4Mul;
         if (amp != TubeAmpId.None)
         {
-            h34 = TubeMeasurementSignature.ThdVsPowerH4Mul(amp, env01);
+            h4Mul = TubeMeasurementSignature.ThdVsPowerH4Mul(amp, env01);
         }
         else
         {
             // H4 follows the even body and grows with drive.
-            h34 = evenMul * (0.85f + 0.18f * Math.Clamp(env01 / 0.42f, 0.5f, 1.5f));
+            h4Mul = evenMul * (0.85f + 0.18f * Math.Clamp(env01 / 0.42f, 0.5f, 1.5f));
         }
-        h34 = Math.Clamp(h34, 0.28f, 1.70f);
+        h4Mul = Math.Clamp(h4Mul, 0.28f, 1.70f);
 
-        return (evenMul, oddMul, h34);
+        return (evenMul, oddMul, h4Mul);
     }
 
     /// <summary>
@@ -733,8 +733,8 @@ public static class AmpSonicParity
         // 0.8 Ω is the reference: Zo 0.8 gives 0.70, and Zo 2.7 gives about 1.2, which the clamp
         // caps at 1.
         float z01 = zoOhms / 0.8f;
-        float corn = 0.28f + 0.42f * MathF.Pow(z01, 0.65f);
-        return Math.Clamp(corn, 0.22f, 1f);
+        float colour = 0.28f + 0.42f * MathF.Pow(z01, 0.65f);
+        return Math.Clamp(colour, 0.22f, 1f);
     }
 
     /// <summary>

@@ -573,7 +573,7 @@ public static class KorenCurveFit
         double score = 0;
 
         // Plausibility vs typical class mid-bias (ballpark, not a strict range).
-        double ipOk = id switch
+        double muOk = id switch
         {
             TubeModelId.Ax7 => mu is > 80 and < 120 ? 20 : 8,          // 12AX7/E88CC
             TubeModelId.At7 => mu is > 45 and < 75 ? 20 : 8,           // 12AT7
@@ -613,8 +613,8 @@ public static class KorenCurveFit
         else
             score += 5;
 
-        // ipOk is a mu band check, despite its name. Any id not listed gets the floor value of 8.
-        score += ipOk;
+        // muOk is the mu band check. Any id not listed gets the floor value of 8.
+        score += muOk;
 
         // Fit quality bonus.
         if (fit.RelRmsError < 0.12)

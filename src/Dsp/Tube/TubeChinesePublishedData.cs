@@ -503,13 +503,13 @@ public static class TubeChinesePublishedData
         (float h2Full, float pout) = InterpolateFullPowerH2(uaV, iaMa, rlOhm);
         // Pout is floored at 0.5 W so the listen/Pout ratio cannot blow up when the interpolated
         // power is tiny.
-        float pIdle = pout;
-        if (pIdle < 0.5f)
-            pIdle = 0.5f;
+        float pFull = pout;
+        if (pFull < 0.5f)
+            pFull = 0.5f;
         // H₂ is taken to fall with the square root of power, with the ratio capped to 0.02–1; e.g.
         // 1 W from 8 W gives √0.125 ≈ 0.35 of full-power H₂. Listening above Pout never raises H₂
         // past the full-power figure.
-        float scale = MathF.Sqrt(Math.Clamp(listenW / pIdle, 0.02f, 1f));
+        float scale = MathF.Sqrt(Math.Clamp(listenW / pFull, 0.02f, 1f));
         // The final ratio is kept between 0.2 % and 8 %.
         return Math.Clamp(h2Full * scale, 0.002f, 0.08f);
     }

@@ -82,11 +82,11 @@ public static class TubeCloneComponentData
             stages = copy;
         }
 
-        var nx = p.Note;
+        var note = p.Note;
         // The pack note is appended with " · " after any existing note. If there is no existing
         // note, the pack note becomes the whole note.
         if (!string.IsNullOrEmpty(c.PackNote))
-            nx = string.IsNullOrEmpty(nx) ? c.PackNote! : nx + " · " + c.PackNote;
+            note = string.IsNullOrEmpty(note) ? c.PackNote! : note + " · " + c.PackNote;
 
         // Every field of the pack must be listed here. A field left out would come back with its
         // default value instead of being carried through.
@@ -101,7 +101,7 @@ public static class TubeCloneComponentData
             NfbBeta = p.NfbBeta,
             SpeakerLoad = p.SpeakerLoad,
             Stages = stages,
-            Note = nx,
+            Note = note,
         };
     }
 

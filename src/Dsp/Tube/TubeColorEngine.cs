@@ -769,7 +769,7 @@ public sealed partial class TubeColorEngine
             _ampNfb = null;
         }
 
-        _nCircuitStages = Math.Min(6, t.Stages.Length);
+        _nCircuitStages = Math.Min(TubeCircuitCatalog.MaxStages, t.Stages.Length);
         _circuitStages = new TubeCircuitStage[_nCircuitStages];
         _circuitKoren = new KorenParams[_nCircuitStages];
         int need = _nCircuitStages * _channels;
@@ -1423,7 +1423,7 @@ public sealed partial class TubeColorEngine
         float warm = Math.Clamp(_thermalWarm, 0.08f, 1f);
 
         bool ultralinear = kp.IsMultiGrid;
-        float inst = ultralinear ? TubeUlModeUtil.UlTapFromPercent(ulTapPct) : -1f;
+        float ulTap = ultralinear ? TubeUlModeUtil.UlTapFromPercent(ulTapPct) : -1f;
 
         bool valveOnly = _valveOnly;
         if (valveOnly)
@@ -1431,7 +1431,7 @@ public sealed partial class TubeColorEngine
 
         if (p.UsePushPull && ultralinear)
         {
-            ppAmt = Math.Clamp(ppAmt * TubeUlModeUtil.PpEvenCancelScaleFromTap(inst), 0f, 1f);
+            ppAmt = Math.Clamp(ppAmt * TubeUlModeUtil.PpEvenCancelScaleFromTap(ulTap), 0f, 1f);
         }
 
         // Priority for the feedback amount: the chassis circuit beta, then the published reference
@@ -1534,7 +1534,7 @@ public sealed partial class TubeColorEngine
         }
 
         bool isDht = p.IsDht;
-        bool parityIndividualBolt = _channels >= 2
+        bool perChannelDetect = _channels >= 2
                                     && !_referencePre
                                     && (_dualMonoSe || IsIndependentMonoblockChassis(_activeAmp)
                                         || _parity.DualMonoLag01 > 0.18f
@@ -1545,8 +1545,7 @@ public sealed partial class TubeColorEngine
         // wetBase was built from the unmapped intensity.
         bool lineDriveLawActive = _lineDriveLaw > 0.02f && (referencePre || circuitIronIsLine);
         if (lineDriveLawActive) {
-            float mapped = AmpSonicParity.MapLineDriveLaw(intensity, _lineDriveLaw);
-            intensity = mapped;
+            intensity = AmpSonicParity.MapLineDriveLaw(intensity, _lineDriveLaw);
             float drive = WetDriveFromIntensity(intensity, referencePre);
             if (referencePre) {
                 var refP = TubePublishedData.ReferencePre(p.Id);
@@ -1652,7 +1651,7 @@ public sealed partial class TubeColorEngine
             _heaterFlutterPhase += flutterInc; if (_heaterFlutterPhase > 2f * MathF.PI) _heaterFlutterPhase -= 2f * MathF.PI;
             _heaterFlutterEnv += 0.02f * (absIn - _heaterFlutterEnv);
             _heaterFlutterEnv = AudioMath.FlushDenormal(_heaterFlutterEnv);
-            float heaterPhase = MathF.Sin(_heaterPhase) * humFundMul + 0.45f * MathF.Sin(_heaterPhase * 2f) * humH2Mul;
+            float heaterHum = MathF.Sin(_heaterPhase) * humFundMul + 0.45f * MathF.Sin(_heaterPhase * 2f) * humH2Mul;
             float flutterMul = 1f + flutterAmt * 0.035f * MathF.Sin(_heaterFlutterPhase) * (0.4f + 0.6f * ShapeEnv(_heaterFlutterEnv));
 
             for (int c = 0; c < _channels; c++)
@@ -1661,7 +1660,7 @@ public sealed partial class TubeColorEngine
                 float ab = MathF.Abs(raw);
 
                 // Dual-mono chassis detect per channel; others share the max detector.
-                float chDetect = parityIndividualBolt ? ab : absIn;
+                float chDetect = perChannelDetect ? ab : absIn;
                 _sagEnvPre[c] += (chDetect > _sagEnvPre[c] ? preEnvA : preEnvR) * (chDetect - _sagEnvPre[c]);
                 _sagEnvPre[c] = AudioMath.FlushDenormal(_sagEnvPre[c]);
 
@@ -1779,10 +1778,10 @@ public sealed partial class TubeColorEngine
                                     && (!_bluetoothSafeMode || !(levelNorm < 0.012f));
                     if (heaterOn)
                     {
-                        float heaterMul = flutterMul * (1f + heaterAmt * 0.022f * heaterPhase);
+                        float heaterMul = flutterMul * (1f + heaterAmt * 0.022f * heaterHum);
                         v *= heaterMul;
                         if (isDht)
-                            v += heaterPhase * heaterAmt * 0.0018f * levelMul;
+                            v += heaterHum * heaterAmt * 0.0018f * levelMul;
                     }
 
                     if (!plateStrideOn && microphonyAmt > 0.001f
@@ -1794,7 +1793,7 @@ public sealed partial class TubeColorEngine
                     // Small one-sample lag on odd channels so L/R are not phase-identical.
                     if (!referencePre && _channels >= 2 && (c & 1) == 1)
                     {
-                        float cls = parityIndividualBolt
+                        float cls = perChannelDetect
                             ? Math.Clamp(stage.LagMix, 0.012f, 0.14f)
                             : Math.Clamp(0.06f * (0.4f + 0.6f * Math.Clamp(p.DualSectionMismatch, 0f, 1.2f))
                                          + 0.35f * stage.LagMix, 0.01f, 0.1f);
@@ -1818,7 +1817,7 @@ public sealed partial class TubeColorEngine
                     // in both branches.
                     if (circuitStages > 0 && cStages is { Length: > 0 } && cPlates is { Length: > 0 } && cKoren is { Length: > 0 })
                     {
-                        y = ProcessCircuitSample(v, c, levelMul, loadMul, sagMul, inst, g2SagCmd, bassLoad,
+                        y = ProcessCircuitSample(v, c, levelMul, loadMul, sagMul, ulTap, g2SagCmd, bassLoad,
                             speakerZ, driveScaleX, fbEff,
                             nfbMidPole, nfbSlowPole, circuitStages, cStages, cKoren, cPlates, cCouple, cIt, cMiller,
                             out gridIn);
@@ -1862,11 +1861,11 @@ public sealed partial class TubeColorEngine
                         {
                             // Two opposite-phase plates on ±grid drive, differenced: even orders cancel.
                             KorenPlateState saved = _plate[c];
-                            float vt = _plate[c].Process(gridIn, kp, plateDrive, loadMul, sagMul, inst, g2SagCmd, bassLoad, speakerZ,
+                            float vt = _plate[c].Process(gridIn, kp, plateDrive, loadMul, sagMul, ulTap, g2SagCmd, bassLoad, speakerZ,
                                 cathodeBias, normalCath);
                             KorenPlateState after = _plate[c];
                             _plate[c] = saved;
-                            float vb = _plate[c].Process(-gridIn, kp, plateDrive, loadMul, sagMul, inst, g2SagCmd, bassLoad, speakerZ,
+                            float vb = _plate[c].Process(-gridIn, kp, plateDrive, loadMul, sagMul, ulTap, g2SagCmd, bassLoad, speakerZ,
                                 cathodeBias, normalCath);
                             _plate[c] = after;
                             float ppOut = 0.5f * (vt - vb);
@@ -1874,7 +1873,7 @@ public sealed partial class TubeColorEngine
                         }
                         else
                         {
-                            y = _plate[c].Process(gridIn, kp, driveScaleX, loadMul, sagMul, inst, g2SagCmd, bassLoad, speakerZ, cathodeBias, normalCath);
+                            y = _plate[c].Process(gridIn, kp, driveScaleX, loadMul, sagMul, ulTap, g2SagCmd, bassLoad, speakerZ, cathodeBias, normalCath);
                         }
                     }
 
@@ -1966,7 +1965,7 @@ public sealed partial class TubeColorEngine
             {
                 for (int c = 0; c < _channels; c++)
                 {
-                    float sumLp = 0f;
+                    float decimated = 0f;
                     for (int k = 0; k < osf; k++)
                     {
                         float v = _osScratch[(f * osf + k) * _channels + c];
@@ -1975,11 +1974,11 @@ public sealed partial class TubeColorEngine
                         // Every oversampled sample is filtered so the state advances, but only the
                         // last output of each group is kept. This is decimation by picking, not by
                         // averaging.
-                        sumLp = v;
+                        decimated = v;
                     }
 
                     int i = start + f * _channels + c;
-                    float y = _dcState[c].Process(_dcCoeffs, sumLp);
+                    float y = _dcState[c].Process(_dcCoeffs, decimated);
                     interleaved[i] = RenderOutputSample(y, interleaved[i], c, valveOnly, circuitStages,
                         wetBase, intensity, wetScale, referencePre, lineIn);
                 }
@@ -2526,11 +2525,11 @@ public sealed partial class TubeColorEngine
         float thr = Math.Max(0.4f, _parity.OverloadKnee);
         if (ady > thr * 1.02f)
         {
-            float ool = AmpSonicParity.OverloadScale(_parity, ady);
-            ool = 1f + (ool - 1f) * 0.55f;
-            evenMul *= ool;
-            oddMul *= 1f + (ool - 1f) * 0.9f;
-            h4Mul *= ool;
+            float overload = AmpSonicParity.OverloadScale(_parity, ady);
+            overload = 1f + (overload - 1f) * 0.55f;
+            evenMul *= overload;
+            oddMul *= 1f + (overload - 1f) * 0.9f;
+            h4Mul *= overload;
         }
 
         float resMul = ch >= 0 && ch < _chResMul.Length ? Math.Clamp(_chResMul[ch], 0.985f, 1.015f) : 1f;

@@ -1,4 +1,5 @@
 using System.Text;
+using IxvoTo.Core.Audio;
 
 namespace IxvoTo.Core.Dsp.Tube;
 
@@ -505,7 +506,7 @@ public static class TubeDemoMatcher
                 mono[i] = acc / channels;
             }
         }
-        else if (bps == 16)
+        else if (bps == PcmFormat.BitsS16)
         {
             int frames = raw.Length / (2 * channels);
             mono = new float[frames];
@@ -521,7 +522,7 @@ public static class TubeDemoMatcher
                 mono[i] = acc / channels;
             }
         }
-        else if (bps == 24)
+        else if (bps == PcmFormat.BitsS24)
         {
             int frames = raw.Length / (3 * channels);
             mono = new float[frames];
@@ -563,7 +564,7 @@ public static class TubeDemoMatcher
         bw.Write(sampleRate);
         bw.Write(sampleRate * 2);
         bw.Write((short)2);
-        bw.Write((short)16);
+        bw.Write((short)PcmFormat.BitsS16);
         bw.Write(Encoding.ASCII.GetBytes("data"));
         bw.Write(dataLen);
         for (int i = 0; i < n; i++)

@@ -57,10 +57,10 @@ namespace IxvoTo.Core.Dsp.Tube
                 return LinePre(amp);
 
             var bottle = TubeAmpCatalog.Get(amp)?.Bottle ?? TubeModelId.El84;
-            var test = TubeDemoTargetCatalog.EffectiveTarget(amp, bottle, false);
+            var target = TubeDemoTargetCatalog.EffectiveTarget(amp, bottle, false);
             // The listen peak is the demo target's fundamental RMS converted to peak by
             // multiplying by √2, then held to the range 0.12 to 0.32.
-            float listenPeak = Math.Clamp(test.FundRms * 1.4142135f, 0.12f, 0.32f);
+            float listenPeak = Math.Clamp(target.FundRms * 1.4142135f, 0.12f, 0.32f);
 
             var circ = TubePublishedCircuitData.RecipeFor(amp);
             float zo = TubeMeasurementSignature.MeasuredZoDf(amp).Item1;
@@ -78,12 +78,12 @@ namespace IxvoTo.Core.Dsp.Tube
             // as well.
             float sens = SensitivityScaleFromVin1W(vin1W);
 
-            var p = amp switch
+            return amp switch
             {
                 TubeAmpId.We300bSe => Power(
                     listenPeak, gridMid: 1.02f, gridSpan: 0.22f, sens, vinFull, ratedW, vin1W,
                     0f, 0f, optZ > 0 ? optZ : 3500f, zo,
-                    42f, 0.58f, 0.12f, 0.10f, RefVin1WRms, 1.15f, 1.04f,
+                    42f, 0.58f, 0.12f, 0.10f, 0.28f, 1.15f, 1.04f,
                     $"Bal XLR · SE 300B · Vin@1W≈{vin1W:0.00} V · listen pk={listenPeak:0.00} · OPT 3.5k open-loop"),
                 TubeAmpId.A3Se => Power(
                     listenPeak, 0.98f, 0.20f, sens, vinFull, ratedW, vin1W,
@@ -112,7 +112,7 @@ namespace IxvoTo.Core.Dsp.Tube
                     $"Bal XLR · DHT PP · Vin@1W≈{vin1W:0.00} V · light NFB"),
                 TubeAmpId.El34UlPp => Power(
                     listenPeak, 0.92f, 0.16f, sens, vinFull, ratedW, vin1W,
-                    nfb0 > 0 ? nfb0 : RefVin1WRms, 0.45f, optZ > 0 ? optZ : 4300f, zo,
+                    nfb0 > 0 ? nfb0 : 0.28f, 0.45f, optZ > 0 ? optZ : 4300f, zo,
                     50f, 0.48f, 0.08f, 0.08f, 0.16f, 0.95f, 1f,
                     $"Bal XLR · EL34 UL · ST-70 class · Vin@full≈{vinFull:0.00} V / {ratedW:0} W"),
                 TubeAmpId.Mullard520 => Power(listenPeak, 0.9f, 0.15f, sens, vinFull, ratedW, vin1W,
@@ -137,7 +137,7 @@ namespace IxvoTo.Core.Dsp.Tube
                     $"Bal XLR · MC275 UC · Vin@full≈{vinFull:0.00} V / {ratedW:0} W · stiff"),
                 TubeAmpId.Mc1502 => Power(listenPeak, 0.88f, 0.10f, sens, vinFull, ratedW, vin1W,
                     0.34f, 0.24f, 0f, zo,
-                    52f, 0.40f, 0.05f, 0.05f, 0.08f, BalancedNoiseScale, 0.98f,
+                    52f, 0.40f, 0.05f, 0.05f, 0.08f, 0.68f, 0.98f,
                     $"Bal XLR · Mac UC 150 W · Vin@1W≈{vin1W:0.00} V"),
                 TubeAmpId.Mc240 => Power(listenPeak, 0.89f, 0.11f, sens, vinFull, ratedW, vin1W,
                     0.32f, 0.26f, 0f, zo,
@@ -171,8 +171,6 @@ namespace IxvoTo.Core.Dsp.Tube
                     48f, 0.50f, 0.09f, 0.09f, 0.16f, 1f, 1f,
                     $"Bal XLR · generic · Vin@1W≈{vin1W:0.00} V · listen pk={listenPeak:0.00}"),
             };
-
-            return p;
         }
 
         /// <summary>Published sensitivity: Vin (RMS) and rated power where known.</summary>
@@ -378,8 +376,7 @@ namespace IxvoTo.Core.Dsp.Tube
                 _                          => (0.95f, 0.12f, 0.98f, 0.45f),
             };
 
-            var amp2 = amp;
-            float nfb = amp2 == TubeAmpId.Ax7Marantz7 || amp2 == TubeAmpId.Sl7Line
+            float nfb = amp == TubeAmpId.Ax7Marantz7 || amp == TubeAmpId.Sl7Line
                 ? 0.12f
                 : 0.08f;
 

@@ -34,7 +34,7 @@ public sealed class TubePreampIr
         // Failure to build the reference library is ignored; the lookup chain below still ends in
         // a designed IR.
         try { TubeIrLibrary.EnsureReferenceLibrary(sampleRate); } catch { }
-        int libVer = 4; // reference IR file version
+        int libVer = TubeIrLibrary.DesignVersion; // reference IR file version
         // Slashes and spaces are stripped so the short name can be used in a file name.
         string name = TubeModelProfile.Get(id).ShortName.Replace("/", "").Replace(" ", "");
         // Lookup order: user model IR, versioned reference, unversioned reference, generic stage

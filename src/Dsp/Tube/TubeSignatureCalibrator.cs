@@ -506,12 +506,12 @@ public static class TubeSignatureCalibrator
         authO = Math.Clamp(authO * live.Odd, 0f, 18f);
         authH4 = Math.Clamp(authH4 * live.H4, 0f, 12f);
 
-        bool phaseWeakPreCoupled = (ampProf.HasValue && ampProf.Value.UseReferencePre)
+        bool isLine = (ampProf.HasValue && ampProf.Value.UseReferencePre)
             || (!pushPull && !profile.IsDht && profile.Id is
                 TubeModelId.Dj8 or TubeModelId.Au7 or TubeModelId.At7 or TubeModelId.Ax7 or TubeModelId.Sn7
                     or TubeModelId.Ef86 or TubeModelId.Sl7 or TubeModelId.E5687);
         AmpSonicParity.Profile parity = AmpSonicParity.For(
-            amp, id, pushPull, profile.IsDht, phaseWeakPreCoupled, target.Imd);
+            amp, id, pushPull, profile.IsDht, isLine, target.Imd);
 
         string ampTag = ampProf.HasValue
             ? $" [{ampProf.Value.ShortName}]"
@@ -646,7 +646,7 @@ public static class TubeSignatureCalibrator
         // At 48 kHz a 1 kHz tone gives 48 samples per cycle, so nCycles 16 gives 768 samples,
         // raised to the 1024 floor. The window then holds a whole number of cycles only when N is
         // a multiple of 48.
-        int N = (int)(sr * nCycles / 1000.0);
+        int N = (int)(sr * nCycles / ToneHz);
         N = Math.Clamp(N, 1024, 8192);
 
         double a = ampPeak;
@@ -665,7 +665,7 @@ public static class TubeSignatureCalibrator
             float td = ampPeak * MathF.Sin(2f * MathF.PI * ToneHz * n / (float)sr);
             sum2 += (double)td * td;
 
-            double z = (double)td;
+            double z = td;
             double z2 = z * z;
             double e2 = z2 - 0.5 * m;
             double e3 = z * z2 - 0.75 * m * z;
@@ -804,7 +804,7 @@ public static class TubeSignatureCalibrator
         int nCycles)
     {
         double sr = 48000.0;
-        int N = (int)(sr * nCycles / 1000.0);
+        int N = (int)(sr * nCycles / ToneHz);
         N = Math.Clamp(N, 512, 4096);
         N -= N % (int)(sr / ToneHz);
 
@@ -857,7 +857,7 @@ public static class TubeSignatureCalibrator
         int nCycles)
     {
         double sr = 48000.0;
-        int N = (int)(sr * nCycles / 1000.0);
+        int N = (int)(sr * nCycles / ToneHz);
         N = Math.Clamp(N, 512, 4096);
         N -= N % (int)(sr / ToneHz);
 
@@ -918,7 +918,7 @@ public static class TubeSignatureCalibrator
         int nCycles)
     {
         double sr = 48000.0;
-        int N = (int)(sr * nCycles / 1000.0);
+        int N = (int)(sr * nCycles / ToneHz);
         N = Math.Clamp(N, 512, 8192);
 
         var kp = p;
