@@ -97,14 +97,9 @@ public sealed class LinearPhaseEq
         {
             _inRing[ch] = new float[_fftSize];
             _ola[ch] = new float[_fftSize];
-            // Output queues start with one hop of silence, so every block can be filled even when
-            // its length is not a multiple of the hop.
             _outQ[ch] = new Queue<float>(_hop * 8);
-            for (int i = 0; i < _hop; i++)
-                _outQ[ch].Enqueue(0f);
-            _inWrite[ch] = 0;
-            _inFill[ch] = 0;
         }
+        ResetStreamState();
 
         _window = DesignKaiserWindow(_fftSize, 9.0);
         // Window applied both before and after the FFT, so the scale normalises the sum of w² at
@@ -234,6 +229,8 @@ public sealed class LinearPhaseEq
             Array.Clear(_inRing[ch], 0, _inRing[ch].Length);
             Array.Clear(_ola[ch], 0, _ola[ch].Length);
             _outQ[ch].Clear();
+            // Output queues start with one hop of silence, so every block can be filled even when
+            // its length is not a multiple of the hop.
             for (int i = 0; i < _hop; i++)
                 _outQ[ch].Enqueue(0f);
             _inWrite[ch] = 0;
