@@ -62,7 +62,7 @@ public static class HiFiUpsampleEngine
         while (curRate * 2 <= targetRate && CanUseHalfBandStep(curRate, targetRate))
         {
             double[] hb = KaiserSinc.DesignHalfBand(taps1x, stopAtten);
-            if (phase == UpsamplePhase.Minimum) hb = AlignMinimumPhase(KaiserSinc.ToMinimumPhase(hb));
+            if (phase == UpsamplePhase.Minimum) hb = KaiserSinc.AlignMinimumPhase(KaiserSinc.ToMinimumPhase(hb));
             cur = Upsample2xHalfBand(cur, channels, hb);
             curRate *= 2;
             notes.Add($"HB2×→{curRate}");
@@ -75,7 +75,7 @@ public static class HiFiUpsampleEngine
             // left headroom above the audio band.
             double cutoffNorm = 0.98;
             var h = KaiserSinc.DesignLowpass(tapsMain, cutoffNorm, stopAtten);
-            if (phase == UpsamplePhase.Minimum) h = AlignMinimumPhase(KaiserSinc.ToMinimumPhase(h));
+            if (phase == UpsamplePhase.Minimum) h = KaiserSinc.AlignMinimumPhase(KaiserSinc.ToMinimumPhase(h));
             cur = FractionalSincResample(cur, channels, curRate, targetRate, h);
             notes.Add($"sinc×{ratio:0.###}→{targetRate}");
             curRate = targetRate;
@@ -99,14 +99,6 @@ public static class HiFiUpsampleEngine
         if (target2x <= 352800)
             return target2x is 192000 or 352800;
         return target2x is 384000 or 705600 or 768000;
-    }
-
-    /// <summary>Places the first minimum-phase tap at the centre index, so centred indexing applies it without lead.</summary>
-    internal static double[] AlignMinimumPhase(double[] h)
-    {
-        var padded = new double[h.Length * 2 - 1];
-        Array.Copy(h, 0, padded, h.Length - 1, h.Length);
-        return padded;
     }
 
     private static (double stopAtten, int taps1x, int tapsMain, int betaBoost) QualityParams(UpsampleQuality q) => q switch

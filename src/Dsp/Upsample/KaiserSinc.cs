@@ -142,6 +142,14 @@ public static class KaiserSinc
         return h;
     }
 
+    /// <summary>Places the first minimum-phase tap at the centre index, so centred indexing applies it without lead.</summary>
+    public static double[] AlignMinimumPhase(double[] h)
+    {
+        var padded = new double[h.Length * 2 - 1];
+        Array.Copy(h, 0, padded, h.Length - 1, h.Length);
+        return padded;
+    }
+
     /// <summary>
     /// Convert a linear-phase FIR impulse response to minimum phase via
     /// cepstral / homomorphic method: h_min = IFFT( exp( FFT( log(|H|) ) ) )

@@ -104,7 +104,7 @@ public sealed class StreamingHiFiResampler
 
                 double[] hb = KaiserSinc.DesignHalfBand(hbTaps, atten);
                 if (phase == UpsamplePhase.Minimum)
-                    hb = HiFiUpsampleEngine.AlignMinimumPhase(KaiserSinc.ToMinimumPhase(hb));
+                    hb = KaiserSinc.AlignMinimumPhase(KaiserSinc.ToMinimumPhase(hb));
                 _h = hb;
                 _mid = (hb.Length - 1) / 2;
                 _step = 0.5;
@@ -120,7 +120,7 @@ public sealed class StreamingHiFiResampler
 
                 double[] h = KaiserSinc.DesignLowpass(loTaps, 0.98, atten);
                 if (phase == UpsamplePhase.Minimum)
-                    h = HiFiUpsampleEngine.AlignMinimumPhase(KaiserSinc.ToMinimumPhase(h));
+                    h = KaiserSinc.AlignMinimumPhase(KaiserSinc.ToMinimumPhase(h));
 
                 _h = h;
                 _mid = (h.Length - 1) / 2;
