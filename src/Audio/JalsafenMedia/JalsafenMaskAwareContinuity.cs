@@ -101,12 +101,11 @@ public sealed class JalsafenMaskAwareContinuity
         // changes.
         if (frames < 8)
             return LastScale;
-        // Every frame is processed, so the filters always run at the configured rate.
-        int stride = 1;
         int blocks = 0;
         float peakBlock = 0f;
         Span<double> sumSq = stackalloc double[BandCount];
-        for (int f = 0; f < frames; f += stride)
+        // Every frame is processed, so the filters always run at the configured rate.
+        for (int f = 0; f < frames; f++)
         {
             int baseIdx = f * channels;
             float mid = 0f;
