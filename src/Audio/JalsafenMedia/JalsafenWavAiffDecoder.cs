@@ -203,6 +203,13 @@ internal static class JalsafenWavAiffDecoder
 
         if (isFloat)
         {
+            // 64-bit float samples are narrowed to the float32 the pipeline reads.
+            if (bits == 64)
+            {
+                pcm = F64ToF32(pcm);
+                blockAlign = channels * 4;
+                n = pcm.Length;
+            }
             return new JalsafenDecodeResult
             {
                 Interleaved = pcm,
@@ -262,6 +269,14 @@ internal static class JalsafenWavAiffDecoder
             BinaryPrimitives.WriteInt16LittleEndian(s16.AsSpan(i * 2), v);
         }
         return s16;
+    }
+
+    private static byte[] F64ToF32(byte[] f64)
+    {
+        var f32 = new byte[f64.Length / 2];
+        for (int i = 0; i < f32.Length / 4; i++)
+            BinaryPrimitives.WriteSingleLittleEndian(f32.AsSpan(i * 4), (float)BinaryPrimitives.ReadDoubleLittleEndian(f64.AsSpan(i * 8)));
+        return f32;
     }
 
     // ── AIFF / AIFC ───────────────────────────────────────────────────────────
