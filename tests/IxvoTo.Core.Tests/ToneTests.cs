@@ -75,6 +75,37 @@ public class ToneTests
     }
 
     [Fact]
+    public void StreamingSrcKeepsTheBandAcrossBlockSizesAndFollowsItsPhase()
+    {
+        static float[] Run(IxvoTo.Core.Dsp.Upsample.StreamingHiFiResampler r, float[] x, int block)
+        {
+            var y = new List<float>();
+            var buf = new float[block * 3 + 64];
+            for (int o = 0; o < x.Length; o += block)
+                y.AddRange(buf[..r.Process(x.AsSpan(o, Math.Min(block, x.Length - o)), buf)]);
+            return y.ToArray();
+        }
+        var hb = new IxvoTo.Core.Dsp.Upsample.StreamingHiFiResampler();
+        hb.Configure(1, 48_000, 96_000);
+        var y18k = Run(hb, TestAudio.Sine(48_000, 1, 0.5, 18_000), 2000);
+        Assert.True(TestAudio.ToneLevel(y18k[4000..40_000], 96_000, 18_000) > 0.45, "2× keeps an 18 kHz tone");
+
+        var tone = TestAudio.Sine(44_100, 1, 0.5, 1000);
+        var inOneBlock = new IxvoTo.Core.Dsp.Upsample.StreamingHiFiResampler();
+        var inSmallBlocks = new IxvoTo.Core.Dsp.Upsample.StreamingHiFiResampler();
+        inOneBlock.Configure(1, 44_100, 96_000);
+        inSmallBlocks.Configure(1, 44_100, 96_000);
+        Assert.Equal(Run(inSmallBlocks, tone, 1000)[..40_000], Run(inOneBlock, tone, tone.Length)[..40_000]);
+
+        var switched = new IxvoTo.Core.Dsp.Upsample.StreamingHiFiResampler();
+        var fresh = new IxvoTo.Core.Dsp.Upsample.StreamingHiFiResampler();
+        switched.Configure(1, 44_100, 96_000);
+        switched.Configure(1, 44_100, 96_000, phase: IxvoTo.Core.Dsp.Upsample.UpsamplePhase.Minimum);
+        fresh.Configure(1, 44_100, 96_000, phase: IxvoTo.Core.Dsp.Upsample.UpsamplePhase.Minimum);
+        Assert.Equal(Run(fresh, tone, 1000), Run(switched, tone, 1000));
+    }
+
+    [Fact]
     public void LiveLossyPathRunsA16kHzStream()
     {
         // As OpenLiveStream arms it for a 16 kHz MP3 radio stream, then one block of the feed.

@@ -8,7 +8,8 @@ namespace IxvoTo.Core.Dsp.Upsample;
 ///
 /// Exact 2x uses a half-band kernel; other ratios use a Kaiser-windowed sinc lowpass.
 /// Either kernel may be folded to minimum phase at configure time.
-/// Processing gathers taps from a ring of interleaved frames with linear fractional interpolation.
+/// Processing gathers taps from a ring of interleaved frames: the half-band kernel at the output
+/// rate, the lowpass with linear fractional interpolation.
 /// </summary>
 public sealed class StreamingHiFiResampler
 {
@@ -35,6 +36,8 @@ public sealed class StreamingHiFiResampler
     private int _outRate = 44100;
     private bool _active;
     private bool _halfBand2x;
+    private UpsampleQuality _quality;
+    private UpsamplePhase _phase;
     private string _report = "SRC off";
 
     private double[] _hb = Array.Empty<double>();
@@ -57,14 +60,17 @@ public sealed class StreamingHiFiResampler
         // Output is never below input, so downsampling requests become bypass.
         outRate = Math.Max(inRate, outRate);
         bool wasActive  = _active;
-        // When rate and channel layout are unchanged the kernel and ring are reused; a quality or
-        // phase change alone does not redesign the filter.
+        // When rate, channel layout, quality and phase are unchanged the kernel and ring are reused.
         bool sameTopo   = wasActive
                           && _channels == channels
                           && _inRate == inRate
                           && _outRate == outRate
+                          && _quality == quality
+                          && _phase == phase
                           && _h.Length != 0;
         _channels = channels;
+        _quality = quality;
+        _phase = phase;
         _inRate = inRate;
         _outRate = outRate;
         _active = outRate > inRate;
@@ -176,6 +182,13 @@ public sealed class StreamingHiFiResampler
 
         int ch = _channels;
         int inFrames = interleavedIn.Length / ch;
+        // A block longer than half the ring is converted in halves, so no frame is overwritten
+        // before it is read.
+        if (inFrames > _ringFrames / 2)
+        {
+            int first = Process(interleavedIn[..(inFrames / 2 * ch)], interleavedOut);
+            return first + Process(interleavedIn[(inFrames / 2 * ch)..], interleavedOut[(first * ch)..]);
+        }
         PushInput(interleavedIn, inFrames);
 
         int outFrames = interleavedOut.Length / ch;
@@ -200,6 +213,11 @@ public sealed class StreamingHiFiResampler
 
             for (int c = 0; c < ch; c++)
             {
+                if (_halfBand2x)
+                {
+                    interleavedOut[produced * ch + c] = (float)HalfBandAt(2 * srcFrame + (frac > 0 ? 1 : 0), c);
+                    continue;
+                }
                 double acc0 = 0, acc1 = 0;
                 for (int t = 0; t < taps; t++)
                 {
@@ -253,6 +271,11 @@ public sealed class StreamingHiFiResampler
 
             for (int c = 0; c < ch; c++)
             {
+                if (_halfBand2x)
+                {
+                    interleavedOut[produced * ch + c] = (float)HalfBandAt(2 * srcFrame + (frac > 0 ? 1 : 0), c);
+                    continue;
+                }
                 double acc0 = 0, acc1 = 0;
                 for (int t = 0; t < taps; t++)
                 {
@@ -269,6 +292,23 @@ public sealed class StreamingHiFiResampler
         }
 
         return produced;
+    }
+
+    /// <summary>
+    /// Half-band output at output-rate index <paramref name="m"/>: the kernel runs at the output rate
+    /// over the input with a zero between frames, so only taps landing on an input frame add, twice
+    /// weighted for the level the zeros halve.
+    /// </summary>
+    private double HalfBandAt(long m, int c)
+    {
+        double acc = 0;
+        for (int t = 0; t < _h.Length; t++)
+        {
+            long p = m - (t - _mid);
+            if ((p & 1) == 0 && _h[t] != 0.0)
+                acc += 2 * _h[t] * ReadFrameFast(p >> 1, c, _ring, _ringFrames, _channels);
+        }
+        return acc;
     }
 
     /// <summary>Push interleaved input frames into ring. Called BEFORE Process.</summary>
