@@ -7,7 +7,7 @@ namespace IxvoTo.Core.Tests;
 
 /// <summary>
 /// The decoders behind JalsafenPcmDecoder. The fixtures were made once with Debian's encoders
-/// (lame, ffmpeg, wavpack) from the same sines TestAudio writes, with title "Sine", artist
+/// (lame, ffmpeg, wavpack, opusenc) from the same sines TestAudio writes, with title "Sine", artist
 /// "Tester", album "Fixtures".
 /// </summary>
 public class DecoderTests
@@ -92,6 +92,20 @@ public class DecoderTests
         Assert.InRange(hz, 960, 1040);
         Assert.InRange(peak, 0.4f, 0.6f);
         AssertTags(path);
+    }
+
+    [Fact]
+    public void ThreeChannelOpusDecodesEveryChannel()
+    {
+        var r = JalsafenPcmDecoder.TryDecodeFloat32(Fixture("sine440_48k_3ch.opus"));
+
+        Assert.True(r != null, JalsafenPcmDecoder.LastError);
+        Assert.Equal((48_000, 3), (r!.SampleRate, r.Channels));
+        // opusenc read the WAV's left, right, centre and stores Opus order: left, centre, right.
+        var pcm = Floats(r);
+        int[] hz = { 440, 1320, 880 };
+        for (int c = 0; c < 3; c++)
+            Assert.InRange(Tone(pcm, 48_000, 3, c, 0.02, 0.08).Hz, hz[c] * 0.95, hz[c] * 1.05);
     }
 
     /// <summary>ALAC through the MP4 demux and JalsafenAlacDecoder; WavPack through libwavpack.</summary>

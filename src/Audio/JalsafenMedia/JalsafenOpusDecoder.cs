@@ -19,7 +19,7 @@ internal static class JalsafenOpusDecoder
         try
         {
             if (!JalsafenHostGuard.TryReadFileBytes(path, out var file, out error)) return null;
-            if (!TryDemuxOpus(file, out int rate0, out int channels, out int preSkip, out var packets, out error))
+            if (!TryDemuxOpus(file, out int rate0, out int channels, out int preSkip, out var packets, out error, out var head))
                 return null;
 
             // Concentus accepts only these rates. Any other OpusHead input rate decodes at 48 kHz,
@@ -31,7 +31,12 @@ internal static class JalsafenOpusDecoder
             };
             // Uses the native libopus when it can be loaded; otherwise Concentus stays managed.
             OpusCodecFactory.AttemptToUseNativeLibrary = true;
-            var dec = OpusCodecFactory.CreateDecoder(rate, channels);
+            // A mapping family other than 0 carries the stream count, coupled count and channel map
+            // after byte 18; those files decode through the multistream decoder.
+            var msDec = head[18] != 0 && head.Length >= 21 + channels
+                ? OpusCodecFactory.CreateMultiStreamDecoder(rate, channels, head[19], head[20], head[21..(21 + channels)])
+                : null;
+            var dec = msDec is null ? OpusCodecFactory.CreateDecoder(rate, channels) : null;
             string engine = "JalsafenMedia Opus f32";
 
             // Room for the largest Opus packet, 120 ms. For example, at 48000 Hz with 2 channels
@@ -56,7 +61,9 @@ internal static class JalsafenOpusDecoder
                 int n;
                 try
                 {
-                    n = dec.Decode(pk, scratch.AsSpan(0, maxFrame * channels), maxFrame, false);
+                    n = msDec is not null
+                        ? msDec.DecodeMultistream(pk, scratch.AsSpan(0, maxFrame * channels), maxFrame, false)
+                        : dec!.Decode(pk, scratch.AsSpan(0, maxFrame * channels), maxFrame, false);
                 }
                 catch (Exception ex) { error = $"Opus packet {pi}: {ex.Message}"; return null; }
                 if (n <= 0) continue;
@@ -110,7 +117,7 @@ internal static class JalsafenOpusDecoder
         try
         {
             if (!JalsafenHostGuard.TryReadFileBytes(path, out var file, out error)) return false;
-            if (!TryDemuxOpus(file, out rate, out ch, out int pre, out var pkts, out error)) return false;
+            if (!TryDemuxOpus(file, out rate, out ch, out int pre, out var pkts, out error, out _)) return false;
             bits = 32;
             // Estimate that assumes every packet is 20 ms. Other frame sizes skew the duration.
             if (rate > 0 && pkts.Count > 0) dur = pkts.Count * 0.020;
@@ -120,15 +127,15 @@ internal static class JalsafenOpusDecoder
     }
 
     private static bool TryDemuxOpus(byte[] file, out int rate, out int channels, out int preSkip,
-        out List<byte[]> packets, out string error)
+        out List<byte[]> packets, out string error, out byte[] head)
     {
         rate = 48000; channels = 2; preSkip = 0;
-        packets = new List<byte[]>(); error = "";
+        packets = new List<byte[]>(); error = ""; head = Array.Empty<byte>();
         if (!JalsafenOgg.TryReadPackets(file, out var streams, out error)) return false;
         foreach (var packetList in streams)
         {
             if (packetList.Count == 0) continue;
-            var head = packetList[0];
+            head = packetList[0];
             // Picks the first stream whose first packet is an OpusHead of at least 19 bytes. Other
             // streams, such as video or FLAC, are skipped.
             if (head.Length < 19 || System.Text.Encoding.ASCII.GetString(head, 0, 8) != "OpusHead")
