@@ -45,8 +45,9 @@ public static class DacRateLadder
         if (picked > sourceRate)
             return picked;
 
-        // 2) Same family, trust catalog.
-        picked = PickOnLadder(sourceRate, maxHz, family, null);
+        // 2) Same family, trust catalog, only when the DAC reported no rates.
+        bool trustCatalog = probedRatesHz.Count == 0;
+        picked = trustCatalog ? PickOnLadder(sourceRate, maxHz, family, null) : sourceRate;
         if (picked > sourceRate)
             return picked;
 
@@ -56,8 +57,8 @@ public static class DacRateLadder
         if (picked > sourceRate)
             return picked;
 
-        // 4) Cross family, catalog.
-        picked = PickOnLadder(sourceRate, maxHz, other, null);
+        // 4) Cross family, catalog, only when the DAC reported no rates.
+        picked = trustCatalog ? PickOnLadder(sourceRate, maxHz, other, null) : sourceRate;
         return picked > sourceRate ? picked : sourceRate;
     }
 

@@ -72,6 +72,9 @@ public class ToneTests
         Assert.True(rate > 44_100, verifier);
         var s = TestAudio.ReadChannel0(raw, verifier, 2);
         Assert.True(TestAudio.ToneLevel(s, rate, 1000) > 0.3, $"the 1 kHz tone keeps its pitch at the new rate: {TestAudio.ToneLevel(s, rate, 1000)} · {s.Length} frames · {verifier}");
+        // A DAC that reports only base rates is given one of them.
+        var baseRatesOnly = new IxvoTo.Core.Audio.DacPlaybackHints.Policy { ProbedRatesHz = new[] { 44_100, 48_000 } };
+        Assert.Equal(48_000, IxvoTo.Core.Audio.DacPlaybackHints.ResolveSrcTargetRate(44_100, 192_000, baseRatesOnly));
     }
 
     [Fact]
